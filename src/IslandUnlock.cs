@@ -1,0 +1,4 @@
+namespace BranoVo
+{
+	public enum IslandUnlock { AfterFinalBoss, Always }
+}
