@@ -159,7 +159,7 @@ internal class Angler : BossBrain
         // depend on frame rate.
         return who == null
             ? Sidestep(seconds, Core, 1.2f, Hover)
-            : Sidestep(seconds, who.Transform.position, 1.6f, 4f, extra: (p, r) =>
+            : Sidestep(seconds, who.Transform.position, 1.6f, 4f, put: (p, r) =>
                 Put(p, who != null ? Quaternion.Slerp(T.rotation, Facing(who.Transform.position - p),
                     1f - Mathf.Exp(-6f * Time.deltaTime)) : r));
     }
@@ -229,7 +229,7 @@ internal class Angler : BossBrain
         var rear = Lean(Core, 14f, 1f);
 
         yield return Warn("circle", new Vector3(Pos.x, GroundY(Pos), Pos.z), Pos,
-            Reach + 1f, 1.7f, true, extra: Coil(rear, 1.7f));
+            Reach + 1f, 1.7f, true, during: Coil(rear, 1.7f));
 
         rear(-0.3f, 1f);
 

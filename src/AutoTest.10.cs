@@ -12,7 +12,7 @@ namespace BranoVo
 {
     public partial class AutoTest : MonoBehaviour
     {
-        IEnumerator Drive()
+        IEnumerator PlaytestScenario()
         {
             var island = FortressIsland.Instance;
             var plugin = FortressPlugin.Instance;
@@ -33,7 +33,7 @@ namespace BranoVo
             float stand = 1.1f;
             me.LocalTeleport(c + FortressIsland.ReadyLocal + Vector3.up * stand);
             plugin.TestKey(Key.F9);
-            yield return Until(() => plugin.Running && plugin.Wave == 1 && !plugin.InBuildTime, 15, "round start");
+            yield return Until(() => plugin.Running && plugin.WaveNow == 1 && !plugin.InBuildTime, 15, "round start");
 
             plugin.DebugExtendBuild(3000);
             Siege.Instance.ServerAddCoins(Siege.Money(100000));
@@ -57,25 +57,25 @@ namespace BranoVo
             yield return new WaitForSecondsRealtime(0.5f);
 
             FortressPlugin.Shot("pt_scales_counter");
-            Note($"scales: dropped 12, picked {Count("scales_picked")}, team scales {scalesBefore} -> {loot.Vault.Scales} (expect +12), left lying {loot.DebugScales.Count}");
+            Note($"scales: dropped 12, picked {Tally("scales_picked")}, team scales {scalesBefore} -> {loot.Vault.Scales} (expect +12), left lying {loot.DebugScales.Count}");
 
             // a chest dropped mid-round, stepped on, then opened with E
-            int chestsBefore = Count("chests_opened");
-            loot.ServerSpawnChest(plugin.Wave);
+            int chestsBefore = Tally("chests_opened");
+            loot.ServerSpawnChest(plugin.WaveNow);
             yield return new WaitForSecondsRealtime(1);
             var chest = loot.DebugChest;
-            yield return Walk(chest.Pos);
+            yield return Walk(chest.pos);
             yield return new WaitForSecondsRealtime(1);
-            int byStepping = Count("chests_opened") - chestsBefore;
+            int byStepping = Tally("chests_opened") - chestsBefore;
 
-            InstanceFinder.ClientManager.Broadcast(new LootPick { Id = chest.Id });
+            InstanceFinder.ClientManager.Broadcast(new LootPick { Id = chest.id });
             yield return new WaitForSecondsRealtime(1.5f);
-            Note($"chest: opened by stepping on it {byStepping} (expect 0), by E {Count("chests_opened") - chestsBefore - byStepping} (expect 1), scales by it {loot.DebugScales.Count}");
+            Note($"chest: opened by stepping on it {byStepping} (expect 0), by E {Tally("chests_opened") - chestsBefore - byStepping} (expect 1), scales by it {loot.DebugScales.Count}");
             FortressPlugin.Shot("pt_chest");
 
             // a weapon left lying in the field, walked over
             int rareBefore = loot.Vault.Count(Gear.Hook, Rarity.Rare);
-            int autoBefore = Count("weapon_auto_stored");
+            int autoBefore = Tally("weapon_auto_stored");
             Vector3 spot = c + new Vector3(-5, 0, 5);
             loot.DebugDrop(Gear.Hook, Rarity.Rare, spot + Vector3.up);
             yield return new WaitForSecondsRealtime(1.5f);
@@ -85,7 +85,7 @@ namespace BranoVo
                 yield return Walk(item.transform.position);
             yield return new WaitForSecondsRealtime(1);
 
-            Note($"dropped weapon walked over: rare hooks in the vault {rareBefore} -> {loot.Vault.Count(Gear.Hook, Rarity.Rare)} (expect +1), auto-stored {Count("weapon_auto_stored") - autoBefore}");
+            Note($"dropped weapon walked over: rare hooks in the vault {rareBefore} -> {loot.Vault.Count(Gear.Hook, Rarity.Rare)} (expect +1), auto-stored {Tally("weapon_auto_stored") - autoBefore}");
 
             loot.ServerRequest(me, new VaultRequest { Action = VaultAction.Take, Gear = Gear.Hook, Rarity = Rarity.Rare, Count = 1 });
             yield return new WaitForSecondsRealtime(2);
@@ -100,11 +100,11 @@ namespace BranoVo
             foreach (int id in BuildSystem.Instance.ServerPieces.Select(p => p.Id).ToList())
                 BuildSystem.Instance.ServerDamagePiece(id, 60);
             yield return new WaitForSecondsRealtime(1);
-            int damaged = BuildSystem.Instance.ServerPieces.Count(p => p.Data != null && p.Hp < p.Data.MaxHp);
+            int damaged = BuildSystem.Instance.ServerPieces.Count(p => p.Hp < p.MaxHp);
             FortressPlugin.Shot("pt_buildbar");
             InstanceFinder.ClientManager.Broadcast(new PieceUpgradeRequest { Id = -1, Repair = true });
             yield return new WaitForSecondsRealtime(1);
-            Note($"mend all: {damaged} damaged -> {BuildSystem.Instance.ServerPieces.Count(p => p.Data != null && p.Hp < p.Data.MaxHp)} (expect 0)");
+            Note($"mend all: {damaged} damaged -> {BuildSystem.Instance.ServerPieces.Count(p => p.Hp < p.MaxHp)} (expect 0)");
 
             // the lighthouse damaged, then mended at its door
             Siege.Instance.ServerDamageCoreForTest(300);
@@ -113,16 +113,16 @@ namespace BranoVo
             coreBroken = Siege.Instance.CoreHp;
             InstanceFinder.ClientManager.Broadcast(new GateRequest { Pull = 2 });
             yield return new WaitForSecondsRealtime(1);
-            Note($"lighthouse mended at its door: {coreBroken} -> {Siege.Instance.CoreHp} of {Siege.Instance.CoreMax} (expect +10%), repairs {Count("core_repaired")}");
+            Note($"lighthouse mended at its door: {coreBroken} -> {Siege.Instance.CoreHp} of {Siege.Instance.CoreMax} (expect +10%), repairs {Tally("core_repaired")}");
 
-            int gone = BuildSystem.Instance.ServerPieces.FirstOrDefault(p => p.Data != null).Id;
+            int gone = BuildSystem.Instance.ServerPieces.FirstOrDefault(p => Catalog.IsTurret(p.Type)).Id;
             if (gone != 0) BuildSystem.Instance.ServerDamagePiece(gone, 999999);
             yield return new WaitForSecondsRealtime(1.5f);
             FortressPlugin.Shot("pt_turret_lost");
-            Note($"turret destroyed: pieces destroyed {Count("pieces_destroyed")}");
+            Note($"turret destroyed: pieces destroyed {Tally("pieces_destroyed")}");
 
             plugin.DebugJumpToWave(2);
-            yield return Until(() => plugin.InBuildTime && BuildSystem.Instance.Active, 30, "wave 2");
+            yield return Until(() => plugin.InBuildTime && Siege.Instance.View.Building, 30, "wave 2");
 
             // clear wave 2, then stop the round
             for (int i = 0; i < 30 && plugin.Running && !plugin.InBuildTime; i++)
@@ -132,13 +132,23 @@ namespace BranoVo
             }
             yield return Until(() => plugin.Running && plugin.InBuildTime, 20, "wave 2 cleared");
 
-            int settleBefore = Count("settle_bonus");
+            int settleBefore = Tally("settle_bonus");
             plugin.DebugStopRound();
-            yield return Until(() => plugin.State == RunState.Results, 10, "round over");
+            yield return Until(() => island.ResultsShowing, 10, "round over");
             yield return new WaitForSecondsRealtime(2);
             FortressPlugin.Shot("pt_results");
-            Note($"run bonus: {Count("settle_bonus") - settleBefore} (expect {FortressPlugin.SettleBonus(2)} for 2 waves)");
+            Note($"run bonus: {Tally("settle_bonus") - settleBefore} (expect {FortressPlugin.SettleBonus(2)} for 2 waves)");
             FortressIsland.Instance.CloseResults();
+
+            // A small fort round the spot: a wall out on each side and a gun and a cannon inside,
+            // enough to mend and to lose below.
+            void Fort(Vector3 at)
+            {
+                for (int i = 0; i < 4; i++)
+                    BuildSystem.Instance.ServerPlace(PieceType.Wall, at + Quaternion.Euler(0, 90 * i, 0) * new Vector3(0, 1.2f, 9), 90 * i);
+                BuildSystem.Instance.ServerPlace(PieceType.Gun, at + new Vector3(5, 1.2f, 0), 0);
+                BuildSystem.Instance.ServerPlace(PieceType.Cannon, at + new Vector3(-5, 1.2f, 0), 0);
+            }
 
             IEnumerator Walk(Vector3 to)
             {
@@ -155,7 +165,7 @@ namespace BranoVo
             }
         }
 
-        IEnumerator Entrance()
+        IEnumerator RevealScenario()
         {
             var island = FortressIsland.Instance;
 

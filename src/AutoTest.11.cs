@@ -11,7 +11,7 @@ public partial class AutoTest : MonoBehaviour
 	/// Stands at the island's first gap with a rare and then a legendary shark gun, aims, fires, and
 	/// notes how far the shark surfaced from the aim mark.
 	/// </summary>
-	IEnumerator SharkAim()
+	IEnumerator SharkAimScenario()
 	{
 		var island = FortressIsland.Instance;
 		yield return Until(() => (island = FortressIsland.Instance) != null, 30f, "fortress island");
@@ -47,14 +47,14 @@ public partial class AutoTest : MonoBehaviour
 			yield return new WaitForSecondsRealtime(0.3f);
 		}
 
-		void Arm(Rarity rarity) => Weapons.Instance.DebugGive(me, rarity, feet);
+		void Arm(Rarity rarity) => Equip(Gear.SharkWhistle, feet, rarity);
 	}
 
 	/// <summary>
 	/// Builds a row of guns from Lv1 to Lv10 and a second-branch cannon, notes their state, costs and
 	/// stats, moves the Lv10 gun, shows its menu, then checks that a lone gun hurts two slowed runners.
 	/// </summary>
-	IEnumerator Towers()
+	IEnumerator TowersScenario()
 	{
 		var island = FortressIsland.Instance;
 		var plugin = FortressPlugin.Instance;
@@ -65,8 +65,8 @@ public partial class AutoTest : MonoBehaviour
 		Player me = Player.LocalPlayer;
 		Vector3 center = island.Center;
 		me.LocalTeleport(center + FortressIsland.ReadyLocal + Vector3.up * 1.1f, 0f, true);
-		yield return Until(() => plugin.RoundRunning, 15f, "round start");
-		yield return Until(() => plugin.BuildTimeLeft > 0f, 5f, "build time");
+		yield return Until(() => plugin.Running, 15f, "round start");
+		yield return Until(() => plugin.InBuildTime, 5f, "build time");
 		plugin.DebugExtendBuild(900f);
 		yield return new WaitForSecondsRealtime(3f);
 		Siege.Instance.ServerAddCoins(Siege.Money(200000));
@@ -159,6 +159,6 @@ public partial class AutoTest : MonoBehaviour
 		Note(string.Format("lone Lv{0} gun on two fish: A {1} -> {2}, B {3} -> {4} (both should drop)",
 			loneState.Level, hpA, fishA ? fishA._hp.Value : 0, hpB, fishB ? fishB._hp.Value : 0));
 
-		int Place(PieceType type, Vector3 at) => B.ServerPlace(type, at, 0f);
+		int Place(PieceType type, Vector3 at) => B.ServerPlace(type, at, 0f) ? B.ServerPieces.Max(p => p.Id) : 0;
 	}
 }

@@ -11,10 +11,10 @@ namespace BranoVo;
 
 public partial class AutoTest : MonoBehaviour
 {
-    IEnumerator Fortress()
+    IEnumerator IslandScenario()
     {
         var island = FortressIsland.Instance;
-        yield return Until(() => IslandReady(island), 30f, "fortress island");
+        yield return Until(() => island.Exists, 30f, "fortress island");
         PlayerManager.ToggleGodMode();
         IgnorePlayers = true;
         Tips.Show.Value = false;
@@ -181,4 +181,26 @@ public partial class AutoTest : MonoBehaviour
         FortressPlugin.Shot("gate_shut", 0f);
         yield return new WaitForSecondsRealtime(0.4f);
     }
+
+    /// <summary>Spawned things lying loose on the island: not held, not carried, and no live creature.</summary>
+    static int LooseOnIsland(FortressIsland island) => FindObjectsOfType<Item>().Count(i =>
+        i && i.IsSpawned && !i.IsDestroying && !i.Holder && !i.IsInInventory
+        && (!i.Creature || i.Creature.IsDead) && island.OnIsland(i.transform.position, 51f));
+
+    /// <summary>A dead copy of the fish kind, spawned at the spot.</summary>
+    static Item DropFish(Item kind, Vector3 at)
+    {
+        var fish = Instantiate(kind, at, Quaternion.identity, Server.Instance.DynamicObjectsHolder);
+        fish.Creature.ServerKillOnSpawn();
+        Server.Instance.Spawn(fish.gameObject);
+        return fish;
+    }
+
+    /// <summary>The fish of that kind and weight: the one that went into the vault.</summary>
+    static bool TakenFish(Item i, Item kind, float weight) =>
+        i && i.IsSpawned && i.ID == kind.ID && Mathf.Abs(i.RandomizedWeight - weight) < 0.001f;
+
+    /// <summary>A dead fish within 4 m of the market stall.</summary>
+    static bool AtStall(Item i, FortressIsland island) =>
+        i && i.IsSpawned && i.Creature && i.Creature.IsDead && (i.transform.position - island.MarketPos).sqrMagnitude < 16f;
 }

@@ -55,8 +55,8 @@ namespace BranoVo
 
             ClearLooseWeapons();
             me.LocalTeleport(center + FortressIsland.ReadyLocal + Vector3.up * 0.5f, 0, true);
-            yield return Until(() => plugin.Context == "fortress" && FortressPlugin.WaveNum.Value == 0, 15f, "round start");
-            yield return Until(() => FortressPlugin.PhaseTime.Value > 0, 5f, "build time");
+            yield return Until(() => plugin.Running && plugin.WaveNow == 0, 15f, "round start");
+            yield return Until(() => plugin.InBuildTime, 5f, "build time");
             plugin.DebugExtendBuild(900f);
             yield return new WaitForSecondsRealtime(3f);
             // Deselects the held item by picking slot -1, retrying up to five times half a second
@@ -117,10 +117,10 @@ namespace BranoVo
             yield return ShotSeries("boomerang", new[] { 0.2f, 0.45f, 0.8f });
 
             // bubble snapped shut around the creature
-            PlayFx(FxKind.BubbleTrap, standOff, aimAt, target ? target.ObjectId : 0, 3000);
+            PlayFx(FxKind.Bubble, standOff, aimAt, target ? target.ObjectId : 0, 3000);
             yield return ShotSeries("bubble", new[] { 0.15f, 0.6f, 1.5f, 3.2f });
             // hook catching the creature
-            PlayFx(FxKind.HookCatch, standOff, aimAt, target ? target.ObjectId : 0, 0);
+            PlayFx(FxKind.Hook, standOff, aimAt, target ? target.ObjectId : 0, 1);
             yield return ShotSeries("hook", new[] { 0.08f, 0.2f, 0.5f });
             // fish hook cast a couple of metres off the creature
             PlayFx(FxKind.Hook, standOff, aim + right * 2f + Vector3.up * 0.3f, 0, 0);
@@ -242,8 +242,8 @@ namespace BranoVo
             loot.DebugEquip(me, Gear.SharkArmor, Rarity.Epic);
 
             me.LocalTeleport(center + FortressIsland.ReadyLocal + Vector3.up * 0.5f, 0, true);
-            yield return Until(() => plugin.Context == "fortress" && FortressPlugin.WaveNum.Value == 0, 15f, "round start");
-            yield return Until(() => FortressPlugin.PhaseTime.Value > 0, 5f, "build time");
+            yield return Until(() => plugin.Running && plugin.WaveNow == 0, 15f, "round start");
+            yield return Until(() => plugin.InBuildTime, 5f, "build time");
             plugin.DebugExtendBuild(300f);
             Siege.Instance.ServerAddCoins(Siege.Money(2000));
             SpendLikeAPlayer(center);   // spend the coins as a player would before the first wave
@@ -261,8 +261,8 @@ namespace BranoVo
 
             // Passes as soon as either legendary weapon has triggered at least once, with up to 25
             // s allowed.
-            yield return Until(() => CounterValue("proc_Gunpowder") > 0
-                                  || CounterValue("proc_Scope") > 0, 25f, "a legendary flash");
+            yield return Until(() => Tally("proc_Gunpowder") > 0
+                                  || Tally("proc_Scope") > 0, 25f, "a legendary flash");
             FortressPlugin.Shot("gear3_proc");
             yield return new WaitForSecondsRealtime(0.5f);
             // Substring(5) drops the proc_ prefix, so the note lists each weapon name with its
@@ -290,12 +290,12 @@ namespace BranoVo
             yield return new WaitForSecondsRealtime(0.5f);
 
             // the first kill of a new wave drops loot
-            var lootBefore = CounterValue("loot_dropped");
+            var lootBefore = Tally("loot_dropped");
             // The round is reset and the counter read first, so the check below sees only drops
             // from wave 2.
             loot.ServerNewRound();
             plugin.DebugJumpToWave(2);
-            yield return Until(() => FortressPlugin.WaveNum.Value == 2, 5f, "wave 2");
+            yield return Until(() => plugin.WaveNow == 2, 5f, "wave 2");
             plugin.DebugKillAll();
             yield return new WaitForSecondsRealtime(0.5f);
             var runt = plugin.ServerSpawnMinion(EnemyKind.Runner, center + toGap * 10f + Vector3.up * 3f);
@@ -304,9 +304,54 @@ namespace BranoVo
             if (runt) runt.ServerChangeHp(100000);
             yield return new WaitForSecondsRealtime(1f);
             // Passes if at least one loot drop was counted after the reset, whatever the total.
-            Note($"first kill of wave 2 dropped: {CounterValue("loot_dropped") - lootBefore >= 1}");
+            Note($"first kill of wave 2 dropped: {Tally("loot_dropped") - lootBefore >= 1}");
             // Tips are turned back on here because the scenario hid them at the start.
             Tips.Show.Value = true;
+        }
+
+        /// <summary>Plays one effect event here, as if the host had sent it.</summary>
+        private static void PlayFx(FxKind kind, Vector3 from, Vector3 to, int pieceId, int arg)
+        {
+            Weapons.Instance.PlayFx(new FxEvent { Kind = kind, From = from, To = to, PieceId = pieceId, Arg = arg });
+        }
+
+        /// <summary>Shots fx_name_0, fx_name_1, ... at the given seconds after the call.</summary>
+        private IEnumerator ShotSeries(string name, float[] at)
+        {
+            var start = Time.realtimeSinceStartup;
+            for (var i = 0; i < at.Length; i++)
+            {
+                var wait = start + at[i] - Time.realtimeSinceStartup;
+                if (wait > 0f) yield return new WaitForSecondsRealtime(wait);
+                FortressPlugin.Shot($"fx_{name}_{i}", 0f);
+            }
+            yield return new WaitForSecondsRealtime(0.5f);
+        }
+
+        /// <summary>
+        /// One vault action by the local player, handled on the host as the vault dialog's request
+        /// would be; an enhance carries the level it starts from.
+        /// </summary>
+        private static void Act(VaultAction action, Gear gear, Rarity rarity)
+        {
+            var loot = Loot.Instance;
+            var count = action == VaultAction.Enhance ? loot.Vault.EnhanceOf(gear) : 0;
+            loot.ServerRequest(Player.LocalPlayer, new VaultRequest { Action = action, Gear = gear, Rarity = rarity, Count = (byte)count });
+        }
+
+        /// <summary>
+        /// Spends the coins the way a player would in build time: guns and walls in a ring six metres
+        /// round the centre, one every 45 degrees, each as far as the coins go.
+        /// </summary>
+        private void SpendLikeAPlayer(Vector3 center)
+        {
+            var placed = 0;
+            for (var i = 0; i < 8; i++)
+            {
+                var at = GroundAt(center + Quaternion.Euler(0, i * 45f, 0) * Vector3.forward * 6f) + Vector3.up * 0.2f;
+                if (BuildSystem.Instance.ServerPlace(i % 2 == 0 ? PieceType.Gun : PieceType.Wall, at, i * 45f)) placed++;
+            }
+            Note($"spent like a player: {placed} pieces, coins left {Siege.Instance.ServerCoins}");
         }
     }
 }

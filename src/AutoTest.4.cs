@@ -15,7 +15,7 @@ namespace BranoVo
         /// Jumps to every tenth wave in turn and watches its boss arrive: when it turned up against when
         /// it was due, how far it moved while standing for its entrance, and how many others were alive.
         /// </summary>
-        private IEnumerator BossEntrances()
+        private IEnumerator BossIntroScenario()
         {
             var island = FortressIsland.Instance;
             var plugin = FortressPlugin.Instance;
@@ -32,7 +32,7 @@ namespace BranoVo
                 var kind = EnemyCatalog.BossFor(w);
                 yield return Until(() => plugin.InBuildTime, 30f, "build time before wave " + w);
                 plugin.DebugJumpToWave(w);
-                yield return Until(() => plugin.Wave == w, 20f, "wave " + w);
+                yield return Until(() => plugin.WaveNow == w, 20f, "wave " + w);
                 float start = Time.realtimeSinceStartup;
                 Creature boss = null;
                 yield return Until(() => (boss = BossManager.Boss) != null, Reveal.BossSeconds(w) + 6f, kind + " to turn up");
@@ -42,20 +42,20 @@ namespace BranoVo
                 yield return new WaitForSecondsRealtime(1.2f);
                 float moved = boss ? Vector3.Distance(before, boss.transform.position) : -1f;
                 Note(string.Format("wave {0}: {1}'s entrance {2}; it came after {3:0.0} s (due at {4:0.0}), moved {5:0.00} m while it stood for its entrance, others alive then {6}",
-                                   w, kind, ace("boss_intro_" + kind), took, Reveal.BossSpawnAt(w), moved,
+                                   w, kind, Tally("boss_intro_" + kind), took, Reveal.BossSpawnAt(w), moved,
                                    FortressPlugin.Alive.Count(c => c != boss)));
                 yield return Until(() => !Reveal.Playing, 10f, "the entrance to end");
                 yield return new WaitForSecondsRealtime(1f);
 
                 // clear the wave so the next jump starts from build time
-                for (int i = 0; i < 20 && plugin.Running && plugin.Wave == w && !plugin.InBuildTime; i++)
+                for (int i = 0; i < 20 && plugin.Running && plugin.WaveNow == w && !plugin.InBuildTime; i++)
                 {
                     plugin.DebugKillAll();
                     yield return new WaitForSecondsRealtime(1f);
                 }
             }
 
-            Note("entrances played: " + string.Join(", ", EnemyCatalog.BossOrder.Select(k => k + " " + ace("boss_intro_" + k))));
+            Note("entrances played: " + string.Join(", ", EnemyCatalog.BossOrder.Select(k => k + " " + Tally("boss_intro_" + k))));
             plugin.DebugStopRound();
         }
 
@@ -63,7 +63,7 @@ namespace BranoVo
         /// Lists every spawnable creature prefab with its stats, then spawns each one in front of the
         /// camera in turn, takes two shots and notes where it got to and how the boss fight saw it.
         /// </summary>
-        private IEnumerator BossPrefabs()
+        private IEnumerator BossProbeScenario()
         {
             var island = FortressIsland.Instance;
             yield return Until(() => (island = FortressIsland.Instance) != null, 30f, "fortress island");
@@ -122,7 +122,7 @@ namespace BranoVo
         /// Builds a wall, a gun alone and a cannon with a teammate and times each, abandons a mortar site
         /// to check the refund, upgrades the gun through its menu and removes the wall by holding.
         /// </summary>
-        private IEnumerator ConstructionProbe()
+        private IEnumerator ConstructScenario()
         {
             var island = FortressIsland.Instance;
             var plugin = FortressPlugin.Instance;
@@ -141,7 +141,7 @@ namespace BranoVo
             float angle = FortressIsland.GapAngles[0] * Mathf.Deg2Rad;
             var outward = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
             var side = Vector3.Cross(Vector3.up, outward);
-            var stand = Ground(centre + outward * 5f + Vector3.up * 2f) + Vector3.up * 0.5f;
+            var stand = GroundAt(centre + outward * 5f + Vector3.up * 2f) + Vector3.up * 0.5f;
             player.LocalTeleport(stand, YawTo(stand, centre + outward * 11f), true);
             yield return new WaitForSecondsRealtime(1f);
 
@@ -153,18 +153,18 @@ namespace BranoVo
             yield return BuildTimed(PieceType.Wall, wallPos, false, null, t => tw = t);
             Note(string.Format("wall alone: {0:F2}s (expect ~{1:F1}), cost {2}", tw, Construction.BuildTime(PieceType.Wall), coins - Siege.Instance.ServerCoins));
 
-            var gunPos = Ground(centre + outward * 11f);
+            var gunPos = GroundAt(centre + outward * 11f);
             float tg = 0f;
             yield return BuildTimed(PieceType.Gun, gunPos, false, "construct_mid", t => tg = t);
             Note(string.Format("gun alone: {0:F2}s (expect ~{1:F1})", tg, Construction.BuildTime(PieceType.Gun)));
 
-            var cannonPos = Ground(centre + outward * 11f + side * cell);
+            var cannonPos = GroundAt(centre + outward * 11f + side * cell);
             float tc = 0f;
             yield return BuildTimed(PieceType.Cannon, cannonPos, true, null, t => tc = t);
             Note(string.Format("cannon with a teammate: {0:F2}s (expect ~{1:F2})", tc, Construction.BuildTime(PieceType.Cannon) / 1.6f));
 
             // start a mortar, then walk away from it
-            var mortarPos = Ground(centre + outward * 11f - side * cell);
+            var mortarPos = GroundAt(centre + outward * 11f - side * cell);
             coins = Siege.Instance.ServerCoins;
             for (float held = 0f; held < 0.3f; held += 0.15f)
             {
@@ -211,5 +211,36 @@ namespace BranoVo
             Note(string.Format("hold-H remove: wall gone {0} after {1:F2}s", !bs.ServerPieces.Any(p => p.Id == wallId), Time.time - start));
             bs.DebugSetBuilding(false, PieceType.Wall);
         }
+
+        /// <summary>
+        /// Works a piece at pos every 0.15 s (and as a second builder too when teammate is set) until
+        /// the server lists it or 4 s pass, taking the shot 0.45 s in. done gets the seconds it took,
+        /// or -1 when nothing was built.
+        /// </summary>
+        private IEnumerator BuildTimed(PieceType type, Vector3 pos, bool teammate, string shot, Action<float> done)
+        {
+            var con = Construction.Instance;
+            float start = Time.time, next = 0f;
+            bool shotTaken = false;
+            while (!PieceBuiltAt(pos) && Time.time - start < 4f)
+            {
+                if (Time.time >= next)
+                {
+                    next = Time.time + 0.15f;
+                    con.Work(type, pos, 0f);
+                    if (teammate) con.ServerWork(777777, new BuildWork { Type = type, Pos = pos, RotY = 0f });
+                }
+                if (shot != null && !shotTaken && Time.time - start > 0.45f)
+                {
+                    shotTaken = true;
+                    FortressPlugin.Shot(shot, 0f);
+                }
+                yield return null;
+            }
+            done(PieceBuiltAt(pos) ? Time.time - start : -1f);
+        }
+
+        /// <summary>A server piece stands within 0.1 m of pos.</summary>
+        private static bool PieceBuiltAt(Vector3 pos) => BuildSystem.Instance.ServerPieces.Any(p => (p.Pos - pos).sqrMagnitude < 0.01f);
     }
 }

@@ -12,7 +12,7 @@ namespace BranoVo
 {
     public partial class AutoTest : MonoBehaviour
     {
-        private IEnumerator LadderTest()
+        private IEnumerator LadderScenario()
         {
             // Wait for the fortress to build after joining instead of stepping onto a void.
             yield return Until(() => FortressIsland.Instance != null, 30f, "fortress island");
@@ -40,7 +40,7 @@ namespace BranoVo
                 yield return null;
             }
             set(me.Movement) = Vector2.zero;
-            Note($"up: climbed {climbed}, {Time.time - start:0.0} s, now at {me.Transform.position:F2} on the gallery {me.Transform.position.y > 4.36f} (climb starts {Distance("ladder_climb")})");
+            Note($"up: climbed {climbed}, {Time.time - start:0.0} s, now at {me.Transform.position:F2} on the gallery {me.Transform.position.y > 4.36f} (climb starts {Tally("ladder_climb")})");
             yield return new WaitForSecondsRealtime(1f);
 
             FortressPlugin.Shot("ladder_top");
@@ -59,7 +59,7 @@ namespace BranoVo
             Note($"down: {Time.time - start:0.0} s, now at {me.Transform.position:F2} (expect the ground in front of the ladder)");
         }
 
-        private IEnumerator LampTest()
+        private IEnumerator LampsScenario()
         {
             var island = FortressIsland.Instance;
             var plugin = FortressPlugin.Instance;
@@ -72,7 +72,7 @@ namespace BranoVo
 
             me.LocalTeleport(center + FortressIsland.ReadyLocal + Vector3.up * 1.1f, 0f, true);
             plugin.TestKey(Key.F9, false, false);   // start the game now
-            yield return Until(() => FortressIsland.Instance.GamePhase == 1, 15f, "round start");
+            yield return Until(() => plugin.Running, 15f, "round start");
 
             // Extend the build time, add coins, then put one gun of every tested level
             // off the north spawn in a row and upgrade each to its level.
@@ -88,8 +88,8 @@ namespace BranoVo
             for (int i = 0; i < levels.Length; i++)
             {
                 int before = bs.ServerPieces.Select(x => x.Id).DefaultIfEmpty(0).Max();
-                TurretAt(
-                    PieceType.Gun, NorthSpot(i) + Vector3.up * 1.2f);
+                bs.ServerPlace(
+                    PieceType.Gun, NorthSpot(i) + Vector3.up * 1.2f, 0f);
                 int tower = bs.ServerPieces.Select(x => x.Id).DefaultIfEmpty(0).Max();
                 for (int u = 1; u < levels[i] && tower > before; u++) bs.ServerUpgrade(tower, 1, false);
                 ids.Add(tower > before ? tower : 0);
@@ -101,15 +101,18 @@ namespace BranoVo
                 var lookd = bs.PieceObject(id)?.transform.Find("LevelLook");
                 Note($"gun {id}: Lv{st.Level}, lamps lit {BuildSystem.LampsLit(st.Level)}/{17} (expect {Mathf.Min(17, st.Level - 3)}), dim {(lookd && lookd.Find("LampsDim") ? "yes" : "no")}, lit {(lookd && lookd.Find("LampsLit") ? "yes" : "no")}, studs {(bs.PieceObject(id)?.transform.Find("RankStuds") ? "yes" : "no")} (expect no)");
             }
-            yield return Snap(center + gd * 4f, NorthSpot(2), "lamps_row", 14f);
+            yield return Fly(center + gd * 4f, NorthSpot(2), "lamps_row", 14f);
             int[] at = { 1, 2, 3, 4 };
             for (int j = 0; j < at.Length; j++)
             {
                 int i = at[j];
-                yield return Snap(
+                yield return Fly(
                     NorthSpot(i) - gd * 2.6f + side * 0.5f, NorthSpot(i),
                     "lamps_lv" + levels[i], 32f);
             }
+
+            // The i-th spot of the row, 9 m out along the first gap, 3 m apart.
+            Vector3 NorthSpot(int i) => center + gd * 9f + side * (i - 2) * 3f;
         }
     }
 }

@@ -12,7 +12,7 @@ namespace BranoVo
 {
     public partial class AutoTest : MonoBehaviour
     {
-        System.Collections.IEnumerator RunTestMods()
+        System.Collections.IEnumerator ModsScenario()
         {
             FortressIsland island = FortressIsland.Instance;
             FortressPlugin plugin = FortressPlugin.Instance;
@@ -47,7 +47,7 @@ namespace BranoVo
             }
             me.LocalTeleport(c + FortressIsland.ReadyLocal + Vector3.up * r, 0f, true);
             plugin.TestKey(Key.F9, false, false);
-            yield return Until(() => plugin.Ring && plugin.Phase == 0, 15f, "round start");
+            yield return Until(() => plugin.Running && plugin.InBuildTime, 15f, "round start");
             plugin.DebugExtendBuild(3000f);
             float ga = FortressIsland.GapAngles[0] * Mathf.Deg2Rad;
             Vector3 dir = new Vector3(Mathf.Cos(ga), 0f, Mathf.Sin(ga));
@@ -65,13 +65,13 @@ namespace BranoVo
                 plugin.DebugKillAll();
                 FortressNet.Instance.ServerReset(false);
                 yield return new WaitForSecondsRealtime(0.8f);
-                Vector3 spot = Overlay(c + dir * 6f);
+                Vector3 spot = GroundAt(c + dir * 6f);
                 Vector3 eye = spot + UnityEngine.Vector3.up * 1.6f;
                 // The neighbour stands 4.2 m to the side of the aimed target, to tell whether the blast reaches it.
-                Vector3 targ = Overlay(c + dir * 20f);
+                Vector3 targ = GroundAt(c + dir * 20f);
                 me.LocalTeleport(spot + UnityEngine.Vector3.up * 0.2f, YawTo(eye, targ), true);
                 Creature a = plugin.ServerSpawnMinion(EnemyKind.Tank, targ + UnityEngine.Vector3.up * 1.5f);
-                Creature b = plugin.ServerSpawnMinion(EnemyKind.Tank, Overlay(targ + side * 4.2f) + UnityEngine.Vector3.up * 1.5f);
+                Creature b = plugin.ServerSpawnMinion(EnemyKind.Tank, GroundAt(targ + side * 4.2f) + UnityEngine.Vector3.up * 1.5f);
                 foreach (Creature c2 in new Creature[] { a, b })
                 {
                     if (c2)
@@ -117,7 +117,7 @@ namespace BranoVo
                         yield return SetMod(Gear.Smg, path, lv);
                     }
                 }
-                Vector3 spot = Overlay(c + dir * 6f);
+                Vector3 spot = GroundAt(c + dir * 6f);
                 Vector3 eye = spot + UnityEngine.Vector3.up * 1.6f;
                 me.LocalTeleport(spot + UnityEngine.Vector3.up * 0.2f, YawTo(eye, eye + dir), true);
                 Equip(Gear.Smg, eye + dir * 0.6f);
@@ -158,7 +158,7 @@ namespace BranoVo
                 }
             }
             ClearMods(Gear.Bow);
-            Vector3 bowEye = Overlay(c + dir * 6f) + UnityEngine.Vector3.up * 1.6f;
+            Vector3 bowEye = GroundAt(c + dir * 6f) + UnityEngine.Vector3.up * 1.6f;
             Equip(Gear.Bow, bowEye + dir * 0.6f);
             yield return Until(() => me.Holding.HeldItem is Weapon, 5f, "the bow in hand");
             yield return new WaitForSecondsRealtime(1f);
@@ -249,6 +249,27 @@ namespace BranoVo
             FortressPlugin.Shot("mods_hotbar", 0f);
             yield return new WaitForSecondsRealtime(0.5f);
             Note(string.Format("modded {0} times; errors {1}", Tally("modded"), Tally("errors")));
+
+            // My mods on one weapon line, all gone.
+            void ClearMods(Gear g)
+            {
+                foreach ((ulong, Gear, int) k in V.Mods.Keys.Where(m => m.Item1 == key && m.Item2 == g).ToList())
+                {
+                    V.Mods.Remove(k);
+                }
+                loot.SaveVault();
+            }
+
+            // One Mod request per level from where the track stands up to lv, as the smithy's button
+            // would send them, then a wait for the clients' copy to show lv.
+            IEnumerator SetMod(Gear g, int track, int lv)
+            {
+                for (int n = V.ModOf(key, g, track); n < lv; n++)
+                {
+                    loot.ServerRequest(me, new VaultRequest { Action = VaultAction.Mod, Gear = g, Slot = (byte)track, Count = (byte)n });
+                }
+                yield return Until(() => loot.ClientVault.ModOf(key, g, track) == lv, 5f, g + " track " + track + " at Lv" + lv);
+            }
         }
     }
 }

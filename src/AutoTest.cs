@@ -26,6 +26,8 @@ public partial class AutoTest : MonoBehaviour {
     public static bool Running { get; private set; }
     public static bool IgnorePlayers, SkipBossCamera;
     public static bool ForceGameItem;
+    /// <summary>Named counters that the mod bumps through Count while a test runs.</summary>
+    private static readonly Dictionary<string, int> Counters = new();
     /// <summary>
     /// Adds n to a named counter, but only while a test is running. TryGetValue leaves v at 0 for a
     /// new key, so the first Count("x", 3) stores 3.
@@ -47,6 +49,8 @@ public partial class AutoTest : MonoBehaviour {
     /// Real time at which Run began; Note subtracts it from every timestamp.
     /// </summary>
     private float _t0;
+    /// <summary>Every noted line, written out by Finish.</summary>
+    private readonly System.Text.StringBuilder _report = new();
     /// <summary>The BepInEx root folder.</summary>
     private static string Root => Paths.BepInExRootPath;
 
@@ -134,65 +138,41 @@ public partial class AutoTest : MonoBehaviour {
         yield return new WaitForSecondsRealtime(2f);
         switch (_scenario) {
             case "siege": yield return SiegeScenario(); break;
-            case "enemies": yield return EnemiesScenario(); break;
-            case "build": yield return BuildScenario(); break;
-            case "balance": yield return BalanceScenario(); break;
-            case "boss": yield return BossScenario(); break;
-            case "coop": yield return CoopScenario(); break;
-            case "cheats": yield return CheatsScenario(); break;
-            case "loot": yield return LootScenario(); break;
-            case "gear": yield return GearScenario(); break;
-            case "ui": yield return UiScenario(); break;
             case "construct": yield return ConstructScenario(); break;
-            case "newfoes": yield return NewFoesScenario(); break;
-            case "gear2": yield return Gear2Scenario(); break;
-            case "tips": yield return TipsScenario(); break;
             case "gear3": yield return Gear3Scenario(); break;
-            case "weapons": yield return WeaponsScenario(); break;
             case "fx": yield return FxScenario(); break;
-            case "npc": yield return NpcScenario(); break;
-            case "village": yield return VillageScenario(); break;
             case "towers": yield return TowersScenario(); break;
             case "lamps": yield return LampsScenario(); break;
-            case "absorber": yield return AbsorberScenario(); break;
-            case "people": yield return PeopleScenario(); break;
-            case "shopref": yield return ShopRefScenario(); break;
-            case "stall": yield return StallLookScenario(); break;
-            case "branchwalk": yield return BranchWalkScenario(); break;
             case "sharkaim": yield return SharkAimScenario(); break;
             case "ladder": yield return LadderScenario(); break;
             case "bossprobe": yield return BossProbeScenario(); break;
-            case "bosses": yield return BossesScenario(); break;
-            case "loot2": yield return Loot2Scenario(); break;
-            case "rarity": yield return RarityScenario(); break;
             case "reveal": yield return RevealScenario(); break;
-            case "vault2": yield return Vault2Scenario(); break;
             case "bossintro": yield return BossIntroScenario(); break;
-            case "bodies": yield return BodiesScenario(); break;
-            case "bossfx": yield return BossFxScenario(); break;
             case "playtest": yield return PlaytestScenario(); break;
-            case "guns": yield return GunsScenario(); break;
-            case "helpers": yield return HelpersScenario(); break;
-            case "helperlook": yield return HelperLookScenario(); break;
-            case "npcref": yield return NpcRefScenario(); break;
-            case "worldref": yield return WorldRefScenario(); break;
-            case "townref": yield return TownRefScenario(); break;
-            case "cabinref": yield return CabinRefScenario(); break;
-            case "villagelook": yield return VillageLookScenario(); break;
-            case "hotbardrag": yield return HotbarDragScenario(); break;
             case "mods": yield return ModsScenario(); break;
-            case "bossguard": yield return BossGuardScenario(); break;
-            case "batch8": yield return Batch8Scenario(); break;
-            case "prices": yield return PricesScenario(); break;
-            // "hook" ignores the trigger's argument and runs the batch8 scenario with the argument
-            // forced to "hook".
-            case "hook": _arg = "hook"; yield return Batch8Scenario(); break;
             case "probe": break;
             // Any unknown scenario name falls through to the island scenario.
             default: yield return IslandScenario(); break;
         }
         Finish();
     }
+
+    /// <summary>
+    /// Notes every counter, writes the report to fortress-autotest-report.txt beside BepInEx, and
+    /// ends the test: Count stops counting and Unity's log is unhooked.
+    /// </summary>
+    private void Finish() {
+        Note("counters: " + string.Join(", ", Counters.OrderBy(kv => kv.Key).Select(kv => $"{kv.Key} {kv.Value}")));
+        Note("done");
+        File.WriteAllText(Path.Combine(Root, "fortress-autotest-report.txt"), _report.ToString());
+        Application.logMessageReceived -= OnLog;
+        Running = false;
+    }
+
+    /// <summary>A counter's value, 0 when nothing has counted it.</summary>
+    private static int Tally(string key) => Counters.TryGetValue(key, out int v) ? v : 0;
+    /// <summary>The same reading as Tally.</summary>
+    private static int Stat(string key) => Tally(key);
 
     /// <summary>Boot-time facts a later batch can target: game fx, level layers, pieces.</summary>
     private void Probe() {
@@ -206,7 +186,7 @@ public partial class AutoTest : MonoBehaviour {
         var trees = Resources.FindObjectsOfTypeAll<MeshFilter>()
             .Where(f => f && f.sharedMesh && f.gameObject.scene.IsValid()
                 && System.Text.RegularExpressions.Regex.IsMatch(f.name + " " + f.sharedMesh.name, "(?i)palm|tree|coconut|leaf|trunk"))
-            .GroupBy(f => f.sharedMesh.name).Select(g => $"{g.Key} x{g.Count()} (e.g. {aki(g.First().transform)})").Take(15);
+            .GroupBy(f => f.sharedMesh.name).Select(g => $"{g.Key} x{g.Count()} (e.g. {PathOf(g.First().transform)})").Take(15);
         Note("game trees: " + string.Join("; ", trees));
         // Reads at most 12 island entries and stops at the first one that throws or is null. A
         // position that throws shows as "n/a" without ending the loop.
@@ -252,9 +232,20 @@ public partial class AutoTest : MonoBehaviour {
         // sorted.
         var ui = Resources.FindObjectsOfTypeAll<TMP_FontAsset>().Select(f => "FONT " + f.name)
             .Concat(Resources.FindObjectsOfTypeAll<UnityEngine.UI.Image>().Where(i => i.sprite)
-                .Select(i => $"{i.sprite.name}|{i.sprite.rect.width}x{i.sprite.rect.height}|border {i.sprite.border}|{i.type}|{i.color}|{aki(i.transform)}")
+                .Select(i => $"{i.sprite.name}|{i.sprite.rect.width}x{i.sprite.rect.height}|border {i.sprite.border}|{i.type}|{i.color}|{PathOf(i.transform)}")
                 .Distinct().OrderBy(x => x));
         File.WriteAllText(Path.Combine(Root, "fortress-ui.txt"), string.Join("\n", ui));
+    }
+
+    /// <summary>
+    /// The game's own particle effects, one hierarchy path a line in fortress-fx.txt beside BepInEx,
+    /// so a later batch can reuse them by name.
+    /// </summary>
+    private void DumpGameFx() {
+        var fx = Resources.FindObjectsOfTypeAll<ParticleSystem>().Where(p => p).Select(p => PathOf(p.transform))
+            .Distinct().OrderBy(x => x).ToList();
+        File.WriteAllText(Path.Combine(Root, "fortress-fx.txt"), string.Join("\n", fx));
+        Note("game fx: " + fx.Count);
     }
 
     /// <summary>Start a round, ring the core with walls and two weapons, skip build time
@@ -296,18 +287,18 @@ public partial class AutoTest : MonoBehaviour {
         // 3. Build time before wave 3 is skipped at once, so waves follow each other quickly.
         while (Time.realtimeSinceStartup < end && plugin.Running) {
             // Notes each wave once, when the wave number changes.
-            if (plugin.Wave != lastWave) {
-                lastWave = plugin.Wave;
+            if (plugin.WaveNow != lastWave) {
+                lastWave = plugin.WaveNow;
                 Note($"wave {lastWave} spawned: {FortressPlugin.Alive.Count} alive, core {Siege.Instance.CoreHp}");
             }
-            if (plugin.InBuildTime && plugin.Wave >= 3) break;
+            if (plugin.InBuildTime && plugin.WaveNow >= 3) break;
             if (plugin.InBuildTime) plugin.SkipBuildTime();
             yield return new WaitForSecondsRealtime(1f);
             // The loop ticks about once a second, so this takes a screenshot roughly every 12
             // seconds.
             if (Mathf.FloorToInt(Time.realtimeSinceStartup) % 12 == 0) FortressPlugin.Shot("test_fight");
         }
-        Note($"end of fight: wave {plugin.Wave}, alive {FortressPlugin.Alive.Count}, core {Siege.Instance.CoreHp}, coins {Siege.Instance.ServerCoins}, running {plugin.Running}");
+        Note($"end of fight: wave {plugin.WaveNow}, alive {FortressPlugin.Alive.Count}, core {Siege.Instance.CoreHp}, coins {Siege.Instance.ServerCoins}, running {plugin.Running}");
         FortressPlugin.Shot("test_end");
         yield return new WaitForSecondsRealtime(2f);
     }
@@ -323,6 +314,46 @@ public partial class AutoTest : MonoBehaviour {
         // A null shot name only moves and waits.
         if (shot != null) FortressPlugin.Shot(shot);
         yield return new WaitForSecondsRealtime(0.5f);
+    }
+
+    /// <summary>
+    /// Stands at eye facing at, pitches the camera one frame later, waits, and takes the shot unless
+    /// it is null.
+    /// </summary>
+    private IEnumerator Fly(Vector3 eye, Vector3 at, string shot, float pitch, float wait = 1.2f) {
+        Player.LocalPlayer.LocalTeleport(eye, YawTo(eye, at), true);
+        yield return null;
+        Aim(YawTo(eye, at), pitch);
+        yield return new WaitForSecondsRealtime(wait);
+        if (shot == null) yield break;
+        FortressPlugin.Shot(shot, 0f);
+        yield return new WaitForSecondsRealtime(0.4f);
+    }
+
+    /// <summary>
+    /// Gets the local player back up if an earlier test left them down, through the death screen's
+    /// own respawn click.
+    /// </summary>
+    private IEnumerator Revive() {
+        Player me = Player.LocalPlayer;
+        var click = AccessTools.Method(typeof(PlayerDying), "MouseClick");
+        yield return Until(() => {
+            if (me.Dying.IsDead) click.Invoke(me.Dying, null);
+            return !me.Dying.IsDead;
+        }, 10f, "the player back up");
+    }
+
+    /// <summary>The point on the ground or the water under p (BossFx.Ground).</summary>
+    private static Vector3 GroundAt(Vector3 p) { p.y = BossFx.Ground(p); return p; }
+    /// <summary>Like GroundAt, but through fortress pieces to the level under them (BossFx.Floor).</summary>
+    private static Vector3 FloorAt(Vector3 p) { p.y = BossFx.Floor(p); return p; }
+
+    /// <summary>
+    /// Spawns a weapon of the line at the spot and puts it in the local player's hands.
+    /// </summary>
+    private static void Equip(Gear g, Vector3 at, Rarity r = Rarity.Common) {
+        Item item = WeaponItems.ServerSpawn(g, r, at);
+        if (item) item.PickUp(Player.LocalPlayer, true, true);
     }
 
     /// <summary>

@@ -772,7 +772,7 @@ public abstract class BossBrain
     /// Holds a -0.3 lunge for the hold time, springs back toward 0, and ends on the rest pose if
     /// the boss is alive.
     /// </summary>
-    protected IEnumerator Recoil(System.Action<float, float> lean, float seconds, float hold = 0.1f)
+    protected IEnumerator Recoil(System.Action<float, float> lean, float seconds = 0.5f, float hold = 0.1f)
     {
         for (float t = 0; t < seconds && Alive; t += Time.deltaTime)
         {
@@ -1110,7 +1110,7 @@ public abstract class BossBrain
     /// Stores the expiry as an absolute time; player damage is used as given, piece damage gets the
     /// late ramp when applied.
     /// </summary>
-    protected void Hazard(Vector3 at, float r, float seconds, int playerDmg, int pieceDmg)
+    protected void Hazard(Vector3 at, float r, float seconds, int playerDmg, int pieceDmg = 0)
         => _hazards.Add((at, r, Time.time + seconds, playerDmg, pieceDmg));
 
     /// <summary>

@@ -162,7 +162,7 @@ internal class Warden : BossBrain
 		var turrets = TurretsNear(18f).OrderBy(p => (p.Pos - Pos).sqrMagnitude).Take(n).ToList();
 		// With no turret within 18, a single Guillotine is used instead.
 		if (turrets.Count == 0) { yield return Guillotine(1); yield break; }
-		foreach (var p in turrets) WarnOnly("lane", Pos, p.Pos);
+		foreach (var p in turrets) WarnOnly("lane", Pos, p.Pos, 0.9f, 0.9f);
 		Send("warden.swing", Pos, Pos, 900);
 		// The boss leans toward the average position of the chosen turrets.
 		var throwing = Lean(turrets.Aggregate(Vector3.zero, (s, t) => s + t.Pos) / turrets.Count, 16, 0.4f, 0);

@@ -58,7 +58,7 @@ namespace BranoVo
         // ---- one-time discovery of the rig's reach chains (by bone-name pattern, depth order, verified as a physical chain) ----
 
         static readonly string[] ReachPrefixes = { "claw", "arm", "hand", "tentacle", "tent", "jaw", "pincer", "whip" };
-        sealed class Chain { public readonly List<Transform> Bones = new List<Transform>(), Rest = new List<Quaternion>(); }
+        sealed class Chain { public readonly List<Transform> Bones = new List<Transform>(); public readonly List<Quaternion> Rest = new List<Quaternion>(); }
 
         void Collect()
         {

@@ -1623,7 +1623,7 @@ internal static class BossMoves
     /// </summary>
     static IEnumerator Pool(Vector3 at, float r, float seconds)
     {
-        var go = BossFx.Decal("circle", at, at + Vector3.forward, r, half: 0, Venom);
+        var go = BossFx.Decal("circle", at, at + Vector3.forward, r, extra: 0, Venom);
         var mesh = go.GetComponent<MeshFilter>().sharedMesh;
         var cols = new List<Color>();
         mesh.GetColors(cols);
@@ -1653,7 +1653,7 @@ internal static class BossMoves
     static IEnumerator Gaze(Vector3 eye, Vector3 far, int half)
     {
         var a = new Vector3(eye.x, BossFx.Ground(eye), eye.z);
-        var go = BossFx.Decal("cone", a, far, radius: 0f, half, Venom);
+        var go = BossFx.Decal("cone", a, far, size: 0f, half, Venom);
         var mesh = go.GetComponent<MeshFilter>().sharedMesh;
         var cols = new List<Color>();
         mesh.GetColors(cols);

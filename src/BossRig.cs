@@ -26,8 +26,8 @@ public class BossRig : MonoBehaviour
     /// Glitch borrow another boss's rig. Eye and Steed take nothing.</summary>
     public static EnemyKind? ModelOf(EnemyKind k) => k switch
     {
-        EnemyKind.Squadron => EnemyKind.Wizard,
-        EnemyKind.Glitch => EnemyKind.Engineer,
+        EnemyKind.Squadron => EnemyKind.Skyfish,
+        EnemyKind.Glitch => EnemyKind.Voxel,
         EnemyKind.Steed or EnemyKind.Eye => null,
         _ => EnemyCatalog.IsBoss(k) ? k : null,
     };
@@ -73,7 +73,7 @@ public class BossRig : MonoBehaviour
             n.T.gameObject.layer = layer;
             n.T.localPosition = n.At;
             n.T.localRotation = n.Rest;
-            n.Model = Models.Attach(n.Part, n.T, Vector3.one, Vector3.zero, tint: true);
+            n.Model = Models.Attach(n.Part, n.T, Vector3.one, Vector3.zero);
             if (n.Mirrored) Mirror(n.Model);
             r.Nodes.Add(n);
             r._named[n.Name] = n;

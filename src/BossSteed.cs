@@ -91,7 +91,7 @@ namespace BranoVo
 
             Transform Part(string model, Transform parent, string name, Vector3 at)
             {
-                var t = Models.Attach(model, parent).transform;
+                var t = Models.Attach(model, parent, Vector3.one).transform;
                 t.name = name;
                 t.localPosition = at;
                 return t;

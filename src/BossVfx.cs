@@ -381,7 +381,7 @@ public static class BossVfx
                           .normalized;
             WeaponFx.Emit(ps, at + Vector3.up * 0.2f, 1, dir,
                  size: size * UnityEngine.Random.Range(0.6f, 1.4f),
-                 vel: dir * speed * UnityEngine.Random.Range(0.6f, 1.2f));
+                 velocity: dir * speed * UnityEngine.Random.Range(0.6f, 1.2f));
         }
     }
 

@@ -235,6 +235,57 @@ namespace BranoVo
                 public float L1, L2, A1, A2, Phase;
             }
 
+
+            /// <summary>
+            /// Finds the parts by name (-1 when the rig lacks one): Body, ArmL/R, ClawL/R, FingerL/R,
+            /// AntennaL/R, WhipL/R and Tail0..Tail3. Legs are the hips Leg0L, Leg0R, Leg1L, ...
+            /// counted from the front, each bending at the node that hangs from it; the foot is
+            /// Shin.x further out than the knee, on the ground (Shin.y).
+            /// </summary>
+            public Poser(IList<BossRig.Node> nodes)
+            {
+                Rot = new Quaternion[nodes.Count];
+                for (int i = 0; i < Rot.Length; i++) { Rot[i] = Quaternion.identity; }
+                int Find(string n) { for (int i = 0; i < nodes.Count; i++) { if (nodes[i].Name == n) { return i; } } return -1; }
+                // A node's rest place and turn in the rig's own space, through its parents.
+                (Vector3 at, Quaternion turn) Rest(int i)
+                {
+                    if (i < 0) { return (Vector3.zero, Quaternion.identity); }
+                    var (pa, pt) = Rest(Find(nodes[i].Parent));
+                    return (pa + pt * nodes[i].At, pt * nodes[i].Rest);
+                }
+                _body = Find("Body");
+                for (int i = 0; i < 4; i++) { _tail[i] = Find("Tail" + i); }
+                for (int s = 0; s < 2; s++)
+                {
+                    string side = s == 0 ? "L" : "R";
+                    _arm[s] = Find("Arm" + side); _claw[s] = Find("Claw" + side); _finger[s] = Find("Finger" + side);
+                    _antenna[s] = Find("Antenna" + side); _whip[s] = Find("Whip" + side);
+                    for (int i = 0, hip; (hip = Find("Leg" + i + side)) >= 0; i++)
+                    {
+                        int knee = -1;
+                        for (int k = 0; k < nodes.Count && knee < 0; k++) { if (nodes[k].Parent == nodes[hip].Name) { knee = k; } }
+                        if (knee < 0) { continue; }
+                        var (at, turn) = Rest(hip);
+                        var back = Quaternion.Inverse(turn);
+                        var kneeAt = Rest(knee).at;
+                        // In the hip's own frame the leg reaches out along ±x and bends about ±z.
+                        var thigh = back * (kneeAt - at);
+                        var o = thigh.x < 0f ? Vector3.left : Vector3.right;
+                        var foot = kneeAt + (turn * o).Flat().normalized * Shin.x;
+                        foot.y = Shin.y;
+                        var shin = back * (foot - kneeAt);
+                        // Alternate legs step together: neighbours and opposite legs are half a stride apart.
+                        _legs.Add(new Leg
+                        {
+                            Hip = hip, Knee = knee, At = at, Foot = foot, Out = o, Bend = Vector3.Cross(o, Vector3.up), Back = back,
+                            L1 = thigh.magnitude, L2 = shin.magnitude,
+                            A1 = Mathf.Atan2(thigh.y, Vector3.Dot(thigh, o)), A2 = Mathf.Atan2(shin.y, Vector3.Dot(shin, o)),
+                            Phase = Mathf.Repeat(0.5f * (i + s), 1f),
+                        });
+                    }
+                }
+            }
             /// <summary>
             /// A negative index leaves Rot untouched, so rigs lacking a part still pose.
             /// </summary>

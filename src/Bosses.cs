@@ -95,7 +95,7 @@ public class Bosses : MonoBehaviour
     public void Interrupt(Creature c)
     {
         var b = Of(c);
-        if (b != null && b.TryBreak()) AutoTest.Count("boss_interrupted");
+        if (b != null && b.TryBreak(true)) AutoTest.Count("boss_interrupted");
     }
 
     readonly Dictionary<int, (float, float)> _silenced = new();  // piece -> since, until

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
@@ -45,6 +46,8 @@ namespace BranoVo
     public static class Catalog
     {
         public const int BranchLevel = 3;
+        /// <summary>The level a turret takes its second split within its branch.</summary>
+        public const int SplitLevel = 9;
         public const float BeyondDamage = 1.2f;
         public const float BeyondHp = 1.15f;
         public const float BeyondCost = 1.5f;
@@ -66,6 +69,48 @@ namespace BranoVo
             return IsTurret(t) && t != PieceType.Bubble && t != PieceType.Mender;
         }
         public static bool HasBranches(PieceType t) { return IsTurret(t); }
+        /// <summary>Every branching turret splits once more at <see cref="SplitLevel"/> (L10n GunA1 ... MenderB2).</summary>
+        public static bool HasSecondBranch(PieceType t) { return HasBranches(t); }
+
+        // A piece's Branch is 0 before the fork, 1 (A) or 2 (B) after it, and after the second split
+        // first * 2 + second: 3 = A1, 4 = A2, 5 = B1, 6 = B2.
+        public static int BranchCode(int first, int second) { return second > 0 ? first * 2 + second : first; }
+        public static int FirstOf(int branch) { return branch <= 2 ? Mathf.Max(0, branch) : (branch - 1) / 2; }
+        public static int SecondOf(int branch) { return branch <= 2 ? 0 : (branch - 1) % 2 + 1; }
+
+        /// <summary>Overheal guard tops out at a quarter of the piece's health (L10n MenderB1_d).</summary>
+        public static int GuardCap(int maxHp) { return Mathf.RoundToInt(maxHp * 0.25f); }
+
+        /// <summary>Height of the muzzle over the piece: 1.1 m, higher on the branch model (Lv3) and again on the split model (Lv9).</summary>
+        public static float MuzzleHeight(PieceType t, int level)
+        {
+            return 1.1f + (level >= SplitLevel ? 0.3f : level >= BranchLevel ? 0.15f : 0f);
+        }
+
+        /// <summary>The overdrive blast reaches 30% of the turret's range, at least 3.6 m and at most 9 m.</summary>
+        public static float NovaRadius(float range) { return Mathf.Clamp(range * 0.3f, 3.6f, 9f); }
+
+        /// <summary>
+        /// Bosses feel 35% of a turret's tank bonus: ×3 on tanks is ×1.7 on bosses and ×2 is ×1.35
+        /// (L10n GunB_d, SniperA_d).
+        /// </summary>
+        public static float VsBoss(float bossMult) { return 1f + (bossMult - 1f) * 0.35f; }
+
+        /// <summary>
+        /// Menders on one target stack strongest first at 100%, 60%, 36%, ... of their shares
+        /// (L10n pieceDescMender). Sorts the list it is given.
+        /// </summary>
+        public static float MendStack(List<float> shares)
+        {
+            shares.Sort((a, b) => b.CompareTo(a));
+            float sum = 0f, weight = 1f;
+            foreach (float share in shares)
+            {
+                sum += share * weight;
+                weight *= 0.6f;
+            }
+            return sum;
+        }
         public static string HeadModel(PieceType t) { return t.ToString() + "Head"; }
 
         public static int BuildCost(PieceType t) { return Siege.Money(BaseCost(t)); }
@@ -146,7 +191,7 @@ namespace BranoVo
             s.Interval = Mathf.Max(0.05f, s.Interval * Mathf.Pow(0.97f, Beyond(level)));
             s.Burn *= grow;
             s.Range += Mathf.Min(BeyondRangeMax, BeyondRange * Beyond(level));
-            if (t == PieceType.Bubble) s.Shield = Mathf.Min(0.85f, s.Shield + 0.025f * Beyond(level));
+            if (t == PieceType.Bubble) s.Shield = Mathf.Min(BranchKey(t, branch) == "BubbleB1" ? 0.9f : 0.85f, s.Shield + 0.025f * Beyond(level));
             int m = Milestones(level);
             switch (t)
             {
@@ -178,6 +223,8 @@ namespace BranoVo
         private static TurretStats TableTurret(PieceType t, int level, int branch)
         {
             int row = Table(level);
+            int split = branch;
+            branch = FirstOf(branch);
             TurretStats s = new TurretStats { Shots = 1, Targets = 1, BossMult = 1f, WaterMult = 1f };
             switch (t)
             {
@@ -253,11 +300,17 @@ namespace BranoVo
                     if (branch == 2) s.Shield = 0.65f;
                     break;
                 case PieceType.Mender:
-                    s.Damage = new[] { 5, 8, 12 }[row];
+                    // Heal is a share of the target's health per Interval: 0.8-1.2% a second, the core a quarter of that.
+                    s.Heal = new[] { 0.008f, 0.01f, 0.012f }[row];
                     s.Interval = 1f;
+                    s.CoreMend = 0.25f;
                     s.Range = new[] { 7f, 8f, 9f }[row];
                     if (branch == 1) s.Range += 4f;
-                    if (branch == 2) s.Damage *= 2;
+                    if (branch == 2)
+                    {
+                        s.Heal *= 1.6f;
+                        s.Surge = true;
+                    }
                     break;
                 case PieceType.Tesla:
                     s.Damage = new[] { 14, 22, 33 }[row];
@@ -273,14 +326,65 @@ namespace BranoVo
                     }
                     break;
             }
+            if (SecondOf(split) > 0) Split(BranchKey(t, split), ref s);
             return s;
         }
 
+        /// <summary>The second split on top of the branch, as its L10n text (key + "_d") tells it.</summary>
+        private static void Split(string key, ref TurretStats s)
+        {
+            switch (key)
+            {
+                case "GunA1": s.Interval *= 0.6f; s.Targets += 1; break;
+                case "GunA2": s.Interval *= 0.72f; s.Slow = 0.35f; s.SlowTime = 1.5f; s.Damage = Scale(s.Damage, 0.85f); break;
+                case "GunB1": s.Pierce = true; s.BossMult *= 2f; s.Damage = Scale(s.Damage, 1.3f); break;
+                case "GunB2": s.Damage = Scale(s.Damage, 1.6f); s.Interval *= 1.2f; break;
+                case "CannonA1": s.Shots += 2; s.Splash += 1f; s.Damage = Scale(s.Damage, 0.75f); break;
+                case "CannonA2": s.Burn = 12f; s.Splash += 1f; break;
+                case "CannonB1": s.Damage = Scale(s.Damage, 1.4f); s.Splash += 1.5f; s.Interval *= 1.1f; break;
+                case "CannonB2": s.Splash *= 2f; s.Slow = 0.4f; s.SlowTime = 1.2f; s.Damage = Scale(s.Damage, 0.85f); break;
+                case "HarpoonA1": s.Shots += 2; s.Damage = Scale(s.Damage, 0.8f); break;
+                case "HarpoonA2": s.Chain = 2; break;
+                case "HarpoonB1": s.Slow = 0.9f; s.SlowTime = 5f; s.Range += 2f; break;
+                case "HarpoonB2": s.Damage = Scale(s.Damage, 1.6f); s.BossMult *= 1.5f; break;
+                case "MortarA1": s.Burn *= 2f; s.Splash += 1f; break;
+                case "MortarA2": s.Burn *= 1.5f; s.Splash += 2f; s.Interval *= 1.2f; break;
+                case "MortarB1": s.Shots += 2; s.Interval *= 0.9f; break;
+                case "MortarB2": s.Shots += 1; s.Splash += 2f; s.Damage = Scale(s.Damage, 0.8f); break;
+                case "TeslaA1": s.Chain += 4; s.Damage = Scale(s.Damage, 0.85f); break;
+                case "TeslaA2": s.WaterMult = 3f; s.Slow = 0.2f; s.SlowTime = 1.5f; s.Chain += 1; break;
+                case "TeslaB1": s.Damage = Scale(s.Damage, 1.5f); s.Interval *= 1.1f; break;
+                case "TeslaB2": s.Splash = 3f; s.Chain += 2; s.Damage = Scale(s.Damage, 0.8f); break;
+                case "FlameA1": s.Burn *= 2f; s.Damage = Scale(s.Damage, 1.2f); break;
+                case "FlameA2": s.BossMult = 2.5f; s.Burn *= 1.5f; break;
+                case "FlameB1": s.Cone += 15f; s.Range += 2f; s.Burn *= 1.2f; break;
+                case "FlameB2": s.Slow = 0.4f; s.SlowTime = 2f; s.Burn *= 0.8f; break;
+                case "SniperA1": s.BossMult *= 3f; s.Damage = Scale(s.Damage, 1.2f); break;
+                case "SniperA2": s.Pierce = true; s.Range += 8f; s.Damage = Scale(s.Damage, 1.1f); break;
+                case "SniperB1": s.Interval *= 0.55f; break;
+                case "SniperB2": s.Damage = Scale(s.Damage, 1.5f); s.Interval *= 1.2f; break;
+                case "BubbleA1": s.Range += 3f; s.Shield += 0.1f; break;
+                case "BubbleA2": s.Shield += 0.15f; s.Range += 1f; break;
+                case "BubbleB1": s.Shield = Mathf.Min(0.9f, s.Shield + 0.2f); break;
+                case "BubbleB2": s.Range += 2f; s.Shield += 0.1f; break;
+                case "MenderA1": s.Range += 4f; s.Heal *= 1.3f; break;
+                case "MenderA2": s.Range += 2f; s.Heal *= 1.5f; s.CoreMend *= 3f; break;
+                case "MenderB1": s.Heal *= 1.4f; s.Overheal = true; break;
+                case "MenderB2": s.Interval *= 0.8f; s.Range += 2f; s.Cleanse = true; break;
+            }
+        }
+
+        private static int Scale(int damage, float by) { return Mathf.RoundToInt(damage * by); }
+
+        /// <summary>The L10n key of a branch: type + A or B, + 1 or 2 after the second split (GunA, GunA1).</summary>
         public static string BranchKey(PieceType t, int branch)
         {
             if (branch == 0) return null;
-            return t.ToString() + (branch == 1 ? "A" : "B");
+            int second = SecondOf(branch);
+            return t.ToString() + (FirstOf(branch) == 1 ? "A" : "B") + (second > 0 ? second.ToString() : "");
         }
+
+        public static string BranchName(PieceType t, int branch) { return branch > 0 ? L10n.T(BranchKey(t, branch)) : ""; }
 
         public static Vector3 Size(PieceType t)
         {
@@ -324,6 +428,11 @@ namespace BranoVo
             public float WaterMult;
             public float Cone;
             public float Shield;
+            public float Heal;        // share of the target's max HP mended per Interval
+            public bool Surge;        // mends twice as much on targets under 30% health
+            public bool Overheal;     // mending past full health builds guard up to GuardCap
+            public bool Cleanse;      // frees turrets a boss silenced
+            public float CoreMend;    // the core gets this part of the mender's share
         }
     }
 }

@@ -13,7 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FishNet.Object;
-using BranoVo.Patches;
 using UnityEngine;
 
 namespace BranoVo

@@ -1222,13 +1222,13 @@ namespace BranoVo
         /// </summary>
         public static FxKind? ShotKind(PieceType t) => t switch
         {
-            PieceType.Gun => FxKind.Shot,
-            PieceType.Cannon => FxKind.Boom,
-            PieceType.Harpoon => FxKind.QuillArrow,
-            PieceType.Mortar => FxKind.Bomb,
-            PieceType.Tesla => FxKind.Spark,
-            PieceType.Flame => FxKind.Brush,
-            PieceType.Sniper => FxKind.SniperRound,
+            PieceType.Gun => FxKind.Tracer,
+            PieceType.Cannon => FxKind.Cannonball,
+            PieceType.Harpoon => FxKind.Harpoon,
+            PieceType.Mortar => FxKind.Mortar,
+            PieceType.Tesla => FxKind.Zap,
+            PieceType.Flame => FxKind.Flame,
+            PieceType.Sniper => FxKind.Snipe,
             _ => null,
         };
 

@@ -145,7 +145,7 @@ public class Construction : MonoBehaviour
                 continue;
             }
             // Anyone working counts; any Builder on it doubles the pace (§2 synergies).
-            bool builder = s.Work.Any(kv => now - kv.Value < WorkGap && Perks.Legend(kv.Key, Gear.Builder));
+            bool builder = s.Work.Any(kv => now - kv.Value < WorkGap && Perks.Legend(kv.Key, Gear.ToolBelt));
             if (builder) Perks.Proc(Gear.ToolBelt, s.Pos);
             s.Progress += Time.deltaTime * (1f + TeamBonus * (active - 1)) * (builder ? 2f : 1f) / BuildTime(s.Type);
             if (s.Progress >= 1f)

@@ -599,7 +599,8 @@ namespace BranoVo
             // back at the end, so the scaling never compounds.
             float sunI0 = sun ? sun.intensity : 1f, fogD0 = RenderSettings.fogDensity;
             float fogEnd0 = RenderSettings.fogEndDistance;
-            var sunC0 = sun ? sun.color : Color.white, fogC0 = RenderSettings.fogColor;
+            var sunC0 = sun ? sun.color : Color.white;
+            var fogC0 = RenderSettings.fogColor;
             var amb0 = RenderSettings.ambientProbe;
             // Its own copy of the skybox, dimmed every frame and set back on
             // the way out.

@@ -322,7 +322,7 @@ namespace BranoVo {
                      && (Island.CurIsland || _root)                                     // only out in a world
                      && (FishNet.InstanceFinder.IsServerStarted || (Siege.Instance && Siege.Instance.HasView));   // and only while siege mode is on (the host knows right away, clients once the view arrives)
       bool unlocked = playing && Unlocked;
-      if (unlocked && !_wasUnlocked && _wasUnlockedKnown && Unlock.Value == IslandUnlock.OnFirstVictory)
+      if (unlocked && !_wasUnlocked && _wasUnlockedKnown && Unlock.Value == IslandUnlock.AfterFinalBoss)
         Reveal.Instance.Queue();                                                         // the island just unlocked while playing: show the reveal
       _wasUnlocked = unlocked; _wasUnlockedKnown = playing;
       // Leaving play or losing the unlock removes the island that same frame.
@@ -617,7 +617,7 @@ namespace BranoVo {
         nest.localPosition = kind == NestOn.Lighthouse ? _lighthouseLocal + simWorld * local : local;
         nest.localRotation = (kind == NestOn.Smithy ? Quaternion.Euler(SmithyRoofTilt, 0f, 0f) : simWorld) * Quaternion.Euler(0f, faceY, 0f);
         nest.localScale = Vector3.one * size;
-        Models.Attach("GullNest", nest, new Vector3(0.46f, 0.12f, 0.46f), new Vector3(0f, 0.06f, 0f), collide: true, static_: true);
+        Models.Attach("GullNest", nest, new Vector3(0.46f, 0.12f, 0.46f), new Vector3(0f, 0.06f, 0f), true, false);
         GullNests.Add(nest);
       }
       BuildSystem.Log.LogInfo($"Fortress island at {Center} (off island at {_anchor}).");
@@ -775,7 +775,8 @@ namespace BranoVo {
     void ShowResults(RoundResult r) {
       if (_results) Destroy(_results);
       if (!Hud.Font) return;
-      var center = new Vector2(0.5f, 0.5f), top = new Vector2(0.5f, 1f);
+      var center = new Vector2(0.5f, 0.5f);
+      var top = new Vector2(0.5f, 1f);
       // Sorted by kills plus turret kills, and Mvps relies on this order for ties.
       var rows = Stats.Parse(r.Table).OrderByDescending(x => x.Kills + x.TurretKills).ToList();
       var mv = Mvps(rows);

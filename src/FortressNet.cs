@@ -44,6 +44,10 @@ namespace BranoVo
         private static int CorpseCap => FortressPlugin.Instance ? FortressPlugin.Instance.CorpseCapValue : 160;
         private FishNet.Managing.NetworkManager _registeredOn;
         public bool ClientNetFull => _mine.Capacity > 0 && _mine.Count >= _mine.Capacity;
+        /// <summary>The local player's belt fish, as the server last said, plus what was just bought.</summary>
+        public int ClientBackup;
+        /// <summary>Shows bought belt fish at once, before the server's count comes back.</summary>
+        public void PreviewBackup(int n) => ClientBackup += n;
         /// <summary>Which rank the client holds, counted back off its own Big Net discount.</summary>
         public int ClientNetLevel
         {

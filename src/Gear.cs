@@ -34,6 +34,9 @@ public static class GearCatalog {
         new[] { 0.15f, 0.30f, 0.50f, 0.80f }, // Spyglass RNG
         new[] { 0.20f, 0.40f, 0.70f, 1.00f }, // Bounty Notice coins
         new[] { 0.25f, 0.50f, 0.80f, 1.20f }, // Fireworks fortress crit
+        new[] { 0.15f, 0.30f, 0.50f, 0.80f }, // Armor Plating turret max hp
+        new[] { 0.05f, 0.10f, 0.15f, 0.25f }, // Repair Kit repair discount
+        new[] { 20f, 30f, 45f, 60f },         // Hourglass boss crash delay (s)
         new[] { 0.10f, 0.20f, 0.30f, 0.45f }, // Shark Armor DR
         new[] { 3f, 6f, 10f, 15f },           // Tool Belt fortress max hp
         new[] { 0.10f, 0.20f, 0.35f, 0.50f }, // Lucky Charm reroll chance
@@ -72,11 +75,11 @@ public static class GearCatalog {
     public static readonly Gear[] All = (Gear[])Enum.GetValues(typeof(Gear));
     public static readonly Rarity[] Rarities = (Rarity[])Enum.GetValues(typeof(Rarity));
 
-    public static bool IsFortress(Gear g) => (byte)g <= 8;
-    public static bool IsActive(Gear g) => (byte)g >= 15 && (byte)g <= 19;
-    public static bool IsWeapon(Gear g) => (byte)g >= 20;
-    public static bool IsGameGun(Gear g) => g >= Gear.TotemInk && g <= Gear.Phlogistinator;
-    public static bool IsSpecial(Gear g) => (byte)g >= 41;
+    public static bool IsFortress(Gear g) => g <= Gear.Hourglass;
+    public static bool IsActive(Gear g) => g >= Gear.Overclock && g <= Gear.Shockwave;
+    public static bool IsWeapon(Gear g) => g >= Gear.Laser;
+    public static bool IsGameGun(Gear g) => g >= Gear.Pistol && g <= Gear.Bow;
+    public static bool IsSpecial(Gear g) => g >= Gear.Absorber;
     public static readonly Gear[] WeaponKinds = All.Where(IsWeapon).ToArray();
     /// Wave-drop pool: every weapon kind except the Special Issues.
     public static readonly Gear[] Droppable = WeaponKinds.Where(g => !IsSpecial(g)).ToArray();
@@ -106,7 +109,7 @@ public static class GearCatalog {
         new float[4],
     };
     public static float Cooldown(Gear g, Rarity r) =>
-        IsWeapon(g) ? WeaponCooldowns[(byte)g - 20][(byte)r] : 0f; // weapons ride their own clocks
+        IsWeapon(g) ? WeaponCooldowns[g - Gear.Laser][(byte)r] : 0f; // weapons ride their own clocks
 
     public static float Stacked(Gear g, IEnumerable<float> worn) {
         float plus = 0, keep = 1; int n = 0;
@@ -132,7 +135,7 @@ public static class GearCatalog {
         if (g == Gear.BigNet || g == Gear.TeslaCoil) return Mathf.RoundToInt(v).ToString();
         return v.ToString("0.#");
     }
-    static bool IsPercent(Gear g) => !(g is Gear.Incendiary or Gear.TeslaCoil or Gear.BigNet or Gear.LuckyCharm) &&
+    static bool IsPercent(Gear g) => !(g is Gear.Incendiary or Gear.TeslaCoil or Gear.BigNet or Gear.LuckyCharm or Gear.Hourglass) &&
         !(IsActive(g) && g != Gear.FieldRepair) && !IsWeapon(g);
     public static string Name(Gear g) => L10n.T("gear" + g);
     public static string RarityName(Rarity r) => L10n.T("rarity" + r);
@@ -163,7 +166,7 @@ public static class GearCatalog {
     }
     /// A random piece of equipment; weapons are drawn from the drop pool.
     public static Gear RandomGear() {
-        Gear g = All[Random.Range(0, 34)];
+        Gear g = All[Random.Range(0, (int)Gear.Rocket)];
         return IsWeapon(g) ? Droppable[Random.Range(0, Droppable.Length)] : g;
     }
 }

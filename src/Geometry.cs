@@ -20,6 +20,9 @@ namespace BranoVo
 		Rebar,
 		CoreShield,
 		WarChest,
+		Plating,
+		RepairKit,
+		Hourglass,
 		SharkArmor,
 		BigNet,
 		FishGloves,
@@ -56,7 +59,6 @@ namespace BranoVo
 		Gatling
 	}
 
-	public enum Gulp : byte { Vault, Forge, Crate, Absorber }
 
 	public enum EnemyKind : byte
 	{
@@ -152,7 +154,13 @@ namespace BranoVo
 		Absorber,
 		Drip,
 		Gatling,
-		Soul
+		Soul,
+		BossMusic,
+		FinalBoss,
+		Fuse,
+		RoundEnd,
+		ChestOpen,
+		Shield
 	}
 
 	public struct FxEvent : IBroadcast
@@ -202,6 +210,7 @@ namespace BranoVo
 		public int MaxHp;
 		public int Level;
 		public int Branch;
+		public int Guard;
 	}
 
 	public struct PieceUpgradeRequest : IBroadcast
@@ -210,6 +219,7 @@ namespace BranoVo
 		public int Branch;
 		public bool Repair;
 		public int FromLevel;
+		public bool BranchOnly;
 	}
 
 	public struct PiecePlaceRequest : IBroadcast
@@ -287,6 +297,8 @@ namespace BranoVo
 		public int Souls, SoulsTotal;
 		public int SoulsFrom;
 		public string SoulLines;
+		public int Wins, SettleBase, SettleBonus, ScaleGain, ScaleSpent;
+		public bool Practice;
 	}
 
 	public struct SiegeState : IBroadcast
@@ -317,4 +329,63 @@ namespace BranoVo
 
 	public struct HelperView { public byte Id; public Vector3 Pos; public float Yaw; public byte Load, Cap, Hp, State, Kind; }
 	public struct HelperViews : IBroadcast { public HelperView[] Views; }
+
+	public struct IslandPlacement : IBroadcast { public Vector3 Center; }
+
+	/// Phases 0-3 are the trigger (press, hold, release, reload); above that, the absorber.
+	public struct WeaponFire : IBroadcast
+	{
+		public byte Phase;
+		public Vector3 Origin;
+		public Vector3 Dir;
+	}
+
+	public struct WeaponState : IBroadcast
+	{
+		public int PlayerId;
+		public Gear Gear;
+		public float Heat;
+		public float ReadyIn;
+		public byte Ammo;
+		public bool Reloading;
+	}
+
+	public struct VaultRequest : IBroadcast
+	{
+		public VaultAction Action;
+		public Gear Gear;
+		public Rarity Rarity;
+		public byte Slot, Item, Count, Into, Stars;
+	}
+
+	public struct VaultState : IBroadcast { public string Data; }
+
+	/// One kind of gear in the vault: gear, rarity and ascension stars. Item1/Item2 keep the names
+	/// of the (Gear, Rarity) pair it grew out of.
+	public readonly struct GearKey : System.IEquatable<GearKey>
+	{
+		public readonly Gear G;
+		public readonly Rarity R;
+		public readonly int S;
+		public GearKey(Gear g, Rarity r, int stars = 0) { G = g; R = r; S = stars; }
+		public Gear Item1 => G;
+		public Rarity Item2 => R;
+		public int Stars => S;
+		public static explicit operator GearKey((Gear g, Rarity r) t) => new GearKey(t.g, t.r);
+		public bool Equals(GearKey o) => G == o.G && R == o.R && S == o.S;
+		public override bool Equals(object o) => o is GearKey k && Equals(k);
+		public override int GetHashCode() => ((int)G << 16) | ((int)R << 8) | S;
+		public override string ToString() => S > 0 ? G + " " + R + " +" + S : G + " " + R;
+	}
+
+	/// A muzzle of a turret model, posed in world space: the part that holds it, where a round
+	/// comes out and which way.
+	public struct ConceptMuzzle
+	{
+		public string Part;
+		public Vector3 From;
+		public Vector3 Dir;
+	}
+
+	public enum ConceptRole { Base, Turn, Gun, Static }
 }

@@ -17,7 +17,7 @@ namespace BranoVo
             Stats.HandHit(__0, __1);
             if (!__0 || !Enemies.Instance || !Enemies.Instance.TryGet(__0, out _)) return;
             float mul = FortressPlugin.HandDamage.Value
-                        * (1f + Perks.Of(__1, Gear.Mitten))
+                        * (1f + Perks.Of(__1, Gear.Gauntlet))
                         * (Siege.Instance.IsBubbled(__0) ? 1.5f : 1f);
             // A held gun scales the hit by its own damage; a legendary one now and then triples it.
             if (WeaponItems.Held(__1, out var gun, out var gr) && GearCatalog.IsGameGun(gun))
@@ -26,7 +26,7 @@ namespace BranoVo
                 if (gr == Rarity.Legendary && Random.value < 0.15f) { mul *= 3f; Perks.Proc(gun, __0.transform.position); }
             }
             __2 = Mathf.Max(1, Mathf.RoundToInt(__2 * mul));
-            if (Perks.Legend(__1, Gear.Mitten) && IsMelee(__1))
+            if (Perks.Legend(__1, Gear.Gauntlet) && IsMelee(__1))
             {
                 Siege.Instance.Slow(__0, 1f, 0.6f);
                 Perks.Proc(Gear.Gauntlet, __0.transform.position);

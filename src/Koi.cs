@@ -232,7 +232,7 @@ namespace BranoVo
             foreach (Vector3 p in spots)
                 WarnOnly("circle", p, p, 1.8f, 1.4f, 0);
             Send("koi.call", Pos, Pos, 1400);
-            System.Action<float, float> call =
+            System.Action<float> call =
                 Coil(Lean(Core, 12f, 0f, 1f), 1.4f, 0.12f);
             // The hits only happen after the 1.4s pose, which matches the 1.4s warnings.
             yield return Posed(1.4f, call);
@@ -350,7 +350,7 @@ namespace BranoVo
                 + Vector3.up * (Sea + 20f - Center.y), 12f, 0f, false);
             Shout("koiDragon", false);
             Send("koi.dragon", Pos, Pos, 2600);
-            System.Action<float, float> rise =
+            System.Action<float> rise =
                 Coil(Lean(Core, 20f, 0f, 1.5f), 2.6f, Over);
             yield return Posed(2.6f, rise);
         }

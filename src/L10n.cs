@@ -6,7 +6,10 @@
  * TextMeshPro rich-text tags such as size, color and b. The table is private, so only members of
  * the partial class L10n can read it.
  */
+using System;
 using System.Collections.Generic;
+using System.Globalization;
+using BepInEx.Configuration;
 
 namespace BranoVo
 {
@@ -1316,5 +1319,51 @@ namespace BranoVo
             ["Cannon"] = new[] { "Cannon", "大砲", "大炮" },
             ["Gun"] = new[] { "Machine gun", "機槍塔", "机枪塔" },
         };
+
+        /// <summary>The player's language choice; bound by the plug-in. Auto follows the system.</summary>
+        public static ConfigEntry<LanguageSetting> Language;
+
+        private static int? _systemColumn;
+
+        /// <summary>The table column for the chosen language.</summary>
+        private static int Column
+        {
+            get
+            {
+                switch (Language?.Value ?? LanguageSetting.Auto)
+                {
+                    case LanguageSetting.English: return 0;
+                    case LanguageSetting.TraditionalChinese: return 1;
+                    case LanguageSetting.SimplifiedChinese: return 2;
+                    default: return _systemColumn ??= SystemColumn(CultureInfo.CurrentUICulture.Name);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Traditional for zh-Hant and the zh-TW, zh-HK and zh-MO regions, Simplified for any
+        /// other Chinese, English otherwise.
+        /// </summary>
+        private static int SystemColumn(string culture)
+        {
+            if (!culture.StartsWith("zh", StringComparison.OrdinalIgnoreCase)) return 0;
+            if (culture.IndexOf("Hant", StringComparison.OrdinalIgnoreCase) >= 0) return 1;
+            if (culture.IndexOf("Hans", StringComparison.OrdinalIgnoreCase) >= 0) return 2;
+            return culture.EndsWith("TW") || culture.EndsWith("HK") || culture.EndsWith("MO") || culture.EndsWith("CHT") ? 1 : 2;
+        }
+
+        /// <summary>
+        /// The text for `key` in the chosen language, with args filled into its numbered slots.
+        /// An unknown key comes back as itself, and an empty translation falls back to English.
+        /// </summary>
+        public static string T(string key, params object[] args)
+        {
+            if (key == null || !Table.TryGetValue(key, out string[] row)) return key;
+            int column = Column;
+            string text = column < row.Length && !string.IsNullOrEmpty(row[column]) ? row[column] : row[0];
+            if (args == null || args.Length == 0) return text;
+            try { return string.Format(CultureInfo.InvariantCulture, text, args); }
+            catch (FormatException) { return text; }
+        }
     }
 }

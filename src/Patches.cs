@@ -123,7 +123,7 @@ namespace BranoVo {
 				.Where( r => !( r is ParticleSystemRenderer ) ).ToList();
 
 			Transform Part( string name, Transform parent )
-				=> Models.Attach( name, parent, Vector3.one, default, loadNow: true ).transform;
+				=> Models.Attach( name, parent, Vector3.one, default ).transform;
 
 			var body = new GameObject( "BossEyeBody" ).transform;
 			body.SetParent( root, false );

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using FishNet;
 using TMPro;
 using UnityEngine;
@@ -8,7 +9,7 @@ using UnityEngine.UI;
 
 namespace BranoVo
 {
-    /// <summary>Click one of your pieces: name, hull, level stars, current stats, upgrade, repair, move, remove, close. In-game, no scene change.</summary>
+    /// <summary>Click one of your pieces: name, hull, level stars, current stats, upgrade or branch choice, repair, move, remove, close. In-game, no scene change.</summary>
     public class PieceMenu : MonoBehaviour
     {
         public static PieceMenu Instance;
@@ -88,7 +89,11 @@ namespace BranoVo
             Vector2 middle = new Vector2(0.5f, 0.5f);
             Vector2 top = new Vector2(0.5f, 1f);
             bool choosing = Catalog.HasBranches(s.Type) && s.Level == 2;
-            float height = 150f + (choosing ? 330f : 210f) + 90f;
+            // The second split comes with the upgrade to its level, or free for a piece already past it without one.
+            int first = Catalog.FirstOf(s.Branch);
+            bool splitting = Catalog.HasSecondBranch(s.Type) && first > 0 && Catalog.SecondOf(s.Branch) == 0 && s.Level >= Catalog.SplitLevel - 1;
+            bool free = splitting && s.Level >= Catalog.SplitLevel;
+            float height = 150f + (choosing || splitting ? 410f : 210f) + 90f;
 
             // Backdrop: dims the world behind the panel.
             Image back = Hud.Box(_canvas.transform, middle, Vector2.zero, new Vector2(4000f, 3000f), new Color(0f, 0f, 0f, 0.35f), 0f);
@@ -112,46 +117,58 @@ namespace BranoVo
             float y = -130f;
             int perk;
 
-            // The tier-2 fork: two cards, a pick each, each with the line it turns into.
-            int cost = Perks.MyCost(Catalog.UpgradeCost(s.Type, s.Level));
-            if (choosing)
+            // The tier-2 fork and the second split: two cards, a pick each, each with the line it turns into.
+            int cost = Perks.MyTowerUpgradeCost(Catalog.UpgradeCost(s.Type, s.Level));
+            if (choosing || splitting)
             {
+                int toLevel = choosing ? Catalog.BranchLevel : Mathf.Max(s.Level, Catalog.SplitLevel);
+                string note = choosing && Catalog.HasSecondBranch(s.Type) ? "   " + Paint(L10n.T("menuChooseNote", Catalog.SplitLevel), Hud.Muted) : "";
+                Hud.Label(panel, L10n.T(choosing ? "menuChooseFirst" : "menuChooseSecond") + note, 22f, top, new Vector2(0f, y),
+                          new Vector2(720f, 32f), TextAlignmentOptions.Center, Hud.Ink, true);
+                y -= 40f;
                 for (int b = 1; b <= 2; b++)
                 {
-                    int pick = b;
-                    Transform card = Hud.Box(panel, top, new Vector2((b == 1 ? -1 : 1) * 182f, y), new Vector2(350f, 312f),
+                    int pick = choosing ? b : Catalog.BranchCode(first, b);
+                    string name = Catalog.BranchName(s.Type, pick);
+                    Transform card = Hud.Box(panel, top, new Vector2((b == 1 ? -1 : 1) * 182f, y), new Vector2(350f, 352f),
                                              Hud.Raised, 18f, "Ui", top).transform;
-                    Hud.Label(card, L10n.T(Catalog.BranchKey(s.Type, b)), 28f, top, new Vector2(0f, -14f), new Vector2(330f, 38f),
+                    Hud.Label(card, name, 28f, top, new Vector2(0f, -14f), new Vector2(330f, 38f),
                               TextAlignmentOptions.Center, Hud.Accent, true);
-                    Hud.Label(card, L10n.T(Catalog.BranchKey(s.Type, b) + "_d"), 20f, top, new Vector2(0f, -54f), new Vector2(320f, 52f),
+                    Hud.Label(card, L10n.T(Catalog.BranchKey(s.Type, pick) + "_d"), 20f, top, new Vector2(0f, -54f), new Vector2(320f, 52f),
                               TextAlignmentOptions.Center, Hud.Muted);
-                    Hud.Label(card, string.Join("\n", Deltas(s, 3, b)), 21f, top, new Vector2(0f, -110f), new Vector2(310f, 120f),
+                    string later = choosing && Catalog.HasSecondBranch(s.Type)
+                        ? "\n" + Paint(L10n.T("menuLater", Catalog.SplitLevel, Catalog.BranchName(s.Type, Catalog.BranchCode(b, 1)),
+                                               Catalog.BranchName(s.Type, Catalog.BranchCode(b, 2))), Hud.Muted)
+                        : "";
+                    Hud.Label(card, string.Join("\n", Deltas(s, toLevel, pick)) + later, 21f, top, new Vector2(0f, -110f), new Vector2(310f, 160f),
                               TextAlignmentOptions.Top);
 
+                    // A free pick sets only the split (BranchOnly); the others buy the level with it.
+                    PieceUpgradeRequest request = new PieceUpgradeRequest { Id = _id, Branch = pick, FromLevel = s.Level, BranchOnly = free };
                     Btn(card, new Vector2(0.5f, 0f), new Vector2(0f, 14f), new Vector2(300f, 50f), new Color(0.26f, 0.42f, 0.78f),
-                        L10n.T("menuPick", cost), coins >= cost, () => Send(new PieceUpgradeRequest { Id = _id, Branch = pick, FromLevel = s.Level }));
+                        free ? L10n.T("menuPickFree") : L10n.T("menuPickNamed", name) + "  " + Price(cost, coins), free || coins >= cost, () => Send(request));
                 }
-                y -= 330f;
+                y -= 370f;
             }
             else
             {
                 // One full-width card for the line it already walks, and a single Upgrade button.
                 Transform card = Hud.Box(panel, top, new Vector2(0f, y), new Vector2(716f, 192f), Hud.Raised, 18f, "Ui", top).transform;
-                string milestone = Catalog.IsTurret(s.Type) && Catalog.Milestones(s.Level + 1) > Catalog.Milestones(s.Level)
-                    ? "   <color=" + Hud.Hex(Hud.Gold) + ">" + L10n.T("milestone" + s.Type) + "</color>" : "";
-                Hud.Label(card, L10n.T("menuNext", s.Level + 1, BuildSystem.PieceName(s.Type, s.Level + 1)) + milestone, 26f, top, new Vector2(0f, -14f),
+                string perkAt = PerkAt(s.Type, s.Level + 1, s.Branch);
+                string milestone = perkAt != null ? "   " + Paint("★ " + L10n.T("lookPerk", perkAt), Hud.Gold) : "";
+                Hud.Label(card, L10n.T("menuUpgradeTo", Lv(s.Level + 1)) + milestone, 26f, top, new Vector2(0f, -14f),
                           new Vector2(690f, 36f), TextAlignmentOptions.Center, Hud.Accent, true);
-                Hud.Label(card, string.Join("\u3000 ", Deltas(s, s.Level + 1, s.Branch)), 21f, top, new Vector2(0f, -62f),
+                Hud.Label(card, Paint(L10n.T("menuNow"), Hud.Muted) + "\u3000 " + string.Join("\u3000 ", Deltas(s, s.Level + 1, s.Branch)), 21f, top, new Vector2(0f, -62f),
                           new Vector2(700f, 60f), TextAlignmentOptions.Center).enableWordWrapping = false;
 
                 Btn(card, new Vector2(0.5f, 0f), new Vector2(0f, 16f), new Vector2(320f, 54f), new Color(0.26f, 0.42f, 0.78f),
-                    L10n.T("menuUpgrade", cost), coins >= cost, () => Send(new PieceUpgradeRequest { Id = _id, Branch = 1, FromLevel = s.Level }));
+                    Price(cost, coins), coins >= cost, () => Send(new PieceUpgradeRequest { Id = _id, Branch = 1, FromLevel = s.Level }));
                 y -= 210f;
             }
 
-            perk = s.Hp < s.MaxHp ? Perks.MyCost(Catalog.RepairCost(s.Hp, s.MaxHp)) : 0;
+            perk = s.Hp < s.MaxHp ? Perks.MyCost(Perks.Repair(Catalog.RepairCost(s.Hp, s.MaxHp))) : 0;
             Btn(panel, new Vector2(0.5f, 0f), new Vector2(-270f, 24f), new Vector2(170f, 54f), new Color(0.22f, 0.55f, 0.36f),
-                perk > 0 ? L10n.T("menuRepair", perk) : L10n.T("menuHealthy"), perk > 0 && coins >= perk, () => Send(new PieceUpgradeRequest { Id = _id, Repair = true }));
+                perk > 0 ? L10n.T("menuRepair", Price(perk, coins)) : L10n.T("menuRepair", "").Trim(), perk > 0 && coins >= perk, () => Send(new PieceUpgradeRequest { Id = _id, Repair = true }));
             Btn(panel, new Vector2(0.5f, 0f), new Vector2(-90f, 24f), new Vector2(170f, 54f), new Color(0.26f, 0.42f, 0.78f),
                 L10n.T("menuMove"), true, () => { int id = _id; Close(); BuildSystem.Instance.StartMove(id); });
             Btn(panel, new Vector2(0.5f, 0f), new Vector2(90f, 24f), new Vector2(170f, 54f), new Color(0.62f, 0.20f, 0.16f),
@@ -162,7 +179,7 @@ namespace BranoVo
                     Close();
                 });
             Btn(panel, new Vector2(0.5f, 0f), new Vector2(270f, 24f), new Vector2(170f, 54f), new Color(0.30f, 0.33f, 0.38f),
-                L10n.T("menuClose"), true, Close);
+                Hud.Keys(L10n.T("menuCloseHint")), true, Close);
         }
 
         /// <summary>The art a piece's menu leads with: walls turn to stone, then steel as they level; every other piece shows its own.</summary>
@@ -183,41 +200,82 @@ namespace BranoVo
         internal static List<string> Deltas(PieceState s, int toLevel, int branch)
         {
             string Arrow(string label, string a, string b) => a == b ? label + " " + a : label + " " + a + " → <color=" + Hud.Hex(Hud.Good) + "><b>" + b + "</b></color>";
-            string Dmg(Catalog.TurretStats t) => t.Shots * t.Targets > 1 ? t.Damage + "×" + (t.Shots * t.Targets) : t.Damage.ToString();
+            return Rows(s, toLevel, branch).Select(r => Arrow(r.label, r.from, r.to)).ToList();
+        }
 
-            List<string> lines = new List<string>();
+        /// <summary>Each stat of the piece as it stands and at <paramref name="toLevel"/> along <paramref name="branch"/>.</summary>
+        public static List<(string label, string from, string to)> Rows(PieceState s, int toLevel, int branch)
+        {
+            string Dmg(Catalog.TurretStats t) => t.Shots * t.Targets > 1 ? t.Damage + "×" + (t.Shots * t.Targets) : t.Damage.ToString();
+            string Heal(Catalog.TurretStats t) => (t.Heal / t.Interval * 100f).ToString("0.#") + "%/s";
+
+            List<(string label, string from, string to)> lines = new List<(string label, string from, string to)>();
+            void Add(string key, string from, string to) => lines.Add((L10n.T(key), from, to));
             if (s.Type == PieceType.Bubble)
             {
                 Catalog.TurretStats now = Catalog.Turret(s.Type, s.Level, s.Branch);
                 Catalog.TurretStats next = Catalog.Turret(s.Type, toLevel, branch);
-                lines.Add(Arrow(L10n.T("statShield"), Mathf.RoundToInt(now.Shield * 100f) + "%", Mathf.RoundToInt(next.Shield * 100f) + "%"));
-                lines.Add(Arrow(L10n.T("statRadius"), now.Range.ToString("0"), next.Range.ToString("0")));
+                Add("statShield", Mathf.RoundToInt(now.Shield * 100f) + "%", Mathf.RoundToInt(next.Shield * 100f) + "%");
+                Add("statRadius", now.Range.ToString("0"), next.Range.ToString("0"));
             }
             else if (s.Type == PieceType.Mender)
             {
                 Catalog.TurretStats now = Catalog.Turret(s.Type, s.Level, s.Branch);
                 Catalog.TurretStats next = Catalog.Turret(s.Type, toLevel, branch);
-                lines.Add(Arrow(L10n.T("statHeal"), now.Damage + "/s", next.Damage + "/s"));
-                lines.Add(Arrow(L10n.T("statRadius"), now.Range.ToString("0"), next.Range.ToString("0")));
+                Add("statHeal", Heal(now), Heal(next));
+                Add("statRadius", now.Range.ToString("0"), next.Range.ToString("0"));
             }
             else if (Catalog.IsTurret(s.Type))
             {
                 Catalog.TurretStats now = Catalog.Turret(s.Type, s.Level, s.Branch);
                 Catalog.TurretStats next = Catalog.Turret(s.Type, toLevel, branch);
-                if (s.Type == PieceType.Flame) lines.Add(Arrow(L10n.T("statBurn"), now.Burn.ToString("0") + "/s", next.Burn.ToString("0") + "/s"));
-                lines.Add(Arrow(L10n.T("statDamage"), Dmg(now), Dmg(next)));
-                if (s.Type == PieceType.Tesla) lines.Add(Arrow(L10n.T("statChain"), now.Chain.ToString(), next.Chain.ToString()));
-                lines.Add(Arrow(L10n.T("statRate"), (1f / now.Interval).ToString("0.#") + "/s", (1f / next.Interval).ToString("0.#") + "/s"));
-                lines.Add(Arrow(L10n.T("statRange"), now.Range.ToString("0"), next.Range.ToString("0")));
+                if (s.Type == PieceType.Flame) Add("statBurn", now.Burn.ToString("0") + "/s", next.Burn.ToString("0") + "/s");
+                Add("statDamage", Dmg(now), Dmg(next));
+                if (s.Type == PieceType.Tesla) Add("statChain", now.Chain.ToString(), next.Chain.ToString());
+                Add("statRate", (1f / now.Interval).ToString("0.#") + "/s", (1f / next.Interval).ToString("0.#") + "/s");
+                Add("statRange", now.Range.ToString("0"), next.Range.ToString("0"));
             }
 
             // Max HP keeps its current ratio to the catalog value at the next level.
             float fraction = Catalog.MaxHp(s.Type, s.Level) > 0 ? (float)s.MaxHp / Catalog.MaxHp(s.Type, s.Level) : 1f;
-            lines.Add(Arrow(L10n.T("statHp"), s.MaxHp.ToString(), Mathf.RoundToInt(Catalog.MaxHp(s.Type, toLevel) * fraction).ToString()));
+            Add("statHp", s.MaxHp.ToString(), Mathf.RoundToInt(Catalog.MaxHp(s.Type, toLevel) * fraction).ToString());
 
-            if (s.Type == PieceType.Spikes) lines.Add(Arrow(L10n.T("statDamage"), Catalog.SpikeDamage(s.Level).ToString(), Catalog.SpikeDamage(toLevel).ToString()));
+            if (s.Type == PieceType.Spikes) Add("statDamage", Catalog.SpikeDamage(s.Level).ToString(), Catalog.SpikeDamage(toLevel).ToString());
             return lines;
         }
+
+        /// <summary>Rich text in a colour.</summary>
+        public static string Paint(string text, Color c) => "<color=" + Hud.Hex(c) + ">" + text + "</color>";
+
+        public static string Lv(int level) => L10n.T("lv", level);
+
+        /// <summary>A badge: the text in its colour at <paramref name="n"/>% size, on a faint wash of that colour.</summary>
+        public static string Chip(string text, Color c, int n) =>
+            "<size=" + n + "%><mark=" + Hud.Hex(new Color(c.r, c.g, c.b, 0.22f)) + "> " + Paint(text, c) + " </mark></size>";
+
+        /// <summary>A branch's short tag: A or B, then 1 or 2 after the second split.</summary>
+        public static string Tag(int branch)
+        {
+            if (branch <= 0) return "";
+            int second = Catalog.SecondOf(branch);
+            return (Catalog.FirstOf(branch) == 1 ? "A" : "B") + (second > 0 ? second.ToString() : "");
+        }
+
+        /// <summary>
+        /// The perk a turret gains on reaching <paramref name="level"/>: a milestone every fifth level up to 15,
+        /// and the overdrive blast at 20 for turrets that shoot; null for none.
+        /// </summary>
+        public static string PerkAt(PieceType type, int level, int branch)
+        {
+            if (!Catalog.IsTurret(type)) return null;
+            if (level == 20 && Catalog.Shoots(type))
+                return L10n.T("perkOverdrive", Catalog.NovaRadius(Catalog.Turret(type, level, branch).Range).ToString("0.#"));
+            return Catalog.Milestones(level) > Catalog.Milestones(level - 1) ? L10n.T("milestone" + type) : null;
+        }
+
+        /// <summary>A price in gold, or the shortfall in red when the coins don't reach it.</summary>
+        private static string Price(int cost, int coins) =>
+            coins >= cost ? Paint("$" + cost, Hud.Gold) : Paint(L10n.T("menuShort", cost - coins), Hud.Bad);
 
         private static void Btn(Transform parent, Vector2 anchor, Vector2 pos, Vector2 size, Color c, string text, bool enabled, Action onClick)
         {

@@ -13,7 +13,7 @@ namespace BranoVo
 
         private void Start()
         {
-            if (Rarity < Rarity.Uncommon)
+            if (Rarity < Rarity.Rare)
             {
                 enabled = false;
                 return;

@@ -526,7 +526,7 @@ public class Reveal : MonoBehaviour
                         WeaponFx.Emit(WeaponFx.Bubbles, sea + VecExt.Flat(UnityEngine.Random.insideUnitSphere) * 3f, 3, Vector3.up);
                     }
                     else if (UnityEngine.Random.value < 0.3f)
-                        WeaponFx.Emit(BossVfx.Sparks(ColourOf(kind)), at + UnityEngine.Random.insideUnitSphere * 6f, 2, Vector3.down, spread: 0.12f);
+                        WeaponFx.Emit(BossVfx.Sparks(ColourOf(kind)), at + UnityEngine.Random.insideUnitSphere * 6f, 2, Vector3.down, size: 0.12f);
                     if (tier >= 7 && UnityEngine.Random.value < 0.12f)
                         StartCoroutine(Lightning(at + VecExt.Flat(UnityEngine.Random.insideUnitSphere) * 18f - Vector3.up * 14f));
                     break;
@@ -690,7 +690,7 @@ public class Reveal : MonoBehaviour
         flash.type = LightType.Point; flash.color = new Color(0.8f, 0.88f, 1f);
         flash.range = 60f; flash.intensity = 6f;
         flash.transform.position = at + Vector3.up * 8f;
-        WeaponFx.Emit(WeaponFx.Sparks("Cyan"), at, 20, Vector3.up, spread: .1f);
+        WeaponFx.Emit(WeaponFx.Sparks("Cyan"), at, 20, Vector3.up, size: .1f);
         Fx.Sound("Explosion", at, 0.5f, AudioDistance.Far);
 
         // Two strobes per flash, as lightning does.

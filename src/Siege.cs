@@ -873,6 +873,16 @@ namespace BranoVo
             _lastCoreHit = Time.time;
         }
 
+        /// <summary>A boss crashing into the core takes this share of its full health, past any shield.</summary>
+        public void SmashCore(float share)
+        {
+            _server.CoreHp = Mathf.Clamp(_server.CoreHp - Mathf.CeilToInt(_server.CoreMax * share), 0, _server.CoreMax);
+            _lastCoreHit = Time.time;
+        }
+
+        /// <summary>The late ramp: one percent more damage to pieces for each wave past the fiftieth.</summary>
+        public static float Late(int wave) => 1f + 0.01f * Mathf.Max(0, wave - 50);
+
         public static int CoreRepairCost(int coreMax)
         {
             return Money(Mathf.Max(1, Mathf.CeilToInt(coreMax * 0.1f / 4f)));

@@ -27,6 +27,12 @@ namespace BranoVo
         private static readonly Dictionary<Creature, int> LastTurretOwner = new Dictionary<Creature, int>();
         private static readonly HashSet<int> WasAlive = new HashSet<int>();
 
+        /// <summary>Appends a line to the fight journal, fortress-journal.txt in the BepInEx folder.</summary>
+        public static void Journal(string line)
+        {
+            System.IO.File.AppendAllText(System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "fortress-journal.txt"), line + "\n");
+        }
+
         /// <summary>Starts a fresh table.</summary>
         public static void Reset()
         {

@@ -178,7 +178,7 @@ internal class Steed : BossBrain
             yield return Warn("lane",
                 new Vector3(from.x, GroundY(from), from.z), to,
                 Mathf.Max(3.4f, 2f * (Reach * 0.6f + 1f)), hold, true,
-                extra: t => Pose(p0, r, 24f * Mathf.Max(0, Windup(t, hold))));
+                during: t => Pose(p0, r, 24f * Mathf.Max(0, Windup(t, hold))));
 
             // Clears the wind-up tilt before running.
             Put(p0, r);
@@ -239,7 +239,7 @@ internal class Steed : BossBrain
 
         Send("steed.rear", Pos, Pos);
 
-        yield return Warn("circle", g, p0, r, 1.4f, true, extra: t =>
+        yield return Warn("circle", g, p0, r, 1.4f, true, during: t =>
             Pose(p0, rot, 42f * Mathf.Max(0f, Windup(t, 1.4f))));
 
         // Resets the tilt before the stomp lands.

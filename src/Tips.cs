@@ -711,7 +711,7 @@ namespace BranoVo
                     new Vector2(h - 14f, h - 14f), new Vector2(0f, 0.5f));
                 // The base effect uses Silver rarity. The second line, in the Legendary colour,
                 // shows the Legendary value and the gearLegend text for that weapon.
-                string effect = GearCatalog.Effect(gear, Rarity.Silver) + "\n<color=#"
+                string effect = GearCatalog.Effect(gear, Rarity.Common) + "\n<color=#"
                     + GearCatalog.Hex(Rarity.Legendary) + ">" + L10n.T("helpLegendValue",
                         GearCatalog.FormatValue(gear, Rarity.Legendary)) + "　★ " + L10n.T("gearLegend" + gear) + "</color>";
                 var body = Hud.Label(t, "<b>" + GearCatalog.Name(gear) + "</b>\n<size=82%>" + effect

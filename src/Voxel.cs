@@ -97,7 +97,7 @@ namespace BranoVo
                 var to = HoverSpot();
                 // A glitch is summoned with the hover height taken off the spot. A failed Summon
                 // skips only its in cue, and the counter still reports n.
-                if (!Summon(EnemyKind.Glitch, to - Vector3.up * Hover, new GlitchCopy())) continue;
+                if (!Summon(EnemyKind.Glitch, to - Vector3.up * Hover, new GlitchCopy(), 1f)) continue;
                 Send("voxel.in", to, to, 0, 0);
             }
             AutoTest.Count("voxel_copies", n);

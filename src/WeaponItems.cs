@@ -25,9 +25,9 @@ namespace BranoVo
         private const float Across = 0.15f;
         public static bool Ready { get; private set; }
         public static byte IdOf(Gear g, Rarity r) =>
-            (byte)(g < Gear.Minigun ? FirstId + (byte)(g - Gear.LobsterClaw) * 4 + (byte)r :
-                g < Gear.Gatling ? SecondId + (byte)(g - Gear.Minigun) * 4 + (byte)r :
-                ThirdId + (byte)(g - Gear.Gatling) * 4 + (byte)r);
+            (byte)(g < Gear.Rocket ? FirstId + (byte)(g - Gear.Laser) * 4 + (byte)r :
+                g < Gear.Absorber ? SecondId + (byte)(g - Gear.Rocket) * 4 + (byte)r :
+                ThirdId + (byte)(g - Gear.Absorber) * 4 + (byte)r);
         public static string GameName(Gear g) => g == Gear.Rifle ? "assaultrifle" : g == Gear.Sniper ? "sniperrifle" : g.ToString().ToLower();
         // The game's own id for a line it also has; 0 when it has none.
         public static byte GameId(Gear g)
@@ -147,7 +147,7 @@ namespace BranoVo
                 rend.enabled = false;
             var grip = item.HandModelRight;
             var model = Models.Attach(Weapons.ModelName(g), grip && grip.parent ? grip.parent : go.transform,
-                new Vector3(0.12f, 0.12f, 0.45f), default, smooth: true, collider: false);
+                new Vector3(0.12f, 0.12f, 0.45f), default, true, false);
             model.name = WeaponItems.ModelName;
             RarityLook(model, r);
             Place(model.transform, grip, go.transform, InHand);

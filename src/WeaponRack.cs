@@ -58,7 +58,7 @@ internal class WeaponRack : MonoBehaviour
     private static GameObject Model(Gear g, Transform slot) =>
         GearCatalog.IsGameGun(g)
             ? WeaponItems.GameGunModel(g, slot)
-            : Models.Attach(Weapons.ModelName(g), slot, size: new Vector3(0.1f, 0.1f, Length));
+            : Models.Attach(Weapons.ModelName(g), slot, fallbackSize: new Vector3(0.1f, 0.1f, Length));
 
     private void Sign()
     {

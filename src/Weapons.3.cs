@@ -279,8 +279,8 @@ public partial class Weapons : MonoBehaviour
         // A missing or dead creature yields 0 and records no hit.
         if (!c || c._hp.Value <= 0) return 0;
         if (by) Stats.HandHit(c, by); // every gun's shot is a hit
-        // Perks add a fraction: a reach perk of 0.2 makes 10 damage 12.
-        dmg *= 1f + Perks.Of(by, Gear.PerkReach);
+        // Perks add a fraction: the Gauntlet, which counts a shot as a hand hit, at 0.2 makes 10 damage 12.
+        dmg *= 1f + Perks.Of(by, Gear.Gauntlet);
         if (!IsBoss(c) && HoldsAbsorber(by)) dmg *= 2.5f; // an absorber in hand hits anything but a boss harder
         if (Siege.Instance.IsBubbled(c)) dmg *= 1.5f; // popping a bubble ON a creature is the synergy
         if (IsNetted(c)) dmg *= 1.3f; // a creature held under a ring takes the shot well

@@ -14,7 +14,7 @@ using FishNet;
 using FishNet.Connection;
 using FishNet.Managing.Object;
 using FishNet.Object;
-using BranoVo.Enemies;
+using static BranoVo.Enemies;
 using System.Buffers;
 using System;
 using System.Collections;

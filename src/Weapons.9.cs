@@ -130,10 +130,10 @@ public partial class Weapons : MonoBehaviour {
     void GatlingViews(bool firing) {
         float dt = Time.deltaTime;
         var vault = Loot.Instance ? Loot.Instance.ClientVault : null;
-        // The spin-up time is 2 s minus the SpinUp trait bonus for the local player's Gatling mod,
+        // The spin-up time is 2 s minus the trait bonus for the local player's Gatling mod,
         // never below 0.15 s. With no vault the mod is 0. Example: a bonus of 0.5 gives 1.5 s, so
         // _mySpin rises by dt/1.5 each frame.
-        float time = Mathf.Max(0.15f, 2f - WeaponMods.TraitAdd(Gear.SpinUp, vault != null ? vault.ModOf(Loot.MyKey, Gear.Gatling) : 0));
+        float time = Mathf.Max(0.15f, 2f - WeaponMods.TraitAdd(Gear.Gatling, vault != null ? vault.ModOf(Loot.MyKey, Gear.Gatling) : 0));
         // Winding down from full always takes 1.5 s, whatever the spin-up time.
         _mySpin = firing ? Mathf.Min(1f, _mySpin + dt / time) : Mathf.Max(0f, _mySpin - dt / 1.5f);
         foreach (var p in PlayerManager.Players) {
