@@ -29,6 +29,8 @@ static class Program
         GameHost.Menu();
         Chainloader.Load(typeof(FortressPlugin));
         var player = GameHost.Start("Example");
+        // The save's game is already beaten (the island unlocks after the final boss), unless the config says otherwise.
+        NPCManager.Instance.FinalBossKilled = true;
         Console.WriteLine($"BepInEx folder: {root}. Hosting save 'Example'; player at {player.transform.position}.");
         Frames(1f);
         TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
@@ -72,7 +74,7 @@ static class Program
                 break;
             case "click": Console.WriteLine(UiHost.Click(line.Substring(6).Trim()) ? "(clicked)" : "(no such button)"); Frames(0.1f); break;
             case "screen": foreach (var t in UiHost.VisibleTexts()) Console.WriteLine("| " + t.Replace("\n", "\n| ")); break;
-            case "where": Console.WriteLine($"at {p.transform.position}, money {MoneyManager.Instance?.Money}"); break;
+            case "where": Console.WriteLine($"at {p.transform.position}, money {MoneyManager.Money}"); break;
             case "quit": return false;
             default: Console.WriteLine("? commands: wait S | press/hold/release KEY [shift] [ctrl] | mouse left|right [down|up|click] | goto X [Y] Z | aim YAW PITCH | click TEXT | screen | where | quit"); break;
         }

@@ -1624,7 +1624,7 @@ namespace BranoVo {
                 s.Id = ++id;
                 s.Removed = false;
                 _serverPieces[s.Id] = s;
-                _spent[s.Id] = 0;
+                _spent[s.Id] = Catalog.BuildCost(s.Type) + Enumerable.Range(1, Mathf.Max(0, s.Level - 1)).Sum(l => Catalog.UpgradeCost(s.Type, l)); // paid before the resume
                 _owner[s.Id] = -1;
                 InstanceFinder.ServerManager.Broadcast(s);
             }

@@ -4,7 +4,8 @@
  * "a2", "b1", "b2" from the split at Catalog.SplitLevel. Each slot names one model,
  * "Concept<Type>_<key>", whose meshes Models.Parts loads from <Dir>/<name>.obj. The art tables are
  * not part of this source, so every model here is a blank placeholder: a base, and the parts its
- * hook looks up by name, laid out around the muzzle height Catalog.MuzzleHeight gives that level.
+ * hook looks up by name, laid out around the muzzle height Catalog.MuzzleHeight gives that level,
+ * and, with no .obj at hand, a box for each part as its mesh (Parts).
  * A part is written Role:Name, with * when it holds a muzzle, ~ when it turns on a joint and
  * @vent / @bed for the points the flame hook reads.
  */
@@ -99,6 +100,32 @@ namespace BranoVo
         public static ConceptModelData Model(string name)
         {
             return name != null && Named.TryGetValue(name, out ConceptModelData model) ? model : null;
+        }
+
+        static readonly Dictionary<string, Dictionary<string, Models.Part>> Boxes = new Dictionary<string, Dictionary<string, Models.Part>>();
+        static readonly int[] Cube = { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+
+        /// <summary>
+        /// The meshes of a model: its .obj when there is one, else the placeholder, each part a
+        /// grey box of its Box (gun parts darker) in model space, one material named after the part.
+        /// </summary>
+        public static Dictionary<string, Models.Part> Parts(ConceptModelData model)
+        {
+            if (Models.Has(model.Name)) return Models.Parts(model.Name);
+            if (Boxes.TryGetValue(model.Name, out var parts)) return parts;
+            parts = new Dictionary<string, Models.Part>();
+            foreach (var p in model.Parts)
+            {
+                var mesh = new Mesh { name = model.Name + "." + p.Name };
+                mesh.SetVertices(Enumerable.Range(0, 8).Select(i => p.Box.center
+                    + Vector3.Scale(p.Box.extents, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1))).ToList());
+                mesh.SetTriangles(Cube, 0);
+                mesh.RecalculateNormals();
+                mesh.RecalculateBounds();
+                Color c = p.Role == ConceptRole.Gun ? new Color(0.25f, 0.27f, 0.3f) : new Color(0.5f, 0.52f, 0.55f);
+                parts[p.Name] = new Models.Part { Name = p.Name, Mesh = mesh, Colors = new[] { c }, Emits = new[] { Color.black }, Names = new[] { "Concept" + p.Name } };
+            }
+            return Boxes[model.Name] = parts;
         }
 
         /// <summary>

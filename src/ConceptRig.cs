@@ -314,7 +314,7 @@ namespace BranoVo
             // Null when the part is unknown, there is no model, or no mesh is registered under the
             // part's name.
             var q = Part(n);
-            var all = Model != null ? Models.Parts(Model.Name) : null;
+            var all = Model != null ? ConceptData.Parts(Model) : null;
             if (q == null || all == null || !all.TryGetValue(n, out var p))
             {
                 return null;
@@ -744,7 +744,7 @@ namespace BranoVo
             Clear();
             Slot = slot;
             Model = ConceptData.Model(slot.Model);
-            var all = Model != null ? Models.Parts(Model.Name) : null;
+            var all = Model != null ? ConceptData.Parts(Model) : null;
             if (Model == null || all == null)
             {
                 // With no model data or meshes, Model stays null and the rig shows nothing until a

@@ -144,7 +144,7 @@ public class Construction : MonoBehaviour
                 if (now - (s.Work.Values.DefaultIfEmpty(0).Max()) > Abandon) { End(s, 2, true); AutoTest.Count("sites_abandoned"); }
                 continue;
             }
-            // Anyone working counts; any Builder on it doubles the pace (§2 synergies).
+            // Anyone working counts; any legendary Tool Belt on it doubles the pace (§2 synergies).
             bool builder = s.Work.Any(kv => now - kv.Value < WorkGap && Perks.Legend(kv.Key, Gear.ToolBelt));
             if (builder) Perks.Proc(Gear.ToolBelt, s.Pos);
             s.Progress += Time.deltaTime * (1f + TeamBonus * (active - 1)) * (builder ? 2f : 1f) / BuildTime(s.Type);

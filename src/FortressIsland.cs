@@ -598,6 +598,7 @@ namespace BranoVo {
       // The ground under the core (cast from 2 m above over 6 m) becomes the lighthouse base,
       // stored relative to Center. CorePos is used if nothing is hit.
       _lighthouseLocal = (Physics.Raycast(CorePos + Vector3.up * 2f, Vector3.down, out var coreHit, 6f, (int)GameInfo.LevelLayer) ? coreHit.point : CorePos) - Center;
+      _root.AddComponent<Ladder>();                                                     // its ladder up to the gallery
       // Only the first lighthouse keeper is sent wandering, within 5.2 m of Center.
       foreach (var k in Keepers)
         if (k && k.Role == "Lighthouse") { k.WanderAround(Center, 5.2f); break; }

@@ -21,6 +21,9 @@ using UnityEngine.EventSystems;
 
 namespace BranoVo
 {
+    /// <summary>The owner's count of grilled fish on the belt.</summary>
+    public struct BeltState : IBroadcast { public int Fish; }
+
     /// <summary>
     /// Per-player nets for the siege. A swing scoops in corpses and loose fish, and the catch is
     /// held until it is sold at the counter for siege coins. The net's size can be bought up, and
@@ -48,6 +51,9 @@ namespace BranoVo
         public int ClientBackup;
         /// <summary>Shows bought belt fish at once, before the server's count comes back.</summary>
         public void PreviewBackup(int n) => ClientBackup += n;
+        /// <summary>Grilled fish on each player's belt, by vault key, server-owned.</summary>
+        private readonly Dictionary<ulong, int> _belts = new Dictionary<ulong, int>();
+        private float _nextAutoEat;
         /// <summary>Which rank the client holds, counted back off its own Big Net discount.</summary>
         public int ClientNetLevel
         {
@@ -69,6 +75,8 @@ namespace BranoVo
             GenericReader<NetRequest>.SetRead(r => new NetRequest { Sell = r.ReadBoolean(), Level = r.ReadInt32(), Food = r.ReadBoolean() });
             GenericWriter<NetSwing>.SetWrite((w, v) => { w.WriteVector3(v.Origin); w.WriteVector3(v.Dir); });
             GenericReader<NetSwing>.SetRead(r => new NetSwing { Origin = r.ReadVector3(), Dir = r.ReadVector3() });
+            GenericWriter<BeltState>.SetWrite((w, v) => w.WriteInt32(v.Fish));
+            GenericReader<BeltState>.SetRead(r => new BeltState { Fish = r.ReadInt32() });
         }
 
         private void Awake() => Instance = this;
@@ -170,7 +178,9 @@ namespace BranoVo
                 nm.ServerManager.RegisterBroadcast<NetRequest>(Net.Safe<NetRequest>((conn, r, ch) =>
                 {
                     var who = PlayerManager.Players.FirstOrDefault(p => p && p.Owner == conn);
-                    if (r.Food) { if (who) ServerBuyFood(who); return; }
+                    // A food request with a positive Level buys that many belt fish, a negative
+                    // one eats one off the belt, and 0 is a meal eaten on the spot.
+                    if (r.Food) { if (who) { if (r.Level > 0) ServerBuyBelt(who, r.Level); else if (r.Level < 0) ServerEatBelt(who); else ServerBuyFood(who); } return; }
                     if (!r.Sell) { if (r.Level == _netLevel) ServerUpgrade(); return; }
                     if (who) ServerSell(who);
                 }));
@@ -179,7 +189,9 @@ namespace BranoVo
                     var who = PlayerManager.Players.FirstOrDefault(p => p && p.Owner == conn);
                     if (who) ServerSwing(who, s.Origin, s.Dir);
                 }));
-                nm.ClientManager.OnClientConnectionState += a => { if (a.ConnectionState == FishNet.Transporting.LocalConnectionState.Starting) _mine = default; };
+                nm.ClientManager.RegisterBroadcast<BeltState>((s, ch) => ClientBackup = s.Fish);
+                nm.ClientManager.OnClientConnectionState += a => { if (a.ConnectionState == FishNet.Transporting.LocalConnectionState.Starting) { _mine = default; ClientBackup = 0; } };
+                nm.ServerManager.OnServerConnectionState += a => { if (a.ConnectionState == FishNet.Transporting.LocalConnectionState.Starting) _belts.Clear(); };
             }
             if (InstanceFinder.IsServerStarted && Time.time >= _nextTick)
             {
@@ -187,6 +199,7 @@ namespace BranoVo
                 ServerTick();
             }
             ClientInput();
+            AutoEat();
         }
 
         private const float CorpseLife = 150f;
@@ -334,6 +347,13 @@ namespace BranoVo
             var bass = GameInfo.GetSpawnable("bass");
             if (!island || !island.Exists || !bass || !who || !who.Transform || !PlayerManager.AlivePlayers.Contains(who)) return;
             if (!Siege.Instance.ServerTrySpend(Siege.Money(FoodCost))) return;
+            Serve(who, bass);
+            AutoTest.Count("stall_food", 1);
+        }
+
+        /// <summary>A cooked bass handed to the player to eat; eaten anyway once it is left over.</summary>
+        private void Serve(Player who, Item bass)
+        {
             var fish = UnityEngine.Object.Instantiate(bass, who.Transform.position + Vector3.up * 1.2f, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f), Server.Instance.DynamicObjectsHolder);
             if (fish.Creature) fish.Creature.ServerKillOnSpawn();
             Server.Instance.Spawn(fish.gameObject);
@@ -341,7 +361,58 @@ namespace BranoVo
             _food.Add(fish);
             Loot.HandToEat(who, fish);
             StartCoroutine(EatenAnyway(who, fish));
-            AutoTest.Count("stall_food", 1);
+        }
+
+        // --- belt fish ----------------------------------------------------------
+        /// <summary>Five belt fish cost this much (through Siege.Money).</summary>
+        public const int BackupCost = 100, BackupCount = 5;
+
+        private int BeltOf(Player who) => _belts.TryGetValue(Loot.KeyOf(who), out var n) ? n : 0;
+
+        /// <summary>Tells the owner how many fish hang on their belt; it also takes back a refused preview.</summary>
+        private void SendBelt(Player who) => InstanceFinder.ServerManager.Broadcast(who.Owner, new BeltState { Fish = BeltOf(who) });
+
+        /// <summary>The player buys grilled fish for the belt at the stall.</summary>
+        private void ServerBuyBelt(Player who, int n)
+        {
+            var island = FortressIsland.Instance;
+            n = Mathf.Clamp(n, 1, 10);
+            if (island && island.Exists && who.Transform && PlayerManager.AlivePlayers.Contains(who)
+                && Siege.Instance.ServerTrySpend(Siege.Money(BackupCost * n / BackupCount), true))
+            {
+                _belts[Loot.KeyOf(who)] = BeltOf(who) + n;
+                AutoTest.Count("stall_backup", n);
+            }
+            SendBelt(who);
+        }
+
+        /// <summary>One fish off the belt, handed over to be eaten wherever the player is.</summary>
+        private void ServerEatBelt(Player who)
+        {
+            var bass = GameInfo.GetSpawnable("bass");
+            int n = BeltOf(who);
+            if (n > 0 && bass && who.Transform && PlayerManager.AlivePlayers.Contains(who))
+            {
+                _belts[Loot.KeyOf(who)] = n - 1;
+                Serve(who, bass);
+                AutoTest.Count("belt_eaten", 1);
+            }
+            SendBelt(who);
+        }
+
+        /// <summary>The two food settings: a belt fish when hunger is under 10% or health under half.</summary>
+        private void AutoEat()
+        {
+            var me = Player.LocalPlayer;
+            if (ClientBackup <= 0 || Time.time < _nextAutoEat || !me || !me.Vitals || !InstanceFinder.IsClientStarted) return;
+            if (me.Dying && me.Dying.IsDead || me.Eating && me.Eating._isEating.Value) return;
+            var v = me.Vitals;
+            bool hungry = ClientSettings.AutoEatHungry != null && ClientSettings.AutoEatHungry.Value && v.Fullness < 0.1f * v.MaxFullness;
+            bool hurt = ClientSettings.AutoEatLowHealth != null && ClientSettings.AutoEatLowHealth.Value && v.Hp < 0.5f * v.MaxHp;
+            if (!hungry && !hurt) return;
+            // Eating takes a while, so the next fish waits until this one is down.
+            _nextAutoEat = Time.time + 10f;
+            InstanceFinder.ClientManager.Broadcast(new NetRequest { Food = true, Level = -1 });
         }
 
         /// <summary>Once the fish is left over, its fullness and health are given to the player and it goes.</summary>

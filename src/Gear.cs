@@ -110,6 +110,14 @@ public static class GearCatalog {
     };
     public static float Cooldown(Gear g, Rarity r) =>
         IsWeapon(g) ? WeaponCooldowns[g - Gear.Laser][(byte)r] : 0f; // weapons ride their own clocks
+    /// Rounds a mod gun fires before it reloads; 0 for the guns that only cool down.
+    public static int Magazine(Gear g) => g switch { Gear.BubbleGun => 6, Gear.StarThrower => 8, _ => 0 };
+    /// A magazine's shots go off at half the cooldown, so the reload takes the rest of a full
+    /// load's time: magazine × cooldown in all. A magazine of 6 at 1 s: five shots 0.5 s apart, a 3.5 s reload.
+    public static float ReloadTime(Gear g, float cooldown) => Magazine(g) > 1 ? cooldown * (Magazine(g) + 1) / 2f : cooldown;
+    /// Gear that is no longer offered: never stocked, dropped or loaded again (the Fish Cannon,
+    /// which no active slot uses any more).
+    public static bool Retired(Gear g) => g == Gear.NetCannon;
 
     public static float Stacked(Gear g, IEnumerable<float> worn) {
         float plus = 0, keep = 1; int n = 0;
@@ -166,7 +174,8 @@ public static class GearCatalog {
     }
     /// A random piece of equipment; weapons are drawn from the drop pool.
     public static Gear RandomGear() {
-        Gear g = All[Random.Range(0, (int)Gear.Rocket)];
+        Gear g;
+        do g = All[Random.Range(0, (int)Gear.Rocket)]; while (Retired(g));
         return IsWeapon(g) ? Droppable[Random.Range(0, Droppable.Length)] : g;
     }
 }

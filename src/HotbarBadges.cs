@@ -42,7 +42,7 @@ namespace BranoVo
 				Gear g = Gear.Gunpowder;
 				Rarity r = Rarity.Common;
 				bool ours = slot.Item && WeaponItems.Is(slot.Item, out g, out r);
-				int m = ours ? vault.ModTotal(Loot.MyKey, g) : 0;
+				int m = ours && vault != null ? vault.ModTotal(Loot.MyKey, g) : 0;
 				string state = ours ? $"{r} {m}" : null;
 				if (!_badges.TryGetValue(slot, out var b) || !b.Root)
 					_badges[slot] = b = Make(slot);

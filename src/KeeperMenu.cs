@@ -100,7 +100,6 @@ public class KeeperMenu : MonoBehaviour
     void Update()
     {
         if (!IsOpen) return;
-        if (Keyboard.current != null && Keyboard.current.escapeKey.wasPressedThisFrame) { Close(); return; }
         // If something re-locks the cursor while the menu is open, it is released again on every
         // frame.
         if (Cursor.lockState != CursorLockMode.None) PlayerCamera.ToggleMouse(true);

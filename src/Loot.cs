@@ -1372,7 +1372,7 @@ namespace BranoVo
                 // Moving less than 0.5 units (0.25 squared) keeps the first-seen time; larger
                 // moves restart the clock. An item at rest from t=100 is listed at the first
                 // refresh from t=115 on.
-                var entry = _still.TryGetValue(item, out var was) && (was.pos - pos).sqrMagnitude < 0.25f ? was : (Time.time, pos);
+                var entry = _still.TryGetValue(item, out var was) && (was.pos - pos).sqrMagnitude < 0.25f ? was : (since: Time.time, pos);
                 still[item] = entry;
                 if (Time.time - entry.since >= LieStill)
                 {

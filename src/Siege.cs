@@ -756,17 +756,17 @@ namespace BranoVo
             if (!fish.IsDead && popped != null) popped.Pop?.Invoke(fish.transform.position);
         }
 
-        public void ServerPull(Creature c, Vector3 to, float seconds, bool onWater = false)
+        public void ServerPull(Creature c, Vector3 to, float seconds, bool onWater = false, float arc = 1.2f)
         {
             if (c is null || c.IsDead || !c.Rig || _reeled.Contains(c) || IsBubbled(c)) return;
             Vector3 from = c.transform.position;
             to = StopAtWall(from, to);
             if (onWater) to.y = WaterManager.GetWaterHeight(to);
             else if (Loot.Ground(to + Vector3.up * 4f, 12f, out Vector3 ground)) to = ground + Vector3.up * 0.4f;
-            StartCoroutine(Reel(c, from, to, seconds));
+            StartCoroutine(Reel(c, from, to, seconds, arc));
         }
 
-        IEnumerator Reel(Creature fish, Vector3 from, Vector3 to, float seconds)
+        IEnumerator Reel(Creature fish, Vector3 from, Vector3 to, float seconds, float arc)
         {
             _reeled.Add(fish);
             Rigidbody rig = fish.Rig;
@@ -775,7 +775,7 @@ namespace BranoVo
             float t = 0f;
             while (t < seconds && fish && !fish.IsDead)
             {
-                rig.MovePosition(Vector3.Lerp(from, to, t / seconds) + Vector3.up * Mathf.Sin(t / seconds * Mathf.PI) * 1.2f);
+                rig.MovePosition(Vector3.Lerp(from, to, t / seconds) + Vector3.up * Mathf.Sin(t / seconds * Mathf.PI) * arc);
                 Synced(fish);
                 yield return null;
                 t += Time.deltaTime;
@@ -808,10 +808,11 @@ namespace BranoVo
             return to;
         }
 
-        public void ServerPush(Creature c, Vector3 push)
+        // A push is a short pull along the ground; arc is how high it throws the fish on the way.
+        public void ServerPush(Creature c, Vector3 push, float arc = 1.2f)
         {
             if (!c || push.sqrMagnitude < 0.01f || Enemies.Instance.TryGet(c, out EnemyTag tag) && tag.Kind == EnemyKind.Spitter) return;
-            ServerPull(c, c.transform.position + new Vector3(push.x, 0f, push.z), 0.25f);
+            ServerPull(c, c.transform.position + new Vector3(push.x, 0f, push.z), 0.25f, false, arc);
         }
 
         public void Interrupt(Creature c)

@@ -709,7 +709,7 @@ namespace BranoVo
                 Transform t = card.transform;
                 Hud.Picture(t, "Gear" + gear, new Vector2(0f, 0.5f), new Vector2(7f, 0f),
                     new Vector2(h - 14f, h - 14f), new Vector2(0f, 0.5f));
-                // The base effect uses Silver rarity. The second line, in the Legendary colour,
+                // The base effect uses Common rarity. The second line, in the Legendary colour,
                 // shows the Legendary value and the gearLegend text for that weapon.
                 string effect = GearCatalog.Effect(gear, Rarity.Common) + "\n<color=#"
                     + GearCatalog.Hex(Rarity.Legendary) + ">" + L10n.T("helpLegendValue",

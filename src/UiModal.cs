@@ -89,6 +89,7 @@ internal static class EscClosesVault
         if (VaultUI.IsOpen) VaultUI.Instance.Close();
         if (PieceMenu.IsOpen) PieceMenu.Instance.Close();
         if (StallMenu.IsOpen) StallMenu.Instance.Close();
+        if (KeeperMenu.IsOpen) KeeperMenu.Instance.Close();
         return false;
     }
 }

@@ -98,6 +98,20 @@ public class WeaponFx : MonoBehaviour
         "..##......"},
         new System.Collections.Generic.Dictionary<char, UnityEngine.Color> { {'#', Color.white} });
 
+    // a plus sign: the mark of a mend
+    public static Texture2D PlusTex => Pixels("Plus", new[] {
+        "..####..",
+        "..#::#..",
+        "###::###",
+        "#::::::#",
+        "#::::::#",
+        "###::###",
+        "..#::#..",
+        "..####.."},
+        new Dictionary<char, Color> {
+            { '#', new Color(0.2f, 0.55f, 0.15f) },
+            { ':', new Color(0.6f, 1f, 0.45f) } });
+
     // a diagonal stripe, tiled down the line's length
     public static Texture2D RopeTex => Pixels("Rope", new[] {
             "aabbaabb",
@@ -455,6 +469,35 @@ public class WeaponFx : MonoBehaviour
         Max = 200,
     });
 
+    /// <summary>Green plus signs that rise, slow and fade: a mend.</summary>
+    public static ParticleSystem Pluses => System("Pluses", () => new Spec
+    {
+        Mat = Sprite("Plus", PlusTex, Color.white),
+        Life = new Vector2(0.7f, 1.1f), Speed = new Vector2(0.5f, 1f),
+        Size = new Vector2(0.25f, 0.4f), Gravity = -0.05f, Drag = 0.8f,
+        Color = Fade(Color.white, new Color(1f, 1f, 1f, 0f), 0.6f),
+        SizeOverLife = Curve(0f, 0.6f, 0.3f, 1f, 1f, 0.8f),
+        Max = 200,
+    });
+
+    /// <summary>Flame puffs glowing in one flame colour, one system per colour: they swell, rise a
+    /// little and burn out.</summary>
+    public static ParticleSystem FlameFor(Color flame)
+    {
+        string key = "Flame" + ColorUtility.ToHtmlStringRGB(flame);
+        return System(key, () => new Spec
+        {
+            Mat = Emissive(key, flame, 3f),
+            Life = new Vector2(0.22f, 0.45f), Speed = new Vector2(4f, 8f),
+            Size = new Vector2(0.35f, 0.75f), Gravity = -0.2f,
+            Color = Fade(Color.white, new Color(flame.r, flame.g * 0.5f, flame.b * 0.5f, 0f), 0.5f),
+            SizeOverLife = Curve(0f, 0.5f, 0.5f, 1.2f, 1f, 0.7f),
+            Spin = new Vector2(-2f, 2f),
+            Shape = ParticleSystemShapeType.Cone, Angle = 8f,
+            Max = 600,
+        });
+    }
+
     // ---- a line stretched between two points ------------------
     public static LineRenderer Line(string name, Material mat, float width)
     {
@@ -644,6 +687,10 @@ public class WeaponFx : MonoBehaviour
         if (life > 0f) p.startLifetime = life;
         ps.Emit(p, n);
     }
+
+    /// <summary>One particle with its size (lifeScale), velocity and lifetime (speed) set.</summary>
+    public static void Emit(ParticleSystem ps, Vector3 at, float lifeScale, Vector3 velocity, float speed)
+        => Emit(ps, at, 1, default, null, lifeScale, velocity, speed);
 
     // keeps ReducedShare of the particles; the fraction is rounded up by the roll
     public static int Thin(int n, float roll, bool reduced)

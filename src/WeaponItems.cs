@@ -11,6 +11,8 @@ namespace BranoVo
     {
         public Gear Gear;
         public Rarity Rarity;
+        // Star tier of this copy, 0 to 3; set by the server when it spawns the copy.
+        public int Stars;
     }
 
     // Ours carry ids from bands the game leaves free.
@@ -149,7 +151,7 @@ namespace BranoVo
             var model = Models.Attach(Weapons.ModelName(g), grip && grip.parent ? grip.parent : go.transform,
                 new Vector3(0.12f, 0.12f, 0.45f), default, true, false);
             model.name = WeaponItems.ModelName;
-            RarityLook(model, r);
+            RarityLook(model, g, r, 0);
             Place(model.transform, grip, go.transform, InHand);
             if (g == Gear.Gatling)
                 model.transform.localScale *= 1.5f;
@@ -184,24 +186,39 @@ namespace BranoVo
             stripped.bounds = mesh.bounds;
             model.GetComponent<MeshFilter>().sharedMesh = stripped;
 
-            var slot = 0; // Bands move to the rear of the gun, one behind the other
-            foreach (Transform t in model.transform)
-                if (t.name == "RarityBand")
-                    t.localPosition = new Vector3(0f, GatlingAxis.y, -0.02f - 0.07f * slot++);
             var spin = Models.Attach("GatlingBarrels", model.transform, Vector3.zero);
             spin.name = GatlingSpin;
             spin.transform.localPosition = GatlingAxis;
         }
 
-        // Emissive materials take the rarity colour, bright legendary ones lean to gold; then rarity bands and, for legendary, a crest.
-        private static void RarityLook(GameObject model, Rarity r)
+        // Emissive materials take the rarity colour, bright legendary ones lean to gold; then rarity bands
+        // (on a gatling at the rear, clear of the spinning barrels) and, for legendary, a crest. Each star
+        // adds a gold stud along the top, Common copies included.
+        public static void RarityLook(GameObject model, Gear g, Rarity r, int stars)
         {
-            if (r == Rarity.Common) return;
             var colour = GearCatalog.Color(r);
             var renderer = model.GetComponent<Renderer>();
             var mesh = (model.GetComponent<MeshFilter>())?.sharedMesh;
             if (!renderer || !mesh) return;
             var gold = new Color(1f, 0.78f, 0.3f);
+            var box = mesh.bounds;
+            if (stars > 0)
+            {
+                var shine = Models.Make(gold, gold);
+                model.AddComponent<Models.OwnMaterials>().Mats.Add(shine);
+                for (var i = 0; i < Mathf.Min(stars, 3); i++)
+                {
+                    var stud = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                    UnityEngine.Object.DestroyImmediate(stud.GetComponent<Collider>());
+                    stud.name = "StarStud";
+                    stud.transform.SetParent(model.transform, false);
+                    stud.transform.localPosition = new Vector3(box.center.x, box.max.y, box.min.z + box.size.z * (0.15f + 0.1f * i));
+                    stud.transform.localRotation = Quaternion.Euler(45f, 0f, 45f);
+                    stud.transform.localScale = Vector3.one * Mathf.Min(box.size.x, box.size.y) * 0.18f;
+                    stud.GetComponent<Renderer>().sharedMaterial = shine;
+                }
+            }
+            if (r == Rarity.Common) return;
 
             var theirs = Models.ColorsOf(renderer);
             var mats = renderer.sharedMaterials;
@@ -218,13 +235,15 @@ namespace BranoVo
             model.AddComponent<Models.OwnMaterials>().Mats.Add(metal);
 
             var around = Mathf.Min(bounds.size.x, bounds.size.y) * 0.95f;
+            var slot = 0;
             foreach (var depth in r >= Rarity.Rare ? new[] { 0.32f, 0.58f } : new[] { 0.45f })
             {
                 var band = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
                 UnityEngine.Object.DestroyImmediate(band.GetComponent<Collider>());
                 band.name = "RarityBand";
                 band.transform.SetParent(model.transform, false);
-                band.transform.localPosition = new Vector3(bounds.center.x, bounds.center.y, bounds.min.z + bounds.size.z * depth);
+                band.transform.localPosition = g == Gear.Gatling ? new Vector3(0f, GatlingAxis.y, -0.02f - 0.07f * slot++) // one behind the other
+                    : new Vector3(bounds.center.x, bounds.center.y, bounds.min.z + bounds.size.z * depth);
                 band.transform.localRotation = Quaternion.Euler(90f, 0f, 0f); // Their cylinder's axis is Y, the gun runs along Z
                 band.transform.localScale = new Vector3(around, bounds.size.z * 0.025f, around);
                 band.GetComponent<Renderer>().sharedMaterial = metal;
@@ -241,6 +260,52 @@ namespace BranoVo
                 crest.GetComponent<Renderer>().sharedMaterial = metal;
             }
         }
+
+        // Stars of a copy of ours; 0 for anything else, the game's own guns included.
+        public static int StarsOf(Item item)
+        {
+            var ours = item ? item.GetComponent<FortressWeaponItem>() : null;
+            return ours ? ours.Stars : 0;
+        }
+
+        // A game gun as the game draws it: its mesh in a fresh object under the parent, with the materials
+        // of the renderer that draws it, turned so its long axis runs along the barrel. Null for any other
+        // line, and for a gun the game lacks.
+        public static GameObject GameGunModel(Gear g, Transform parent)
+        {
+            if (!GearCatalog.IsGameGun(g)) return null;
+            Item proto = GameInfo.GetSpawnable(GameName(g));
+            if (!proto || !proto.Mesh) return null;
+            var drawn = proto.GetComponentsInChildren<Renderer>(true)
+                .FirstOrDefault(r => r is SkinnedMeshRenderer sk ? sk.sharedMesh == proto.Mesh
+                                     : r.GetComponent<MeshFilter>()?.sharedMesh == proto.Mesh);
+            var go = new GameObject($"Gun{g}", typeof(MeshFilter), typeof(MeshRenderer));
+            go.transform.SetParent(parent, false);
+            Vector3 ex = proto.Mesh.bounds.size;   // aim the long axis along the barrel
+            go.transform.localRotation = ex.x >= ex.y && ex.x >= ex.z ? Quaternion.Euler(0, 90, 0)
+                                       : ex.y >= ex.z ? Quaternion.Euler(90, 0, 0) : Quaternion.identity;
+            go.GetComponent<MeshFilter>().sharedMesh = proto.Mesh;
+            go.GetComponent<MeshRenderer>().sharedMaterials = drawn
+                ? drawn.sharedMaterials
+                : new[] { Models.Make(new Color(0.25f, 0.25f, 0.28f)) };
+            return go;
+        }
+
+        // Where a shot leaves the model, in the world: the front (+Z) face of its mesh, on the bore's axis
+        // for the gatling and at the middle of the face for the rest.
+        public static Vector3 MuzzleOf(Transform model, Gear g)
+        {
+            var mesh = model.GetComponent<MeshFilter>()?.sharedMesh;
+            var box = mesh ? mesh.bounds : new Bounds(Vector3.zero, new Vector3(0.12f, 0.12f, 0.45f));
+            return model.TransformPoint(g == Gear.Gatling ? new Vector3(GatlingAxis.x, GatlingAxis.y, box.max.z)
+                : new Vector3(box.center.x, box.center.y, box.max.z));
+        }
+
+        // How long a dropped piece lies, its longest side: weapons bigger than trinkets, the gatling and the
+        // rocket launcher bigger still, the pistol smaller; each rarity up a tenth more, so better drops read from afar.
+        public static float DropLength(Gear g, Rarity r) =>
+            (!GearCatalog.IsWeapon(g) ? 0.5f : g == Gear.Gatling || g == Gear.Rocket ? 1.1f : g == Gear.Pistol ? 0.6f : 0.8f)
+            * (1f + 0.1f * (int)r);
 
         // Ours is the 'FortressModel' child.
         public static Transform ModelOf(Item item) =>
@@ -297,12 +362,14 @@ namespace BranoVo
             return text;
         }
 
-        // A ground copy of one line at a random heading.
-        public static Item ServerSpawn(Gear g, Rarity r, Vector3 at)
+        // A ground copy of one line, with its stars, at a random heading.
+        public static Item ServerSpawn(Gear g, Rarity r, Vector3 at, int stars = 0)
         {
             var prefab = Prefab(g, r);
             if (!prefab || !ItemManager.Instance) return null;
             var item = ItemManager.Instance.SpawnNewItem(prefab, at, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
+            var ours = item ? item.GetComponent<FortressWeaponItem>() : null;
+            if (ours) ours.Stars = Mathf.Clamp(stars, 0, 3);
             AutoTest.Count("weapon_item_spawned");
             return item;
         }

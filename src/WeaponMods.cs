@@ -34,7 +34,7 @@ namespace BranoVo
 		internal static readonly AccessTools.FieldRef<Weapon, float> ShotSpeed = AccessTools.FieldRefAccess<Weapon, float>("_projSpeed");
 		internal static readonly AccessTools.FieldRef<Weapon, bool> AnimGated = AccessTools.FieldRefAccess<Weapon, bool>("_noShootingDuringShootAnim");
 		internal static readonly AccessTools.FieldRef<Weapon, string> ReloadAnim = AccessTools.FieldRefAccess<Weapon, string>("_activeReloadAnimName");
-		internal static readonly AccessTools.FieldRef<Tool, Animation> Anim = AccessTools.FieldRefAccess<Tool, Animation>("_anim");
+		internal static readonly AccessTools.FieldRef<Tool, Animation> Anim = AccessTools.FieldRefAccess<Tool, Animation>("anim");
 		private static MethodInfo _setAmmo;
 
 		public static int Cost(int lvl) =>

@@ -47,21 +47,7 @@ internal class WeaponRack : MonoBehaviour
         if (!GearCatalog.IsGameGun(g))       // the owned model
             return Models.Attach(Weapons.ModelName(g), slot,
                                  new Vector3(0.1f, 0.1f, Length), Vector3.zero, @static: true);
-        Item proto = GameInfo.GetSpawnable(WeaponItems.GameName(g));
-        if (!proto || !proto.Mesh) return null;
-        var drawn = proto.GetComponentsInChildren<Renderer>(true)
-            .FirstOrDefault(r => r is SkinnedMeshRenderer sk ? sk.sharedMesh == proto.Mesh
-                                 : r.GetComponent<MeshFilter>()?.sharedMesh == proto.Mesh);
-        var go = new GameObject($"Gun{g}", typeof(MeshFilter), typeof(MeshRenderer));
-        go.transform.SetParent(slot, false);
-        Vector3 ex = proto.Mesh.bounds.size;   // aim the long axis along the barrel
-        go.transform.localRotation = ex.x >= ex.y && ex.x >= ex.z ? Quaternion.Euler(0, 90, 0)
-                                   : ex.y >= ex.z ? Quaternion.Euler(90, 0, 0) : Quaternion.identity;
-        go.GetComponent<MeshFilter>().sharedMesh = proto.Mesh;
-        go.GetComponent<MeshRenderer>().sharedMaterials = drawn
-            ? drawn.sharedMaterials
-            : new[] { Models.Make(new Color(0.25f, 0.25f, 0.28f)) };
-        return go;
+        return WeaponItems.GameGunModel(g, slot);
     }
 
     private void Sign()

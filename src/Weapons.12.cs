@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
 
 namespace BranoVo;
 
@@ -417,7 +418,7 @@ public partial class Weapons : MonoBehaviour
 
     float TrophyMove(EnemyKind boss, Player who, Vector3 o, Vector3 d, float v)
     {
-        var muzzle = Muzzle(o, d);
+        var muzzle = Muzzle(who, o, d);
         var fwd = VecExt.Flat(d).sqrMagnitude > 0.0001f ? VecExt.Flat(d).normalized : VecExt.Flat(who.Transform.forward).normalized;
         var hit = v * MoveMult(boss);
         switch (boss)

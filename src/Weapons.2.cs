@@ -394,7 +394,7 @@ public partial class Weapons : MonoBehaviour
 			// the legendary flag.
 			_castMark2.gameObject.SetActive(spots.Length > 1);
 			if (spots.Length > 1) Mark(_castMark2, spots[1], 1.3f);
-			Off(_castCone);
+			HideAll(_castCone);
 		}
 		else if (Lobbed(g))
 		{
@@ -412,7 +412,7 @@ public partial class Weapons : MonoBehaviour
 
 			Disc(land, rad);
 			Mark(_castMark, land, 0.8f);
-			Off(_castMark2, _castCone);
+			HideAll(_castMark2, _castCone);
 		}
 		else if (g == Gear.Rocket)
 		{
@@ -423,7 +423,7 @@ public partial class Weapons : MonoBehaviour
 			Vector3 landing = target ? target.transform.position : Grounded(reachP);
 			Disc(landing, 3f + add);
 			Mark(_castMark, landing, 0.8f);
-			Off(_castMark2, _castCone);
+			HideAll(_castMark2, _castCone);
 		}
 		else if (g == Gear.Conch)
 		{
@@ -446,7 +446,7 @@ public partial class Weapons : MonoBehaviour
 				new Vector3(rad, 1f, rad));
 			Vector3 flat = d.Flat();
 			if (flat.sqrMagnitude > 0.001f) _castCone.rotation = Quaternion.LookRotation(flat);
-			Off(_castRing, _castMark, _castMark2);
+			HideAll(_castRing, _castMark, _castMark2);
 		}
 		else
 		{
@@ -464,7 +464,7 @@ public partial class Weapons : MonoBehaviour
 			// the first creature along the line, else the ground at the end of the reach.
 			Vector3 header = along.Count > 0 ? along[0].transform.position : Grounded(reachP);
 			Mark(_castMark, header, ClawAim);
-			Off(_castRing, _castMark2, _castCone);
+			HideAll(_castRing, _castMark2, _castCone);
 		}
 
 		Color color = Tint();

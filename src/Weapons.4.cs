@@ -49,7 +49,7 @@ public partial class Weapons : MonoBehaviour
 				// Life is sent as whole milliseconds, so trait 1.5 gives 7.5 s and sends 7500.
 				Fx.Send(FxKind.Gas, b, at, 0, Mathf.RoundToInt(life * 1000f), who.ObjectId, "PoisonGas");
 				// The 0.6 s delay gives the projectile time to land before the cloud spawns.
-				StartCoroutine(After(0.6f, () => Spot(at, life, v, who, s)));
+				StartCoroutine(After(0.6f, () => _clouds.Add(new Cloud { At = at, Radius = GasRadius, Until = Time.time + life, Dps = v, Owner = who.ObjectId, Legend = legend })));
 				return GearCatalog.Cooldown(g, r);
 			}
 			case Gear.Boomerang:
@@ -121,19 +121,11 @@ public partial class Weapons : MonoBehaviour
 					Siege.Instance.ServerBubble(hit, v, rise, p =>
 					{
 						if (!fish) return;
-						// l becomes the ground point below the position p that the callback
-						// receives. The probe depth grows with the rise and with the accumulated
-						// damage plus pop.
-						Land(p, Vector3.down, Mathf.Max(0f, rise - 1.2f) + 1.2f + (dmg + pop) / BubbleSpeed, out Vector3 l);
-						float speed = BubbleSpeed * BubbleRise, drop = dmg + pop;
-						foreach (Creature near in Targets())
-						{
-							float d2 = (Body(near) - l).magnitude / 2.4f;
-							Land(p, Vector3.down, Mathf.Max(0f, rise - speed * d2), out _);
-							// The loop stops at the first non-boss whose scaled distance falls
-							// inside the threshold.
-							if (!near.Boss && d2 < 1f + (drop + pop) / BubbleSpeed) break;
-						}
+						// The build-up is spent when the bubble bursts. With a pop (Legendary or
+						// the trait), the accumulated damage plus pop splashes everything within
+						// 3 m of the ground under the burst.
+						_bubbleDamage.Remove(fish);
+						if (pop > 0f) Pop(Ground(p), dmg + pop, who, legend);
 					});
 				}
 				return GearCatalog.Cooldown(g, r);
@@ -159,7 +151,7 @@ public partial class Weapons : MonoBehaviour
 					AutoTest.Count("hooked_item");
 					return 0.6f;
 				}
-				Fx.Send(FxKind.HookShot, b, c ? Body(c) : o2, c ? c.ObjectId : 0, 0, who.ObjectId, "Hook");
+				Fx.Send(FxKind.Hook, b, c ? Body(c) : o2, c ? c.ObjectId : 0, 0, who.ObjectId, "Hook");
 				if (!c)
 				{
 					// On a full miss the player is yanked to a point up to 9 m ahead, dropped onto
@@ -196,8 +188,9 @@ public partial class Weapons : MonoBehaviour
 					// 0.84 m (squared 0.7). Pull strength is v over max HP, clamped to 0.12 to
 					// 0.55, so v 20 against 100 HP gives 0.2.
 					foreach (Creature c in Targets().Where(x => (Body(x) - at).sqrMagnitude <= (IsBoss(x) ? 6f : 0.7f)).ToList())
-						Siege.Instance.ServerPull(c, at, Mathf.Clamp(v / Siege.Instance.MaxHpOf(c), 0.12f, 0.55f), true);
-					Hazards.Make(Hazard.Whirl, who, at, 4f, 55f + trait * 20f, v * s, plant: true);
+						Siege.Instance.ServerPull(c, at, Mathf.Clamp(v / MaxOf(c), 0.12f, 0.55f), true);
+					// The pool then drags and hurts for v seconds; the trait adds to its damage.
+					_vortices.Add(new Vortex { At = at, Until = Time.time + v, Dps = WhirlDps + trait, Owner = who.ObjectId, Legend = legend });
 				}));
 				return GearCatalog.Cooldown(g, r);
 			}
@@ -214,11 +207,11 @@ public partial class Weapons : MonoBehaviour
 					foreach (Creature c in Targets().Where(x => (Body(x) - at).sqrMagnitude <= radius * radius && x.GetHealth() > 0).ToList())
 					{
 						if (!c.Boss) Siege.Instance.ServerPull(c, at, 0.1f, false);
-						// By operator precedence, trait lengthens the hold only for non-legendary
-						// nets, while legendary nets always hold for 4.
-						Siege.Instance.ServerHold(c, legend ? 4f : 3f + trait, legend ? 0.5f : 0f);
+						// Held fast for the v seconds the client's net lies there; under a
+						// Legendary net a fish also takes NettedMult damage from everything.
+						Siege.Instance.Slow(c, 1f, v);
+						if (legend) _netted[c] = Time.time + v;
 						HitNumber(c, Hurt(c, v, who));
-						Fx.Send(FxKind.Enchanted, c.transform.position, c.transform.position, c.ObjectId, who: c.Boss ? 0 : who.ObjectId);
 					}
 				}));
 				return GearCatalog.Cooldown(g, r);
@@ -228,7 +221,7 @@ public partial class Weapons : MonoBehaviour
 				Vector3 at = Land(o, d, 24f * reach);
 				float life = 6f + trait;
 				Fx.Send(FxKind.Jelly, b, at, 0, Mathf.RoundToInt(life * 1000f), who.ObjectId, "JellyGun");
-				StartCoroutine(After(0.6f, () => JellySpot(at, life, v, who, s)));
+				StartCoroutine(After(0.6f, () => _jellies.Add(new Jelly { At = at, Radius = JellyRadius, Until = Time.time + life, Dps = v, Owner = who.ObjectId, Legend = legend })));
 				return GearCatalog.Cooldown(g, r);
 			}
 			case Gear.PufferBomb:
@@ -236,12 +229,8 @@ public partial class Weapons : MonoBehaviour
 				Vector3 at = Land(o, d, 24f * reach);
 				Fx.Send(FxKind.Puffer, b, at, 0, Mathf.RoundToInt(1200f), who.ObjectId, "PufferBomb");
 				// The wait is 0.6 s of flight plus a 1.2 s fuse, matching the 1200 sent to
-				// clients. The blast reaches about 2.83 m (squared 8).
-				StartCoroutine(After(0.6f + 1.2f, () =>
-				{
-					foreach (Creature c in Targets().Where(x => (Body(x) - at).sqrMagnitude <= 8f && x.GetHealth() > 0).ToList())
-						HitNumber(c, Hurt(c, v, who));
-				}));
+				// clients. The trait widens the burst, and a Legendary one bursts twice.
+				StartCoroutine(After(0.6f + 1.2f, () => PufferBurst(at, v * s, who, legend ? 1 : 0, PufferRadius + trait)));
 				return GearCatalog.Cooldown(g, r);
 			}
 			case Gear.StarThrower:
@@ -320,24 +309,8 @@ public partial class Weapons : MonoBehaviour
 					float delay = (wall - b).magnitude / RocketSpeed;
 					Fx.Send(FxKind.Rocket, b, wall, 0, Mathf.RoundToInt(delay * 1000f), who.ObjectId, "Rocket");
 					Vector3 at = wall;
-					StartCoroutine(After(delay, () =>
-					{
-						HashSet<Creature> struck = new();
-						foreach (Creature c in Targets(5f).Where(x => (Body(x) - at).sqrMagnitude <= 13f * 13f && x.GetHealth() > 0))
-						{
-							// Non-boss creatures are relocated, and lifted 2 m first when v
-							// exceeds 180 (v * 0.1 > 18).
-							if (!c.Boss) Siege.Instance.ServerRelocate(c, c.Client, Land(v * 0.1f > 18f ? Body(c) + Vector3.up * 2f : Body(c)), queue: 1.6f);
-							struck.Add(c);
-						}
-						Hazards.Make(Hazard.Crater, who, at, 1.2f, 0f, v * s, fast: true);
-						Hazards.Make(Hazard.Burn, who, at, 1.8f, 5f, v * s, plant: true);
-						Fx.Send(FxKind.StunStar, at + Vector3.up * 3.5f, at + Vector3.up * 3.5f);
-						// Half damage goes only to creatures that the loop above did not add to
-						// struck.
-						foreach (Creature c in Targets().Where(x => !struck.Contains(x) && (Body(x) - at).sqrMagnitude <= 7f * 7f))
-							HitNumber(c, Hurt(c, v * s * 0.5f, who));
-					}));
+					// The blast hits everything within RocketRadius, widened by the trait.
+					StartCoroutine(After(delay, () => RocketBlast(at, v * s, who, RocketRadius + trait)));
 				}
 				if (legend) Perks.Proc(Gear.Rocket, o + d * 6f);
 				return GearCatalog.Cooldown(g, r);

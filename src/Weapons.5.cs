@@ -419,7 +419,7 @@ public partial class Weapons : MonoBehaviour
                 }
             }
         }
-        Fx.Send(FxKind.GatlingFire, Muzzle(who, o, d), first ? Body(first) : to, n, Mathf.RoundToInt(gun.Heat * 100f), who.ObjectId, null);
+        Fx.Send(FxKind.Gatling, Muzzle(who, o, d), first ? Body(first) : to, n, Mathf.RoundToInt(gun.Heat * 100f), who.ObjectId, null);
         // The chain visual runs from the last direct hit to the last creature chained.
         if (chained && first && hit) { Fx.Send(FxKind.Gatling, Body(first), Body(hit), -1, 0, who.ObjectId, null); Perks.Proc(Gear.Gatling, hit.transform.position); }
         if (now >= gun.NextNumber && gun.NumberDmg > 0f && first)

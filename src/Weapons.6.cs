@@ -292,9 +292,9 @@ namespace BranoVo
         /// <summary>An empty inventory slot, or -1 (never panic over a full pack).</summary>
         private static int OpenSlot(PlayerInventory inv)
         {
-            // The reflected method gets -1 as its argument; a missing method or any exception
-            // reads as no open slot.
-            try { return OpenSlotMethod != null ? (int)OpenSlotMethod.Invoke(inv, new object[] { -1 }) : -1; }
+            // The reflected method is the player's hand's, and gets -1 as its argument; a missing
+            // method or hand, or any exception, reads as no open slot.
+            try { return OpenSlotMethod != null ? (int)OpenSlotMethod.Invoke(inv.GetComponentInChildren<PlayerHand>(), new object[] { -1 }) : -1; }
             catch { return -1; }
         }
 

@@ -49,7 +49,7 @@ public partial class Weapons : MonoBehaviour {
     int _nextShark = 1;
     readonly Dictionary<Creature, float> _wet = new Dictionary<Creature, float>();
     readonly List<Renderer> _hidden = new List<Renderer>();
-    readonly Dictionary<Gear, (float, float, float, int, bool)> _mine = new Dictionary<Gear, (float, float, float, int, bool)>();
+    readonly Dictionary<Gear, (float HeatN, float Until, float Cool, int Ammo, bool Infinite)> _mine = new Dictionary<Gear, (float HeatN, float Until, float Cool, int Ammo, bool Infinite)>();
     float _reloadAt = -1f;
     float _hudShownAt = -10f;
     readonly Dictionary<int, BeamView> _beams = new Dictionary<int, BeamView>();
@@ -133,7 +133,7 @@ public partial class Weapons : MonoBehaviour {
         // The spin-up time is 2 s minus the trait bonus for the local player's Gatling mod,
         // never below 0.15 s. With no vault the mod is 0. Example: a bonus of 0.5 gives 1.5 s, so
         // _mySpin rises by dt/1.5 each frame.
-        float time = Mathf.Max(0.15f, 2f - WeaponMods.TraitAdd(Gear.Gatling, vault != null ? vault.ModOf(Loot.MyKey, Gear.Gatling) : 0));
+        float time = Mathf.Max(0.15f, 2f - WeaponMods.TraitAdd(Gear.Gatling, vault != null ? vault.ModOf(Loot.MyKey, Gear.Gatling, 2) : 0));
         // Winding down from full always takes 1.5 s, whatever the spin-up time.
         _mySpin = firing ? Mathf.Min(1f, _mySpin + dt / time) : Mathf.Max(0f, _mySpin - dt / 1.5f);
         foreach (var p in PlayerManager.Players) {
@@ -266,9 +266,9 @@ public partial class Weapons : MonoBehaviour {
         _netView = new GameObject("FortressNetView");
         UnityEngine.Object.DontDestroyOnLoad(_netView);
         // HandNet with the ring up so it reads as a flat hoop in the right hand.
-        Models.Attach("HandNet", _netView.transform, new Vector3(0.05f, 0.05f, 0.8f), new Vector3(0, 0, 0.4f), hell: false);
+        Models.Attach("HandNet", _netView.transform, new Vector3(0.05f, 0.05f, 0.8f), new Vector3(0, 0, 0.4f), shadows: false);
         // The bag is created first and later moved under the pivot.
-        var bag = Models.Attach("HandNetBag", _netView.transform, new Vector3(0.4f, 0.4f, 0.35f), new Vector3(0, -0.3f, 0.9f), hell: false);
+        var bag = Models.Attach("HandNetBag", _netView.transform, new Vector3(0.4f, 0.4f, 0.35f), new Vector3(0, -0.3f, 0.9f), shadows: false);
         // The bag hangs below the hoop: a pivot on the rim frame with the bag under it, rotated so it
         // hangs along NetHang.
         _bag = new GameObject("Bag").transform;
@@ -307,7 +307,7 @@ public partial class Weapons : MonoBehaviour {
         } else if (mf && mf.sharedMesh && mf.GetComponent<MeshRenderer>())
             Mount(go, mf.sharedMesh, mf.GetComponent<MeshRenderer>().sharedMaterials);
         else
-            Models.Attach("NetFish", go.transform, new Vector3(0.06f, 0.05f, 0.2f), default, hell: false);
+            Models.Attach("NetFish", go.transform, new Vector3(0.06f, 0.05f, 0.2f), default, shadows: false);
         // Spread along the hoop's radius (golden-angle steps so no two lie together).
         int k = _catch.Count; float ang = k * 137.5f * Mathf.Deg2Rad, rad = 0.02f + 0.01f * k;
         // Example: at k = 3 the angle is 412.5° (52.5° once wrapped), the radius 0.05 and the

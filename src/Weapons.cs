@@ -61,7 +61,7 @@ public partial class Weapons : MonoBehaviour
 
     public const float LaserRange = 30f, LaserRadius = 0.8f, LaserRampSeconds = 2f, LaserMaxRamp = 3f,
         OverheatLock = 2f, HeatCoolPerSecond = 0.35f;
-    public static readonly float[] LaserHeatSeconds;
+    public static readonly float[] LaserHeatSeconds = { 4.5f, 5.5f, 6.5f, 8f };
     public const float GasRange = 24f, GasRadius = 3f, GasLife = 6f, PoisonLinger = 4f, LobFlight = 0.6f;
     /// <summary>
     /// Envenom caps the stack count here however many stacks a single call adds.
@@ -75,7 +75,7 @@ public partial class Weapons : MonoBehaviour
         BoomerangSlow = 0.4f, WetSeconds = 5f, WetMult = 1.5f, SharkLeap = 0.55f;
     public const int BeamTop = 20;
 
-    public static readonly float[] SharkLife;
+    public static readonly float[] SharkLife = { WaterRange, 17f, BubblePop, 25f };
     public const float SharkSpeed = 7f, SharkBiteEvery = 1.2f, SharkReach = 2.6f, SharkSight = 14f, SeaRing = 27.5f;
     public const float ShotRange = 25f, ShotRadius = 0.8f, LobRadius = 1.2f;
     public const float WhirlRange = 24f, WhirlRadius = 6f, WhirlDps = 5f, WhirlBurst = 40f;
@@ -83,9 +83,9 @@ public partial class Weapons : MonoBehaviour
     public const float NetRange = 24f, NetRadius = 3.5f, NetDamage = 8f, NettedMult = 1.3f;
     public const float JellyRange = 24f, JellyRadius = 3f, JellyLife = 6f, JellySlow = 0.35f, JellyHover = 1.3f;
     public const float WaterRange = 15f, WaterRadius = 1.3f, WaterHurt = 0.6f, WaterPushMax = 25f;
-    public static readonly float[] WaterTankSeconds;
+    public static readonly float[] WaterTankSeconds = { 3.5f, 4f, 4.5f, 5.5f };
     public const float PufferRange = 24f, PufferRadius = 3.5f, PufferFuse = 1.2f;
-    public static readonly int[] StarCount;
+    public static readonly int[] StarCount = { 3, 3, 4, 5 };
     public const float StarRange = 25f, StarSpread = 9f;
     public const float ClawRange = 12f, ClawAim = 1.1f, ClawClose = 3.5f, ClawCone = 60f, ClawSpeed = 60f,
         ClawMiss = 0.5f, ClawThrow = 8f, ClawFlight = 0.5f, ClawSplash = 2.5f;
@@ -98,7 +98,7 @@ public partial class Weapons : MonoBehaviour
     private float _nextHalfSecond;
     private float _nextSharkSend;
     private bool _wasActive;
-    private static readonly AccessTools.FieldRef<CreatureManager, List<Creature>> Wild;
+    private static readonly AccessTools.FieldRef<CreatureManager, List<Creature>> Wild = AccessTools.FieldRefAccess<CreatureManager, List<Creature>>("_aliveCreatures");
     private static readonly List<Creature> _targets = new();
     private static readonly HashSet<Creature> _targetSeen = new();
     private static float _nextTargets;
@@ -136,12 +136,12 @@ public partial class Weapons : MonoBehaviour
     private float _nextBeamSound;
     private float _nextWake;
     public const float RainbowHeat = 5f;
-    private static readonly Color[] HeatStops;
+    private static readonly Color[] HeatStops = { new(1f, 0.22f, 0.18f), new(0.3f, 1f, 0.35f), new(0.3f, BoomerangLeg, 1f), new(0.75f, 0.35f, 1f), Color.white };
     public const int BeamStreaks = 3;
     public const float StreakSpeed = 160f, StreakLength = 3f;
     public const int RainbowBands = 12;
-    private static readonly string[] BeamSparks;
-    private static readonly string[] HotBeamSparks;
+    private static readonly string[] BeamSparks = { "Red", "Green", "Blue", "Violet" };
+    private static readonly string[] HotBeamSparks = { "Red", "Orange", "Gold", "Green", "Cyan" };
     private float _nextStarSound;
     private float _nextSpraySound;
     public const int WaterJetDrops = 10;
@@ -159,8 +159,8 @@ public partial class Weapons : MonoBehaviour
     private float _swing;
     private float _nextSwing;
     private const int MaxShownFish = 12;
-    private static readonly Vector3 NetHoop;
-    private static readonly Vector3 NetHang;
+    private static readonly Vector3 NetHoop = new(0f, -0.12f, 0.962f);
+    private static readonly Vector3 NetHang = new Vector3(0f, -0.954f, -0.301f).normalized;
 
     private static bool HoldsAbsorber(Player p) => p && WeaponItems.Held(p, out var g, out _) && g == Gear.Absorber;
 

@@ -20,7 +20,7 @@ namespace Fortress.Tests
             var patched = Harmony.GetAllPatchedMethods().ToList();
             Assert.Contains(AccessTools.Method(typeof(PlayerKillScore), nameof(PlayerKillScore.AddKillScore)), patched);
             Assert.Contains(AccessTools.Method(typeof(Weapon), nameof(Weapon.Shoot)), patched);
-            Assert.True(Siege.Instance && Loot.Instance && BuildSystem.Instance && FortressIsland.Instance && Weapons.Instance && VaultUI.Instance && AutoTest.Instance);
+            Assert.True(Siege.Instance && Loot.Instance && BuildSystem.Instance && FortressIsland.Instance && Weapons.Instance && VaultUI.Instance && Object.FindObjectOfType<AutoTest>());
             Assert.Equal(0, Host.Exceptions);
         }
 

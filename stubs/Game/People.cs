@@ -252,10 +252,33 @@ public class PlayerHolding : MonoBehaviour {
   void Update() {
     if (!HeldItem) HeldItem = null;
     if (UninitializedHeldItem && Time.frameCount > _heldFrame) UninitializedHeldItem = null;
-    if (!_p.IsLocal || _p.BlockInputs || _p.Dying.IsDead || Mouse.current == null) return;
-    if (Mouse.current.leftButton.wasPressedThisFrame) PrimaryInput();
+    if (!_p.IsLocal || _p.BlockInputs || _p.Dying.IsDead || Mouse.current == null) { Look(null); return; }
+    LookAndInteract();
+    if (Mouse.current.leftButton.isPressed) PrimaryInput();
     if (Mouse.current.rightButton.isPressed) SecondaryInput();
     if (Keyboard.current != null && Keyboard.current.gKey.wasPressedThisFrame && HeldItem) Drop();
+  }
+
+  // What the player looks at within reach: an Interactable is hovered and E interacts with it; E picks up a loose item.
+  Interactable _looked;
+  void Look(Interactable i) {
+    if (_looked == i) return;
+    if (_looked) _looked.UnHover();
+    _looked = i;
+    if (i) i.Hover();
+  }
+
+  void LookAndInteract() {
+    Interactable target = null; Item loose = null;
+    if (_p.Camera && Physics.Raycast(_p.Camera.CamTransform.position, _p.Camera.CamTransform.forward, out var hit, 3.5f)) {
+      target = hit.collider.GetComponentInParent<Interactable>();
+      loose = hit.collider.GetComponentInParent<Item>();
+      if (loose && (loose == HeldItem || PlayerInventory.OwnerOf(loose) || loose is Creature c && !c.IsDead)) loose = null;
+    }
+    Look(target);
+    if (Keyboard.current == null || !Keyboard.current.eKey.wasPressedThisFrame) return;
+    if (target) target.Interact(_p);
+    else if (loose) loose.PickUp(_p, true, true);
   }
 
   void LateUpdate() {

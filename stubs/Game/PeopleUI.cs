@@ -197,6 +197,7 @@ public class RadarUI : MonoBehaviour {
     if (!img || !me) return;
     var d = pos - me.Transform.position;
     var flat = new Vector2(d.x, d.z) / MetersPerPixel;
+    img.color = new Color(img.color.r, img.color.g, img.color.b, flat.magnitude > Radius ? 0.5f : 1f);
     if (flat.magnitude > Radius) flat = flat.normalized * Radius;
     ((RectTransform)img.transform).anchoredPosition = flat;
     img.enabled = true;

@@ -362,11 +362,13 @@ public class BossManager : MonoBehaviour
         Boss = boss;
         BossMaxHp = boss._hp.Value;
         _since = Time.time;
+        PlayerUI.ToggleBossUI(true);
     }
 
     void Update()
     {
         if (Boss && Boss.BossTimeInSeconds > 0f && Time.time - _since > Boss.BossTimeInSeconds) Boss.DestroyItem();
+        if (!Boss && PlayerUI.BossUIShown) PlayerUI.ToggleBossUI(false);
     }
 }
 
