@@ -82,7 +82,7 @@ namespace BranoVo
             BuildSystem.BuildKey = Config.Bind("Keys", "Build", Key.G, "Enters and leaves build mode.");
             Weapons.NetKey = Config.Bind("Keys", "Net", Key.F, "Draws and holsters the fish net.");
             Unstuck.UnstuckKey = Config.Bind("Keys", "Unstuck", Key.O, "Hold to be moved to a free dry spot.");
-            _readyKey = Config.Bind("Keys", "Ready", Key.Enter, "Host: starts the next wave now.");
+            _readyKey = Config.Bind("Keys", "Ready", Key.N, "Host: starts the next wave now.");
             _toggleKey = Config.Bind("Keys", "Round", Key.F9, "Test key: starts or ends a round.");
             _menuKey = Config.Bind("Keys", "CheatMenu", Key.Backquote, "Opens the cheat menu (test keys on).");
             Markers.Show = Config.Bind("Display", "TeamMarkers", true, "Markers over teammates.");

@@ -16,6 +16,8 @@ namespace Fortress.Tests
     public static class Boot
     {
         public static string Root;
+        /// A scenario for AutoTest: written as fortress-autotest.txt before the next boot.
+        public static string AutoTestScenario;
 
         /// Starts everything anew; `config` lines (section, key, value) are written to the plug-in's .cfg first.
         public static Player Game(params (string section, string key, string value)[] config)
@@ -31,6 +33,22 @@ namespace Fortress.Tests
                 foreach (var c in config) cfg += $"[{c.section}]\n{c.key} = {c.value}\n\n";
                 File.WriteAllText(Path.Combine(Paths.ConfigPath, FortressPlugin.GUID + ".cfg"), cfg);
             }
+            return Start();
+        }
+
+        /// The game and the plug-in start again on the same BepInEx folder and save, as after a crash.
+        public static Player Restart()
+        {
+            Host.Reset();
+            Paths.SetRoot(Root);
+            SaveSystem.Dir = Path.Combine(Root, "..", "game-saves");
+            return Start();
+        }
+
+        static Player Start()
+        {
+            if (AutoTestScenario != null) File.WriteAllText(Path.Combine(Root, "fortress-autotest.txt"), AutoTestScenario);
+            AutoTestScenario = null;
             GameHost.Menu();
             Chainloader.Load(typeof(FortressPlugin));
             var me = GameHost.Start("Test");

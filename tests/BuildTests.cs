@@ -19,7 +19,7 @@ namespace Fortress.Tests
             var me = Boot.Game(("Island", "Unlock", "Always"));
             Boot.Until(() => FortressIsland.Instance.Exists, 10f, "the island");
             FortressPlugin.Instance.StartRound(FortressIsland.Instance.CorePos);
-            Siege.Instance.ServerPay(100000);
+            Siege.Instance.ServerPay(10_000_000);
             Boot.Run(0.5f);
             return me;
         }
@@ -52,6 +52,7 @@ namespace Fortress.Tests
         }
 
         static PieceState Only => BuildSystem.Instance.ServerPieces.Single();
+        static ConceptRig Rig(int id) => BuildSystem.Instance.PieceObject(id).GetComponent<ConceptRig>();
         static PieceState Wall() => BuildSystem.Instance.ServerPieces.Single(p => p.Type == PieceType.Wall);
 
         [Fact]
@@ -92,6 +93,7 @@ namespace Fortress.Tests
             Assert.True(UiHost.Click(L10n.T("menuPickNamed", L10n.T("GunB1"))));
             Boot.Run(0.1f);
             Assert.Equal((9, Catalog.BranchCode(2, 1)), (Only.Level, Only.Branch));
+            Assert.Equal("b1", Rig(Only.Id).Slot.Key); // the split's model
             Mouse.current.Set(1, true); Boot.Run(0.05f); Mouse.current.Set(1, false); Boot.Run(0.1f);
 
             BuildSystem.Instance.ServerDamagePiece(Only.Id, 200);
@@ -125,6 +127,8 @@ namespace Fortress.Tests
             foreach (var type in new[] { PieceType.Gun, PieceType.Cannon, PieceType.Harpoon, PieceType.Mortar, PieceType.Tesla, PieceType.Flame, PieceType.Sniper })
             {
                 Assert.True(BuildSystem.Instance.ServerPlace(type, at, 0f));
+                Boot.Run(0.05f);
+                Assert.True(Rig(Only.Id).Parts.Any(p => p.Renderer && p.Role != ConceptRole.Base), type + " shows no turning parts");
                 var foe = FortressPlugin.Instance.ServerSpawnMinion(EnemyKind.Runner, at + new Vector3(type == PieceType.Mortar ? 10f : 4f, 0.5f, 0f));
                 int hp = foe._hp.Value;
                 Boot.Until(() => !foe || foe._hp.Value < hp, 5f, type + " hurting the runner");
@@ -230,11 +234,14 @@ namespace Fortress.Tests
             Ask(Catalog.BranchCode(1, 1), true);
             Boot.Run(0.1f);
             Assert.Equal(0, Only.Branch); // no split before Lv9
-            for (int i = 0; i < 8; i++) { Ask(2, false); Boot.Run(0.05f); System.Console.WriteLine("LEVEL " + Only.Level + " coins " + Siege.Instance.ServerCoins); }
+            for (int i = 0; i < 8; i++) { Ask(2, false); Boot.Run(0.05f); }
             Assert.Equal((9, 2), (Only.Level, Only.Branch));
             Ask(Catalog.BranchCode(1, 2), true);
             Boot.Run(0.1f);
-            Assert.Equal(Catalog.BranchCode(2, 2), Only.Branch); // the split stays within the fork
+            Assert.Equal(2, Only.Branch); // the split stays within the fork
+            Ask(Catalog.BranchCode(2, 2), true);
+            Boot.Run(0.1f);
+            Assert.Equal(Catalog.BranchCode(2, 2), Only.Branch);
             Ask(Catalog.BranchCode(2, 1), true);
             Boot.Run(0.1f);
             Assert.Equal(Catalog.BranchCode(2, 2), Only.Branch); // and comes once

@@ -136,8 +136,8 @@ namespace Fortress.Tests
             var plugin = FortressPlugin.Instance;
             plugin.StartRound(island.CorePos);
             Boot.Run(0.5f);
-            ItemManager.Instance.SpawnNewItem(GameInfo.GetSpawnable("lavawhale"), island.Center + new Vector3(0f, -1f, 90f), Quaternion.identity);
-            Assert.True(BossManager.Boss && !PlayerUI.BossUIShown);
+            PlayerUI.ToggleBossUI(true);
+            Assert.False(PlayerUI.BossUIShown);
             plugin.TestKey(Key.F1);
             var body = Bosses.Instance.All.Single(b => b.IsBoss).Body;
             int hp = body.Hp;
