@@ -55,5 +55,5 @@ public class Ladder : MonoBehaviour
         rig.linearVelocity = Vector3.zero;
     }
 
-    void OnDisable() { if (Climbing && Player.LocalPlayer) Let(Player.LocalPlayer); }
+    void OnDisable() { if (Climbing && Player.LocalPlayer) Let(Player.LocalPlayer); Climbing = false; }
 }

@@ -280,7 +280,7 @@ namespace Fortress.Tests
                 Boot.Run(10.5f);
             }
             finally { Console.SetOut(was); }
-            Assert.Contains("perf host: 60 fps", log.ToString());
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(log.ToString(), "perf host: 60 fps, worst frame 17 ms").Count);
         }
     }
 }

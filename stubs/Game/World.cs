@@ -776,6 +776,14 @@ public class InstanceManager : MonoBehaviour
     }
 
     static readonly Dictionary<string, InstanceType> _instanceTypeDic = new Dictionary<string, InstanceType>();
+
+    // The game's catalog of instanced plants; the stand-in's are a cylinder and a sphere.
+    internal static void Register(string name, PrimitiveType shape)
+    {
+        var go = GameObject.CreatePrimitive(shape);
+        _instanceTypeDic[name] = new InstanceType { Mesh = go.GetComponent<MeshFilter>().sharedMesh, Material = go.GetComponent<MeshRenderer>().sharedMaterial };
+        Object.Destroy(go);
+    }
 }
 
 public class AudioManager : MonoBehaviour

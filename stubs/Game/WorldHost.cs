@@ -30,6 +30,8 @@ public static class WorldHost
         root.AddComponent<MusicManager>();
 
         foreach (var c in Clips.Split(' ')) AudioManager.AddClip(c);
+        InstanceManager.Register("Palm", PrimitiveType.Cylinder);
+        InstanceManager.Register("Tree", PrimitiveType.Sphere);
         var s = Series.Split(' ');
         for (int i = 0; i < s.Length; i += 2)
             for (int n = 1; n <= int.Parse(s[i + 1]); n++) AudioManager.AddClip(s[i] + n);
