@@ -365,7 +365,7 @@ namespace BranoVo
 
         // --- belt fish ----------------------------------------------------------
         /// <summary>Five belt fish cost this much (through Siege.Money).</summary>
-        public const int BackupCost = 100, BackupCount = 5;
+        private const int BackupCost = 100, BackupCount = 5;
 
         private int BeltOf(Player who) => _belts.TryGetValue(Loot.KeyOf(who), out var n) ? n : 0;
 

@@ -251,6 +251,7 @@ namespace BranoVo
                 EndRound(false, true);
                 return;
             }
+            if (WaveNow % 5 == 0) Loot.Instance.ServerSpawnChest(WaveNow);
             Fx.Announce("clearedBanner", WaveNow);
             Say("cleared", WaveNow, bonus, (int)BuildSeconds, ReadyKeyName);
             RunSave.Save(WaveNow + 1);

@@ -27,11 +27,11 @@ public class Helpers : MonoBehaviour
     public static Helpers Instance;
 
     /// <summary>At most ten helpers: the first five villagers, the rest seagulls.</summary>
-    public const int MaxHelpers = 10, Villagers = 5, MaxLevel = 40;
+    const int MaxHelpers = 10, Villagers = 5, MaxLevel = 40;
     /// <summary>How long a knocked-out helper stays away before it is back from the stall.</summary>
-    public const int KoSeconds = 20;
+    const int KoSeconds = 20;
     /// <summary>The oven's bonus on the bodies helpers sell, in percent.</summary>
-    public const int OvenBonus = 50;
+    const int OvenBonus = 50;
 
     /// <summary>Helpers working on the server.</summary>
     public int DebugCount => _agents.Count;

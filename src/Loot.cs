@@ -1010,7 +1010,8 @@ namespace BranoVo
             int n = 0;
             foreach (var prize in prizes)
             {
-                if (GearCatalog.IsWeapon(prize.gear))
+                // A chest opened without a player (the round-end sweep) stores its weapons too.
+                if (GearCatalog.IsWeapon(prize.gear) && who)
                 {
                     var item = WeaponItems.ServerSpawn(prize.gear, prize.rarity,
                         chest.pos + Quaternion.Euler(0f, 90f * n++, 0f) * Vector3.forward * 0.8f + Vector3.up * 1.2f, 0);
@@ -1072,9 +1073,13 @@ namespace BranoVo
         }
 
         /// <summary>Collects everything still lying around: scales go to the vault,
-        /// drops are stored (or salvaged when the vault is full).</summary>
+        /// drops are stored (or salvaged when the vault is full), unopened chests open into it.</summary>
         public void ServerCollectAll()
         {
+            foreach (var id in _chests.Keys.ToList())
+            {
+                OpenChest(null, id);
+            }
             // The total is summed before picking, because ServerPickScales removes each pile.
             int total = _scales.Values.Sum(x => x.value);
             foreach (var id in _scales.Keys.ToList())
@@ -2047,7 +2052,6 @@ namespace BranoVo
                 // Nothing matched, so nothing was paid and the request counts as not done.
                 return false;
             }
-            RoundScaleIncome += scales;
             Siege.Instance.ServerPay(money);
             Fx.Send(FxKind.Sell, fort.VaultDoor, fort.VaultDoor, 0, money, 0, null);
             Fx.Announce("vaultSellAllDone", count);

@@ -310,7 +310,7 @@ public class StallMenu : MonoBehaviour
         Set(_backupDetail, L10n.T("stallBackupDetail", 5));
         Btn(_backupBtn, _backupBtnText, "$" + backupCost, _coins >= backupCost, new Color(0.55f, 0.38f, 0.16f));
 
-        HelperRow(0, L10n.T("helperHireTitleShort", vault.Helpers, 10), L10n.T("helperHireShort", 5));
+        HelperRow(0, L10n.T("helperHireTitleShort", vault.Helpers, 10), L10n.T("helperHireShort", 6));
         bool speedMaxed = vault.HelperSpeed >= 40;
         bool loadMaxed = vault.HelperLoad >= 40;
         // Below level 40 the detail shows the current value and the next level's value joined by

@@ -35,7 +35,7 @@ namespace BranoVo
             // Freeze it in place and turn its colliders off while the effect plays.
             if (item.Rig)
             {
-                item.Rig.velocity = Vector3.zero;
+                item.Rig.linearVelocity = Vector3.zero;
                 item.Rig.isKinematic = true;
             }
             foreach (var c in item.GetComponentsInChildren<UnityEngine.Collider>()) c.enabled = false;

@@ -84,8 +84,12 @@ namespace BranoVo
         // registered as an item and as a network prefab.
         public static bool TryRegister()
         {
-            if (Ready)
+            // Ready lasts while the game's tables still list ours: a GameInfo that wakes again brings fresh tables.
+            if (Ready && (Prefabs.Count == 0 || GameInfo.GetSpawnable(IdOf(Kinds[0], Rarity.Common)) is { } first
+                    && first == Prefab(Kinds[0], Rarity.Common)))
                 return true;
+            Prefabs.Clear();
+            Ready = false;
             // Needs the game's own prefabs: spawnables filled by GameInfo.Awake, network prefabs by NetworkManager.Awake.
             var pistol = GameInfo.GetSpawnable("pistol");
             var network = FishNet.InstanceFinder.NetworkManager;

@@ -458,7 +458,12 @@ public partial class Weapons : MonoBehaviour
                 }
                 StartCoroutine(After(0.8f, () =>
                 {
-                    foreach (var it in Within(at, 1.8f)) HitNumber(it, Hurt(it, hit, who));
+                    // The burst hits and then holds what it drew in for 1.5 s (a boss only slowed).
+                    foreach (var it in Within(at, 1.8f))
+                    {
+                        HitNumber(it, Hurt(it, hit, who));
+                        Siege.Instance.Slow(it, IsBoss(it) ? 0.5f : 1f, 1.5f);
+                    }
                 }));
                 break;
             }
@@ -495,7 +500,9 @@ public partial class Weapons : MonoBehaviour
                     var p = points[k];
                     StartCoroutine(After(0.35f + 0.12f * k, () =>
                     {
-                        foreach (var it in Within(p, 2.5f)) HitNumber(it, Hurt(it, hit, who));
+                        // Each bomb bursts where it lands and hits everything within 3 m.
+                        AbsFx("bomb", p, p, who);
+                        foreach (var it in Within(p, 3f)) HitNumber(it, Hurt(it, hit, who));
                     }));
                 }
                 break;
@@ -515,12 +522,16 @@ public partial class Weapons : MonoBehaviour
                 AbsFx("voxel", at, at + fwd, who, 400);
                 StartCoroutine(After(0.8f, () =>
                 {
-                    foreach (var it in Targets().Where(c =>
-                             {
-                                 var off = VecExt.Flat(c.transform.position - at);
-                                 return Mathf.Abs(Vector3.Dot(off, side)) <= 2f && Mathf.Abs(Vector3.Dot(off, fwd)) <= 2f;
-                             }).ToList())
-                        HitNumber(it, Hurt(it, hit, who));
+                    // The box is 8 m across, as drawn. A fish with less health than ten of these hits
+                    // is deleted outright (never a boss); the rest take the hit.
+                    var boxed = Targets().Where(c =>
+                    {
+                        var off = VecExt.Flat(c.transform.position - at);
+                        return Mathf.Abs(Vector3.Dot(off, side)) <= 4f && Mathf.Abs(Vector3.Dot(off, fwd)) <= 4f;
+                    }).ToList();
+                    var deleted = boxed.Where(c => !IsBoss(c) && c._hp.Value < hit * 10f).ToList();
+                    foreach (var it in boxed) HitNumber(it, Hurt(it, deleted.Contains(it) ? it._hp.Value : hit, who));
+                    if (deleted.Count > 0) AbsFx("voxelDelete", at, at + fwd, who, 400);
                 }));
                 break;
             }

@@ -684,5 +684,9 @@ public partial class Weapons : MonoBehaviour
 	{
 		// The static Drawn and NetOut read this instance; before Awake runs, they report false.
 		Instance = this;
+		// A fresh instance starts the shared target cache anew, so no list from an earlier game is kept.
+		_targets.Clear();
+		_nextTargets = 0f;
+		BossBoxes.Clear();
 	}
 }

@@ -440,6 +440,9 @@ public partial class Weapons : MonoBehaviour
                 if (a.ConnectionState == FishNet.Transporting.LocalConnectionState.Starting) ClearViews();
             }; // a fresh connect clears the old views
         }
+        // The item clones need the game's spawnables and the network's prefab list; when the GameInfo.Awake
+        // postfix comes before the latter, they are tried again here until they take.
+        if (!WeaponItems.Ready) WeaponItems.TryRegister();
         // Server ticks run only while a server is started, while the client tick runs every frame,
         // so a host runs both.
         if (InstanceFinder.IsServerStarted) ServerTick();

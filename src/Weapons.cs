@@ -104,7 +104,7 @@ public partial class Weapons : MonoBehaviour
     private static float _nextTargets;
     private static readonly Dictionary<Creature, (float, Bounds)> BossBoxes = new();
     private static readonly HashSet<Item> _blown = new();
-    private static float _itemForce;
+    private static float _itemForce = -1f;
     private static float _boatForce;
 
     private bool _drawn, _wasHolding, _handEmptied;

@@ -23,6 +23,12 @@ namespace Fortress.Tests
         public static Player Game(params (string section, string key, string value)[] config)
         {
             Host.Reset();
+            // A menu left open or a reveal left playing by the last test would block this one: the mod keeps those in
+            // statics, as nothing in a game ever destroys its components.
+            foreach (var t in typeof(FortressPlugin).Assembly.GetTypes())
+                foreach (var name in new[] { "IsOpen", "Playing" })
+                    t.GetProperty(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public)?.SetValue(null, false);
+            FortressIsland.ForceForTest = false;   // set by AutoTest
             ManualLogSource.Errors = 0;
             Root = Path.Combine(Path.GetTempPath(), "fortress-tests", Guid.NewGuid().ToString("N"), "BepInEx");
             Paths.SetRoot(Root);

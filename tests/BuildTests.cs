@@ -51,6 +51,14 @@ namespace Fortress.Tests
             Boot.Run(0.1f);
         }
 
+        static void Click(int button)
+        {
+            Mouse.current.Set(button, true);
+            Boot.Run(0.05f);
+            Mouse.current.Set(button, false);
+            Boot.Run(0.2f);
+        }
+
         static PieceState Only => BuildSystem.Instance.ServerPieces.Single();
         static ConceptRig Rig(int id) => BuildSystem.Instance.PieceObject(id).GetComponent<ConceptRig>();
         static PieceState Wall() => BuildSystem.Instance.ServerPieces.Single(p => p.Type == PieceType.Wall);
@@ -86,7 +94,7 @@ namespace Fortress.Tests
             Assert.True(UiHost.Click(L10n.T("menuPickNamed", L10n.T("GunB"))));
             Boot.Run(0.1f);
             Assert.Equal((3, 2), (Only.Level, Only.Branch));
-            Mouse.current.Set(1, true); Boot.Run(0.05f); Mouse.current.Set(1, false); Boot.Run(0.1f);
+            Click(1); // closes the menu
             for (int level = 3; level < 8; level++) Tap(Key.U);
             Assert.Equal(8, Only.Level);
             Tap(Key.U); // the second split opens the menu again
@@ -94,17 +102,23 @@ namespace Fortress.Tests
             Boot.Run(0.1f);
             Assert.Equal((9, Catalog.BranchCode(2, 1)), (Only.Level, Only.Branch));
             Assert.Equal("b1", Rig(Only.Id).Slot.Key); // the split's model
-            Mouse.current.Set(1, true); Boot.Run(0.05f); Mouse.current.Set(1, false); Boot.Run(0.1f);
+            Click(1); // closes the menu
 
             BuildSystem.Instance.ServerDamagePiece(Only.Id, 200);
             int coins = Siege.Instance.ServerCoins, hurt = Only.Hp;
             Tap(Key.J);
             Assert.Equal(Only.MaxHp, Only.Hp);
             Assert.Equal(coins - Catalog.RepairCost(hurt, Only.MaxHp), Siege.Instance.ServerCoins);
+            BuildSystem.Instance.ServerDamagePiece(Only.Id, 200);
+            Tap(Key.J, shift: true); // repair everything
+            Assert.Equal(Only.MaxHp, Only.Hp);
 
+            Tap(Key.E);
+            Assert.True(PieceMenu.IsOpen);
+            Click(1); // closes the menu
             Tap(Key.M);
             Stand(me, at - new Vector3(6f, 0f, 3f), 30f);
-            Mouse.current.Set(0, true); Boot.Run(0.05f); Mouse.current.Set(0, false); Boot.Run(0.2f);
+            Click(0); // puts it down there
             Assert.Equal(9, Only.Level);
             Assert.True(Vector3.Distance(Only.Pos, at) > 3f);
 
@@ -136,7 +150,7 @@ namespace Fortress.Tests
                 BuildSystem.Instance.ServerClearAll();
             }
 
-            // A wall in a bubble takes 30% less; a damaged wall by a mender gets its health back.
+            // A wall in a bubble takes 30% less; a damaged wall beside a mender gets its health back.
             Assert.True(BuildSystem.Instance.ServerPlace(PieceType.Bubble, at, 0f));
             Assert.True(BuildSystem.Instance.ServerPlace(PieceType.Wall, at + new Vector3(2f, 1.5f, 0f), 0f));
             int whole = Wall().Hp;
@@ -171,6 +185,24 @@ namespace Fortress.Tests
                 Boot.Until(() => Loot.Instance.Vault.Owned.Values.Sum() == owned + 1, 3f, "the drop picked up");
             }
             finally { Loot.NormalDrop = was; }
+            Assert.Equal(0, Host.Exceptions);
+        }
+
+        [Fact]
+        public void EOpensAChestAndTheRoundEndSweepsAnUnopenedOneIntoTheVault()
+        {
+            var me = Round();
+            var loot = Loot.Instance;
+            loot.ServerSpawnChest(5);
+            Boot.Run(0.2f);
+            Stand(me, loot.ServerChestPos.Value - new Vector3(0f, 0f, 2f), 25f);
+            Tap(Key.E);
+            Assert.Null(loot.ServerChestPos);
+            loot.ServerSpawnChest(5);
+            int owned = loot.Vault.Owned.Values.Sum();
+            FortressPlugin.Instance.DebugStopRound();
+            Assert.Null(loot.ServerChestPos);
+            Assert.True(loot.Vault.Owned.Values.Sum() >= owned + 2); // its two prizes (a game gun may come on top)
             Assert.Equal(0, Host.Exceptions);
         }
 
@@ -248,15 +280,25 @@ namespace Fortress.Tests
         }
 
         [Fact]
-        public void GuardTakesHitsFirstAndMendsStackStrongestFirst()
+        public void OverhealGuardsAFullPieceToItsCapTakesHitsFirstAndDrainsWithoutTheMender()
         {
-            var s = new PieceState { Type = PieceType.Gun, Hp = 280, MaxHp = 300 };
-            BuildSystem.Mend(ref s, 100, Catalog.GuardCap(s.MaxHp));
-            Assert.Equal((300, 75), (s.Hp, s.Guard)); // 80 over full, capped at a quarter of 300
-            BuildSystem.Hit(ref s, 100);
-            Assert.Equal((275, 0), (s.Hp, s.Guard));
-            BuildSystem.Mend(ref s, 50, 0);
-            Assert.Equal((300, 0), (s.Hp, s.Guard)); // no guard without an overheal mender
+            Round();
+            var b = BuildSystem.Instance;
+            var at = Spot(6f, 6f);
+            Assert.True(b.ServerPlace(PieceType.Mender, at, 0f));
+            int mender = Only.Id;
+            for (int i = 0; i < 8; i++) b.ServerUpgrade(mender, i == 7 ? Catalog.BranchCode(2, 1) : 2); // Lv9 Overheal
+            Assert.True(b.ServerPlace(PieceType.Wall, at + new Vector3(2f, 1.5f, 0f), 0f));
+            Boot.Run(12f);
+            var wall = Wall();
+            Assert.Equal((wall.MaxHp, Catalog.GuardCap(wall.MaxHp)), (wall.Hp, wall.Guard));
+            Assert.NotNull(b.PieceObject(wall.Id).transform.Find("GuardFilm"));
+            b.ServerDamagePiece(wall.Id, 30);
+            Assert.Equal((wall.MaxHp, wall.Guard - 30), (Wall().Hp, Wall().Guard));
+            b.ServerTakePiece(mender);
+            Boot.Run(1.5f);
+            Assert.True(Wall().Guard < wall.Guard - 30);
+            // Menders on one target stack strongest first: 100%, 60%, 36%.
             Assert.Equal(1f + 0.6f * 0.5f + 0.36f * 0.25f, Catalog.MendStack(new List<float> { 0.25f, 1f, 0.5f }), 4);
         }
 

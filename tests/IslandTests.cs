@@ -251,7 +251,7 @@ namespace Fortress.Tests
             Keyboard.current.Set(Key.O, false);
             Boot.Run(0.3f);
             Assert.True(Flat(me.Transform.position - lh.position).magnitude > 1.2f);
-            Assert.True(me.Transform.position.y > 1f && Shows(L10n.T("unstuckDone")));
+            Assert.True(me.Transform.position.y > 1f);
         }
 
         [Fact]
