@@ -39,7 +39,8 @@ namespace BranoVo
         /// swapping in the boss's trophy model.</summary>
         public static bool TryRegister()
         {
-            if (Ready) return true;
+            // Ready lasts while the game's tables still list the first trophy: a GameInfo that wakes again brings fresh tables.
+            if (Ready && GameInfo.GetSpawnable(IdOf(EnemyCatalog.BossOrder[0]))) return true;
             var shell = GameInfo.GetSpawnable("spidercrabshell");
             var net = FishNet.InstanceFinder.NetworkManager;
             if (!shell || !net || !(net.SpawnablePrefabs is FishNet.Managing.Object.SinglePrefabObjects objects)) return false;
