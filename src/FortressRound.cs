@@ -54,7 +54,7 @@ namespace BranoVo
         {
             PollKeys();
             if (!Running) return;
-            if (!InstanceFinder.IsServerStarted) { Running = false; return; }
+            if (!InstanceFinder.IsServerStarted) { Running = false; Say("notHost"); return; }
             ReapDead();
             Stats.TrackDowns();
             if (Siege.Instance.CoreDestroyed) { Say("coreDown"); Fx.Announce("coreDown"); EndRound(true, false); return; }
@@ -371,11 +371,34 @@ namespace BranoVo
             if (kb == null || ChatManager.IsTyping || Hud.ModalOpen) return;
             bool shift = kb[Key.LeftShift].isPressed || kb[Key.RightShift].isPressed;
             bool ctrl = kb[Key.LeftCtrl].isPressed || kb[Key.RightCtrl].isPressed || kb[Key.LeftAlt].isPressed;
-            if (InstanceFinder.IsServerStarted && kb[_readyKey.Value].wasPressedThisFrame) CallNext();
+            if (kb[_readyKey.Value].wasPressedThisFrame)
+            {
+                if (InstanceFinder.IsServerStarted) CallNext();
+                else if (Siege.Instance && Siege.Instance.View.Active) Hud.Banner(L10n.T("onlyHost"), 2f);
+            }
             bool on = TestKeysOn || (!InstanceFinder.IsServerStarted && Siege.Instance && Siege.Instance.View.TestKeys);
+            KeysPanel(on);
             if (!on) return;
             foreach (var k in new[] { Key.F1, Key.F2, Key.F3, Key.F4, Key.F5, Key.F6, Key.F7, Key.F8, Key.F10, Key.F11, ToggleKey })
                 if (kb[k].wasPressedThisFrame) TestKey(k, shift, ctrl);
+        }
+
+        GameObject _keysPanel;
+
+        /// <summary>The test keys' list in a corner while they are on, with a click that opens the cheat menu.</summary>
+        void KeysPanel(bool on)
+        {
+            if (on && !_keysPanel && Hud.Font)
+            {
+                var box = Hud.Box(Hud.Root, new Vector2(0f, 1f), new Vector2(16f, -120f), new Vector2(520f, 470f), Hud.Panel, 14f);
+                _keysPanel = box.gameObject;
+                Hud.Label(box.transform, L10n.T("testKeys"), 17f, new Vector2(0f, 1f), new Vector2(14f, -10f), new Vector2(492f, 420f), TMPro.TextAlignmentOptions.TopLeft);
+                var click = Hud.Box(box.transform, new Vector2(0f, 0f), new Vector2(14f, 8f), new Vector2(492f, 30f), Hud.Raised, 8f);
+                click.raycastTarget = true;
+                click.gameObject.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(() => CheatMenu.Instance.Toggle());
+                Hud.Label(click.transform, L10n.T("testKeysClick"), 16f, box: new Vector2(492f, 30f));
+            }
+            if (_keysPanel) _keysPanel.SetActive(on && !CheatMenu.IsOpen);
         }
 
         /// <summary>Runs one test key; a client's key goes to the host. F4 moves this player.</summary>

@@ -134,8 +134,12 @@ namespace Fortress.Tests
             int money = MoneyManager.Money;
             P.HostTestKey(new TestKeyRequest { Key = (int)Key.F5 });
             Assert.Equal(money, MoneyManager.Money);
+            Assert.DoesNotContain(UnityEngine.UI.UiHost.VisibleTexts(), t => t.StartsWith("Test keys"));
 
             OnIsland();
+            Assert.True(UnityEngine.UI.UiHost.Click("click here"));
+            Boot.Run(0.1f);
+            Assert.True(CheatMenu.IsOpen);
             money = MoneyManager.Money;
             NetworkHost.AddRemoteClient().Send(new TestKeyRequest { Key = (int)Key.F5, Shift = true });
             Boot.Run(0.2f);
