@@ -189,9 +189,7 @@ namespace BranoVo
             var prefab = GameInfo.GetSpawnable(BossLooks.BodyOf(kind));
             if (!prefab) return null;
             var c = SpawnBody(prefab, at, rot, hp);
-            Enemies.Instance.ServerTag(c, kind, false);
-            Alive.Add(c);
-            _kinds[c] = (kind, false);
+            Register(c, kind, false);
             return c;
         }
 
