@@ -20,9 +20,9 @@ namespace BranoVo
     public partial class FortressPlugin
     {
         public const float FirstBuildSeconds = 45f, BuildSeconds = 30f;
-        const float SpawnGap = 0.35f;
+        const float SpawnGap = 0.35f, ReadyHold = 1f;   // during a fight the ready key is held this long: a tap does nothing
 
-        float _buildUntil;
+        float _buildUntil, _readyHeld;
         int _cleared, _pendingBonus, _lastTestBoss = -1, _round;
         bool _practice, _spawning;
         readonly Dictionary<Creature, (EnemyKind kind, bool elite)> _kinds = new Dictionary<Creature, (EnemyKind, bool)>();
@@ -61,7 +61,8 @@ namespace BranoVo
             if (PlayerManager.Players.Count > 0 && PlayerManager.AlivePlayers.Count == 0) { Say("wipe"); Fx.Announce("wipe"); EndRound(false, false); return; }
             if (InBuildTime)
             {
-                if (!Frozen && Time.time >= _buildUntil) StartWave(WaveNow + 1);
+                if (Frozen) _buildUntil += Time.deltaTime;
+                else if (Time.time >= _buildUntil) StartWave(WaveNow + 1);
             }
             else if (!_spawning && Alive.Count == 0) WaveCleared();
             Siege.Instance.ServerProgress(WaveNow, Alive.Count, InBuildTime, InBuildTime ? Mathf.CeilToInt(_buildUntil - Time.time) : 0);
@@ -77,6 +78,7 @@ namespace BranoVo
             _cleared = 0; _pendingBonus = 0; _practice = false;
             Alive.Clear(); MaxHpOf.Clear(); _kinds.Clear();
             Frozen = false;
+            Bosses.GraceUsed = false;
             Stats.Reset();
             Siege.Instance.ServerStart(near);
             Loot.Instance.ServerNewRound();
@@ -127,7 +129,7 @@ namespace BranoVo
         IEnumerator SpawnWave(int wave, List<(EnemyKind kind, bool elite)> list, int round)
         {
             _spawning = true;
-            if (wave % 10 == 0) SpawnBoss(EnemyCatalog.BossFor(wave), wave);
+            if (wave % 10 == 0) yield return SpawnBoss(EnemyCatalog.BossFor(wave), wave, round);
             int gap = Random.Range(0, 3);
             foreach (var (kind, elite) in list)
             {
@@ -193,16 +195,19 @@ namespace BranoVo
             return c;
         }
 
-        Creature SpawnBoss(EnemyKind kind, int wave)
+        /// <summary>Sends the boss's entrance for its spawn point and spawns it there Reveal.BossSpawnAt(wave) seconds later.</summary>
+        IEnumerator SpawnBoss(EnemyKind kind, int wave, int round)
         {
             var core = Siege.Instance.CorePos;
             var at = EnemyCatalog.BodyOf(kind) == EnemyCatalog.Body.Land && FortressIsland.Instance && FortressIsland.Instance.WalkerSpawn(out var land)
                 ? land : FortressIsland.Instance ? FortressIsland.Instance.SeaSpawn() : core + Vector3.forward * 30f;
+            Fx.Send(FxKind.BossIntro, core, at, wave, (int)kind);
+            yield return new WaitForSeconds(Reveal.BossSpawnAt(wave));
+            if (!Running || round != _round) yield break;
             var toCore = (core - at).Flat();
             var c = ServerSpawnPuppet(kind, at, toCore.sqrMagnitude > 0.01f ? Quaternion.LookRotation(toCore) : Quaternion.identity,
                 Mathf.Max(1, Mathf.RoundToInt(EnemyCatalog.Of(kind).BaseHp * HpMultOf(wave))));
             if (c) Bosses.Instance.ServerAdd(c, kind, wave, 3f, at);
-            return c;
         }
 
         /// <summary>Handles every registered enemy whose health ran out since the last frame.</summary>
@@ -228,7 +233,7 @@ namespace BranoVo
             Siege.Instance.ServerAddCoins(Siege.Money(stats.Reward));
             Loot.Instance.ServerOnKill(c.transform.position, kind, elite, killer, WaveNow);
             Enemies.Instance.ServerForget(c);
-            if (!EnemyCatalog.IsPuppet(kind)) FortressNet.Instance.ServerAddCorpse(c, stats.Reward);
+            if (!EnemyCatalog.IsPuppet(kind)) FortressNet.Instance.ServerAddCorpse(c, Siege.Money(stats.Reward));
             if (kind == EnemyKind.Splitter)
                 for (int i = 0; i < 2; i++)
                     SpawnWalker(EnemyKind.Mini, false, c.transform.position + Quaternion.Euler(0f, 180f * i, 0f) * Vector3.forward * 0.8f);
@@ -245,14 +250,14 @@ namespace BranoVo
             {
                 Say("victory");
                 Fx.Announce("victoryBanner");
-                Loot.Instance.ServerWin(string.Join(", ", PlayerManager.Players.Where(p => p).Select(p => p.SteamName)));
+                if (!_practice) Loot.Instance.ServerWin(string.Join(", ", PlayerManager.Players.Where(p => p).Select(p => p.SteamName)));
                 EndRound(false, true);
                 return;
             }
             if (WaveNow % 5 == 0) Loot.Instance.ServerSpawnChest(WaveNow);
             Fx.Announce("clearedBanner", WaveNow);
             Say("cleared", WaveNow, bonus, (int)BuildSeconds, ReadyKeyName);
-            RunSave.Save(WaveNow + 1);
+            if (_practice) RunSave.Clear(); else RunSave.Save(WaveNow + 1);
             BeginBuild(WaveNow, BuildSeconds);
         }
 
@@ -314,9 +319,7 @@ namespace BranoVo
                 SoulLines = string.Join("\n", lines), Wins = loot.Vault.Wins.Count, SettleBase = settleBase,
                 SettleBonus = settleBonus, ScaleGain = loot.RoundScaleIncome, ScaleSpent = loot.RoundScaleSpent, Practice = _practice,
             };
-            Say("result", "", _cleared);
-            if (record) Say("newRecord");
-            if (_practice) Say("practice");
+            ChatManager.ChatMessage(L10n.T("result", L10n.T("prefix"), _cleared) + (record ? L10n.T("newRecord") : "") + (_practice ? L10n.T("practice") : ""));
             InstanceFinder.ServerManager.Broadcast(result);
             Fx.Send(FxKind.RoundEnd, Siege.Instance.CorePos, Siege.Instance.CorePos, 0, victory ? 1 : 0);
             RunSave.Clear();
@@ -369,11 +372,11 @@ namespace BranoVo
             if (kb == null || ChatManager.IsTyping || Hud.ModalOpen) return;
             bool shift = kb[Key.LeftShift].isPressed || kb[Key.RightShift].isPressed;
             bool ctrl = kb[Key.LeftCtrl].isPressed || kb[Key.RightCtrl].isPressed || kb[Key.LeftAlt].isPressed;
-            if (kb[_readyKey.Value].wasPressedThisFrame)
-            {
-                if (InstanceFinder.IsServerStarted) CallNext();
-                else if (Siege.Instance && Siege.Instance.View.Active) Hud.Banner(L10n.T("onlyHost"), 2f);
-            }
+            var ready = kb[_readyKey.Value];
+            float held = _readyHeld;
+            _readyHeld = ready.isPressed && !InBuildTime ? held + Time.deltaTime : 0f;
+            if (!InstanceFinder.IsServerStarted) { if (ready.wasPressedThisFrame && Siege.Instance && Siege.Instance.View.Active) Hud.Banner(L10n.T("onlyHost"), 2f); }
+            else if (InBuildTime ? ready.wasPressedThisFrame : held < ReadyHold && _readyHeld >= ReadyHold) CallNext();
             bool on = TestKeysOn || (!InstanceFinder.IsServerStarted && Siege.Instance && Siege.Instance.View.TestKeys);
             KeysPanel(on);
             if (!on) return;
@@ -404,7 +407,7 @@ namespace BranoVo
         {
             if (key == Key.F4) { BackToIsland(); return; }
             var r = new TestKeyRequest { Key = (int)key, Shift = shift, Ctrl = ctrl };
-            if (InstanceFinder.IsServerStarted) HostTestKey(r);
+            if (InstanceFinder.IsServerStarted) HostTestKey(r, true);
             else InstanceFinder.ClientManager.Broadcast(r);
         }
 
@@ -417,10 +420,10 @@ namespace BranoVo
             me.LocalTeleport(island.TrySafePlayerSpot(island.RespawnPos, out var spot) ? spot : island.RespawnPos, float.NaN, true);
         }
 
-        /// <summary>Host side of a test key. Does nothing while test keys are off.</summary>
-        public void HostTestKey(TestKeyRequest r)
+        /// <summary>Host side of a test key. Does nothing while test keys are off, unless it is the host's own key sent by a running AutoTest.</summary>
+        public void HostTestKey(TestKeyRequest r, bool own = false)
         {
-            if (!TestKeysOn || !InstanceFinder.IsServerStarted) return;
+            if (!(TestKeysOn || own && AutoTest.Running) || !InstanceFinder.IsServerStarted) return;
             var key = (Key)r.Key;
             if (key == ToggleKey)
             {
@@ -429,6 +432,7 @@ namespace BranoVo
                 else Hud.Banner(L10n.T("testNoIsland"), 3f);
                 return;
             }
+            if (Running) _practice = true;
             switch (key)
             {
                 case Key.F5:
@@ -457,14 +461,14 @@ namespace BranoVo
                     return;
             }
             if (!Running) { Hud.Banner(L10n.T("testNotRunning"), 2f); return; }
-            _practice = true;
             switch (key)
             {
                 case Key.F1:
                     int wave = r.Shift && _lastTestBoss > 0 ? _lastTestBoss : (Mathf.Max(WaveNow, _lastTestBoss) / 10 + 1) * 10;
                     _lastTestBoss = wave;
                     var kind = EnemyCatalog.BossFor(wave);
-                    if (SpawnBoss(kind, wave)) Say("testBoss", L10n.T("bossName" + kind), wave);
+                    StartCoroutine(SpawnBoss(kind, wave, _round));
+                    Say("testBoss", L10n.T("bossName" + kind), wave);
                     break;
                 case Key.F2:
                     foreach (var b in Bosses.Instance.All.Where(b => b.IsBoss).ToList())
@@ -480,7 +484,8 @@ namespace BranoVo
                     Say("testMended");
                     break;
                 case Key.F7:
-                    ClearEnemies();
+                    if (r.Ctrl) DebugSpawnHorde(200);
+                    else ClearEnemies();
                     break;
                 case Key.F8:
                     if (r.Ctrl) DebugJumpToWave((WaveNow / 10 + 1) * 10);

@@ -2167,11 +2167,15 @@ namespace BranoVo
 
         public int ServerClearDrops()
         {
-            // Counts and clears records only; weapon items lying on the ground stay.
+            // Counts and clears the records, and removes the loose items (weapons, dead bodies) lying on the island.
             int n = _drops.Count + _scales.Count + _chests.Count;
             _drops.Clear();
             _scales.Clear();
             _chests.Clear();
+            var fort = FortressIsland.Instance;
+            foreach (var item in ItemManager.Items.Values.ToList())
+                if (fort && item && item.IsSpawned && !item.IsDestroying && !item.Holder && !item.IsInInventory
+                    && (!item.Creature || item.Creature.IsDead) && fort.OnIsland(item.transform.position, 51f)) { item.DestroyItem(0, 255); n++; }
             Broadcast(new LootEvent { What = LootWhat.Cleared });
             return n;
         }

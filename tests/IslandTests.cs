@@ -139,6 +139,7 @@ namespace Fortress.Tests
             PlayerUI.ToggleBossUI(true);
             Assert.False(PlayerUI.BossUIShown);
             plugin.TestKey(Key.F1);
+            Boot.Until(() => Bosses.Instance.All.Any(b => b.IsBoss), 3f, "the boss after its entrance");
             var body = Bosses.Instance.All.Single(b => b.IsBoss).Body;
             int hp = body.Hp;
             Server.Instance.HitCreature(body, me, 50, Vector3.zero);

@@ -64,6 +64,7 @@ namespace Fortress.Tests
             ClearWave();
             Assert.Equal(1, P.WaveNow);
             Assert.True(MoneyManager.Money - money >= FortressPlugin.WaveBonus(1));
+            Assert.Equal(Siege.Money(EnemyCatalog.Of(EnemyKind.Runner).Reward), FortressNet.Instance.ServerTakeCorpse(FortressNet.Instance.ServerCorpses().First()));
             Assert.True(RunSave.Exists);
             Keyboard.current.Set(Key.N, true);
             Boot.Run(0.1f);
@@ -75,10 +76,13 @@ namespace Fortress.Tests
         public void EveryTenthWaveBringsItsBoss()
         {
             OnIsland();
+            Bosses.GraceUsed = true;   // by the last run's boss
             P.StartRound(FortressIsland.Instance.CorePos);
+            Assert.False(Bosses.GraceUsed);
             P.DebugJumpToWave(20);
             FightWave();
             Assert.Contains(Bosses.Instance.All, b => b.IsBoss && b.Kind == EnemyKind.Urchin);
+            Boot.Until(() => UnityEngine.UI.UiHost.VisibleTexts().Contains("『Sovereign of Ten Thousand Spikes』"), 5f, "the boss card");
             Assert.Equal(0, Host.Exceptions);
         }
 
@@ -107,24 +111,30 @@ namespace Fortress.Tests
             Assert.Equal(how == "victory" ? 100 : 2, r.Waves);
             Assert.Equal(FortressPlugin.SettleBonus(r.Waves), r.SettleBase);
             Assert.True(r.Practice);   // the jump is a test key
+            Assert.Equal(0, r.Wins);
             Assert.True(MoneyManager.Money - money >= r.SettleBase + r.SettleBonus);
             Assert.False(Siege.Instance.View.Active);
         }
 
         [Fact]
-        public void CheckpointedRunResumesAtItsWave()
+        public void CheckpointedRunResumesAtItsWaveButAPracticeRunLeavesNone()
         {
             OnIsland();
             P.StartRound(FortressIsland.Instance.CorePos);
-            P.DebugJumpToWave(4);
             FightWave();
             ClearWave();
-            Assert.Equal(4, P.WaveNow);
             Boot.Restart();
             Boot.Until(() => FortressIsland.Instance.Exists, 10f, "the island");
             P.StartRound(FortressIsland.Instance.CorePos);
-            Assert.Equal(4, P.WaveNow);
-            Assert.Contains(ChatManager.Messages, m => m.Contains("Saved run resumed: wave 5"));
+            Assert.Equal(1, P.WaveNow);
+            Assert.Contains(ChatManager.Messages, m => m.Contains("Saved run resumed: wave 2"));
+            P.DebugJumpToWave(4);
+            FightWave();
+            ClearWave();
+            Boot.Restart();
+            Boot.Until(() => FortressIsland.Instance.Exists, 10f, "the island");
+            P.StartRound(FortressIsland.Instance.CorePos);
+            Assert.Equal(0, P.WaveNow);
         }
 
         [Fact]
