@@ -65,6 +65,7 @@ public partial class AutoTest : MonoBehaviour
 		Player me = Player.LocalPlayer;
 		Vector3 center = island.Center;
 		me.LocalTeleport(center + FortressIsland.ReadyLocal + Vector3.up * 1.1f, 0f, true);
+		plugin.TestKey(UnityEngine.InputSystem.Key.F9, false, false);
 		yield return Until(() => plugin.Running, 15f, "round start");
 		yield return Until(() => plugin.InBuildTime, 5f, "build time");
 		plugin.DebugExtendBuild(900f);

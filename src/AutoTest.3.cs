@@ -55,6 +55,7 @@ namespace BranoVo
 
             ClearLooseWeapons();
             me.LocalTeleport(center + FortressIsland.ReadyLocal + Vector3.up * 0.5f, 0, true);
+            plugin.TestKey(Key.F9, false, false);
             yield return Until(() => plugin.Running && plugin.WaveNow == 0, 15f, "round start");
             yield return Until(() => plugin.InBuildTime, 5f, "build time");
             plugin.DebugExtendBuild(900f);
@@ -242,6 +243,7 @@ namespace BranoVo
             loot.DebugEquip(me, Gear.SharkArmor, Rarity.Epic);
 
             me.LocalTeleport(center + FortressIsland.ReadyLocal + Vector3.up * 0.5f, 0, true);
+            plugin.TestKey(Key.F9, false, false);
             yield return Until(() => plugin.Running && plugin.WaveNow == 0, 15f, "round start");
             yield return Until(() => plugin.InBuildTime, 5f, "build time");
             plugin.DebugExtendBuild(300f);

@@ -134,6 +134,7 @@ namespace BranoVo
             var player = Player.LocalPlayer;
             var centre = island.Center;
             player.LocalTeleport(centre + FortressIsland.ReadyLocal + Vector3.up * 0.5f, 0f, true);
+            plugin.TestKey(Key.F9, false, false);
             yield return Until(() => plugin.Running, 15f, "round start");
 
             Siege.Instance.ServerAddCoins(Siege.Money(2000));

@@ -254,7 +254,8 @@ public partial class AutoTest : MonoBehaviour {
     // ---- Scenario drivers ----
     private IEnumerator SiegeScenario() {
         FortressPlugin plugin = FortressPlugin.Instance;
-        plugin.StartRound(Player.LocalPlayer.Transform.position);
+        plugin.StartRound(FortressIsland.Instance.CorePos);
+        Siege.Instance.ServerAddCoins(Siege.Money(2000));
         yield return new WaitForSecondsRealtime(1f);
         Vector3 c = Siege.Instance.CorePos;
         Note($"round started, core at {c}");
