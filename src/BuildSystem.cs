@@ -740,7 +740,7 @@ namespace BranoVo {
             }
             bool safe = p.y + Cell > WaterManager.GetWaterHeight(p);
             bool space = !BlockedHere(p, t, _moveId); // a ghost may settle where its own piece stands
-            bool inRange = _moveId != 0 || Siege.Instance.ViewCoins >= Perks.MyCost(Catalog.BuildCost(t));
+            bool inRange = _moveId != 0 || Siege.Instance.ViewCoins >= Perks.MyCost(Catalog.BuildCost(t)) || Construction.Instance.SiteAt(p);
             bool onIsland = AllowedAt(p);
             bool allowed = _moveId != 0 || Loot.Instance.ClientVault.CanBuild(t);
             _blockReason = !allowed ? L10n.T("needBlueprint") : !Siege.Instance.ViewActive ? L10n.T("needRound") : !onIsland ? L10n.T("needIsland")

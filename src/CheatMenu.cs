@@ -62,8 +62,7 @@ namespace BranoVo
         {
             // An open panel is closed as soon as test keys become unavailable.
             if (!KeysOn) { if (IsOpen) Close(); return; }
-            // While chat is being typed, no keys are handled, so neither the menu key nor Escape
-            // fires.
+            // While chat is being typed, no keys are handled, so the menu key does not fire.
             if (ChatManager.IsTyping) return;
             var kb = Keyboard.current;
             if (kb == null) return;
@@ -71,7 +70,6 @@ namespace BranoVo
             // refresh because Open already refreshed.
             if (kb[P.MenuKey].wasPressedThisFrame) { Toggle(); return; }
             if (!IsOpen) return;
-            if (kb.escapeKey.wasPressedThisFrame) { Close(); return; }
             // Throttle: a refresh at t=10.0 sets the next one for 10.25, and frames before that do
             // nothing.
             if (Time.unscaledTime < _nextRefresh) return;

@@ -110,6 +110,9 @@ public class Construction : MonoBehaviour
         return best < 1.3f;
     }
 
+    /// <summary>A site, already paid for, stands at this spot.</summary>
+    public bool SiteAt(Vector3 pos) => _views.Values.Any(v => (v.S.Pos - pos).sqrMagnitude < 0.01f);
+
     public bool LocalWorking => Time.time - _lastLocalWork < WorkGap;
     public bool ClientOthersBuilding => _views.Values.Any(v => !LocalWorking || v.S.Id != _localSite);
 

@@ -256,6 +256,7 @@ namespace BranoVo
                 if (toC.sqrMagnitude < UseRadius * UseRadius && Vector3.Angle(flat, new Vector3(toC.x, 0f, toC.z)) < 60f) { ServerSell(p); return; }
             }
             var cap = CapOf(p.ObjectId);
+            var seen = new HashSet<Item>(); // a body scooped here is not taken again below as a loose fish
             foreach (var corpse in _corpses.Keys.Where(c => c && c.IsSpawned)
                 .Select(c => (corpse: c, rel: c.transform.position - pos))
                 .Where(x => x.rel.sqrMagnitude < 3.2f * 3.2f && Mathf.Abs(x.rel.y) < 2.5f
@@ -265,6 +266,7 @@ namespace BranoVo
                 if (mine.count >= cap) break;
                 var value = _corpses[corpse].value;
                 _corpses.Remove(corpse);
+                seen.Add(corpse);
                 mine.count++;
                 mine.value += value;
                 if (Perks.Legend(p, Gear.FishGloves)) { Siege.Instance.ServerAddCoins(Siege.Money(1)); Stats.Fished(p.ObjectId, Siege.Money(1)); Perks.Proc(Gear.FishGloves, pos); }
@@ -272,7 +274,6 @@ namespace BranoVo
                 StartCoroutine(Remove(corpse));
                 AutoTest.Count("net_scooped", 1);
             }
-            var seen = new HashSet<Item>();
             foreach (var col in Physics.OverlapSphere(pos + flat * 1.6f + Vector3.up * 0.6f, SwingReach, ~0, QueryTriggerInteraction.Ignore))
             {
                 if (mine.count >= cap) break;

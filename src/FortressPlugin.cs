@@ -92,6 +92,7 @@ namespace BranoVo
             _testKeys = Config.Bind("Test", "TestKeys", false, "Test keys F1-F11 and the cheat menu.");
             _verbose = Config.Bind("Test", "VerboseLogs", false, "A line of frame and object counts every ten seconds.");
             ClientSettings.Bind(Config);
+            ClientSettings.Add("setTeamMarkers", Markers.Show);
 
             if (!Harmony.HasAnyPatches(GUID)) new Harmony(GUID).PatchAll(typeof(FortressPlugin).Assembly);
 

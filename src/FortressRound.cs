@@ -366,7 +366,7 @@ namespace BranoVo
         void PollKeys()
         {
             var kb = Keyboard.current;
-            if (kb == null || ChatManager.IsTyping || Hud.ModalOpen) return;
+            if (kb == null || ChatManager.IsTyping || Hud.ModalOpen) { if (CheatMenu.IsOpen) KeysPanel(false); return; }
             bool shift = kb[Key.LeftShift].isPressed || kb[Key.RightShift].isPressed;
             bool ctrl = kb[Key.LeftCtrl].isPressed || kb[Key.RightCtrl].isPressed || kb[Key.LeftAlt].isPressed;
             if (kb[_readyKey.Value].wasPressedThisFrame)

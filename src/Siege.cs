@@ -446,7 +446,8 @@ namespace BranoVo
         public static void HurtPlayer(Player p, int dmg, Vector3 force)
         {
             if (!p || !Server.Instance) return;
-            dmg = Mathf.Max(1, Mathf.RoundToInt(dmg * (1f - Perks.Of(p, Gear.SharkArmor))));
+            dmg = Mathf.Max(1, Mathf.RoundToInt(dmg * (1f - Perks.Of(p, Gear.SharkArmor))
+                * (Loot.Instance && Loot.Instance.Vault != null ? Loot.Instance.Vault.HealthTakenMult : 1f)));
             Server.Instance.HitPlayer(p, dmg, force, p.Transform.position, 3);
             AutoTest.Count("player_hits", 1);
         }

@@ -90,6 +90,7 @@ internal static class EscClosesVault
         if (PieceMenu.IsOpen) PieceMenu.Instance.Close();
         if (StallMenu.IsOpen) StallMenu.Instance.Close();
         if (KeeperMenu.IsOpen) KeeperMenu.Instance.Close();
+        if (CheatMenu.IsOpen) CheatMenu.Instance.Close();
         return false;
     }
 }

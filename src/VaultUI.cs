@@ -129,8 +129,6 @@ public class VaultUI : MonoBehaviour
     void Update()
     {
         if (!IsOpen) return;
-        var kb = Keyboard.current;
-        if (kb != null && kb.escapeKey.wasPressedThisFrame) { Close(); return; }
         if (!NearDesk()) { Close(); return; }
         if (Cursor.lockState != CursorLockMode.None) PlayerCamera.ToggleMouse(true);
         var mouse = Mouse.current;

@@ -67,7 +67,8 @@ namespace Fortress.Tests
         public void BuildModeStartsASiteThatHoldingTheButtonBuildsForMoney()
         {
             var me = Round();
-            Stand(me, Spot(6f, 6f), 30f);
+            Stand(me, Spot(6.8f, 6f), 30f); // the aim off the cell's centre, beside the site that starts there
+            MoneyManager.Instance._money.Value = Catalog.BuildCost(PieceType.Gun) * 3 / 2; // short of a second one once paid
             int coins = Siege.Instance.ServerCoins;
             Tap(Key.G);
             for (int i = 0; i < 4; i++) Tap(Key.T);

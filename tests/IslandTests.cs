@@ -193,6 +193,10 @@ namespace Fortress.Tests
             Boot.Run(0.3f);
             Press(Key.Escape);
             Assert.False(KeeperMenu.IsOpen || PauseManager.IsPaused);
+
+            Assert.True(loot.ServerBuySoulUpgrade(8)); // character health: a tenth more effective HP
+            Siege.HurtPlayer(me, 22, Vector3.zero);
+            Assert.Equal(80, me.Vitals.Hp);
         }
 
         [Fact]
@@ -221,7 +225,7 @@ namespace Fortress.Tests
             PlayerCamera.ToggleMouse(false);
             Assert.Equal(CursorLockMode.None, Cursor.lockState);
             Assert.True(UiHost.Click(L10n.T("helpTabSettings")));
-            Assert.True(Shows(L10n.T("setReducedFx")));
+            Assert.True(Shows(L10n.T("setReducedFx")) && Shows(L10n.T("setTeamMarkers")));
             var before = ClientSettings.Rows.Select(r => r.On()).ToList();
             Assert.True(UiHost.Click(L10n.T("setOn")));
             Assert.Single(ClientSettings.Rows.Where((r, i) => r.On() != before[i]).Select(r => r.Key).Distinct());

@@ -136,14 +136,16 @@ namespace Fortress.Tests
             Assert.Equal(money, MoneyManager.Money);
             Assert.DoesNotContain(UnityEngine.UI.UiHost.VisibleTexts(), t => t.StartsWith("Test keys"));
 
-            OnIsland();
+            var me = OnIsland();
             Assert.True(UnityEngine.UI.UiHost.Click("click here"));
             Boot.Run(0.1f);
-            Assert.True(CheatMenu.IsOpen);
+            Assert.True(CheatMenu.IsOpen && me.BlockInputs);
             money = MoneyManager.Money;
             NetworkHost.AddRemoteClient().Send(new TestKeyRequest { Key = (int)Key.F5, Shift = true });
             Boot.Run(0.2f);
             Assert.Equal(money + Siege.Money(5_000_000), MoneyManager.Money);
+            Keyboard.current.Set(Key.Escape, true); Boot.Run(0.1f); Keyboard.current.Set(Key.Escape, false);
+            Assert.False(CheatMenu.IsOpen || PauseManager.IsPaused);
         }
 
         [Fact]

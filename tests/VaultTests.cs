@@ -71,6 +71,8 @@ namespace Fortress.Tests
             Assert.True(Shows(L10n.T("vaultRowFortressCount", 1, 4)));
             SaveManager.SaveServer(true);
             Assert.Contains("fort Gunpowder Rare 0", File.ReadAllLines(VaultFile));
+            Press(Key.Escape);
+            Assert.False(VaultUI.IsOpen || PauseManager.IsPaused);
         }
 
         [Fact]
@@ -151,6 +153,15 @@ namespace Fortress.Tests
             me.Vitals.Fullness = 5f;
             Boot.Until(() => me.Vitals.Fullness > 10f, 8f, "a belt fish eaten");
             Assert.Equal(4, FortressNet.Instance.ClientBackup);
+
+            // A body scooped by the net's swing fills one place at its corpse worth.
+            var body = (Creature)ItemManager.Instance.SpawnNewItem(GameInfo.GetSpawnable("runningfish"), me.Transform.position + me.Transform.forward * 1.5f, Quaternion.identity);
+            body.ServerKillOnSpawn();
+            FortressNet.Instance.ServerAddCorpse(body, 3);
+            Press(Key.Escape);
+            Press(Key.F);
+            Mouse.current.Set(0, true); Boot.Run(0.1f); Mouse.current.Set(0, false); Boot.Run(0.3f);
+            Assert.Equal((1, 3), (FortressNet.Instance.ClientNet.count, FortressNet.Instance.ClientNet.value));
         }
 
         // ------------------------------------------------------------------ the rules under them
