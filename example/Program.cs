@@ -14,6 +14,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BranoVo;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
@@ -72,11 +73,21 @@ static class Program
                 Mouse.current.SetPosition(c + new Vector2(F(w[1]) / s, -F(w[2]) / s));
                 Frames(0f);
                 break;
-            case "click": Console.WriteLine(UiHost.Click(line.Substring(6).Trim()) ? "(clicked)" : "(no such button)"); Frames(0.1f); break;
+            case "click":
+                string text = line.Substring(5).Trim(), kind = w.Length > 2 && (w[1] == "right" || w[1] == "double") ? w[1] : "left";
+                if (kind != "left") text = text.Substring(kind.Length).Trim();
+                Console.WriteLine(UiHost.Click(text, kind == "right" ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left, kind == "double") ? "(clicked)" : "(no such button)");
+                Frames(0.1f);
+                break;
+            case "drag":
+                var onto = line.IndexOf(" onto ", StringComparison.Ordinal);
+                Console.WriteLine(onto > 0 && UiHost.Drag(line.Substring(5, onto - 5).Trim(), line.Substring(onto + 6).Trim()) ? "(dropped)" : "(nothing to drag or drop there)");
+                Frames(0.1f);
+                break;
             case "screen": foreach (var t in UiHost.VisibleTexts()) Console.WriteLine("| " + t.Replace("\n", "\n| ")); break;
             case "where": Console.WriteLine($"at {p.transform.position}, money {MoneyManager.Money}"); break;
             case "quit": return false;
-            default: Console.WriteLine("? commands: wait S | press/hold/release KEY [shift] [ctrl] | mouse left|right [down|up|click] | goto X [Y] Z | aim YAW PITCH | click TEXT | screen | where | quit"); break;
+            default: Console.WriteLine("? commands: wait S | press/hold/release KEY [shift] [ctrl] | mouse left|right [down|up|click] | goto X [Y] Z | aim YAW PITCH | click [right|double] TEXT | drag TEXT onto TEXT | screen | where | quit"); break;
         }
         return true;
     }

@@ -250,6 +250,7 @@ namespace Fortress.Tests
             Boot.Run(1.7f);
             Keyboard.current.Set(Key.O, false);
             Boot.Run(0.3f);
+            Assert.True(Shows(L10n.T("unstuckDone")));   // the key moved the player, not only physics pushing them out of the core
             Assert.True(Flat(me.Transform.position - lh.position).magnitude > 1.2f);
             Assert.True(me.Transform.position.y > 1f);
         }

@@ -26,14 +26,14 @@ namespace Fortress.Tests
             return me;
         }
 
-        /// Stands in front of a keeper and talks to it, as E on it does.
+        /// Stands in front of a keeper, looking at it, and presses E.
         static void Talk(Player me, string role)
         {
             var keeper = FortressIsland.Instance.Keepers.Single(k => k.Role == role);
             var at = keeper.transform.position + keeper.transform.forward * 1.5f;
             me.LocalTeleport(at, Quaternion.LookRotation(keeper.transform.position - at).eulerAngles.y, true);
             Boot.Run(0.2f);
-            keeper.GetComponentInChildren<KeeperTalk>().Interact(me);
+            Press(Key.E);
             Boot.Run(0.3f);
         }
 

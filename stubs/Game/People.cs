@@ -260,6 +260,8 @@ public class PlayerHolding : MonoBehaviour {
   }
 
   // What the player looks at within reach: an Interactable is hovered and E interacts with it; E picks up a loose item.
+  // The look ray sees only Interactables on the Interactable layer and loose items, through everything else.
+  static readonly int InteractableLayer = LayerMask.NameToLayer("Interactable");
   Interactable _looked;
   void Look(Interactable i) {
     if (_looked == i) return;
@@ -270,10 +272,13 @@ public class PlayerHolding : MonoBehaviour {
 
   void LookAndInteract() {
     Interactable target = null; Item loose = null;
-    if (_p.Camera && Physics.Raycast(_p.Camera.CamTransform.position, _p.Camera.CamTransform.forward, out var hit, 3.5f)) {
-      target = hit.collider.GetComponentInParent<Interactable>();
+    var hits = _p.Camera ? Physics.RaycastAll(_p.Camera.CamTransform.position, _p.Camera.CamTransform.forward, 3.5f, ~0, QueryTriggerInteraction.Ignore) : new RaycastHit[0];
+    System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+    foreach (var hit in hits) {
+      target = hit.collider.gameObject.layer == InteractableLayer ? hit.collider.GetComponentInParent<Interactable>() : null;
       loose = hit.collider.GetComponentInParent<Item>();
       if (loose && (loose == HeldItem || PlayerInventory.OwnerOf(loose) || loose is Creature c && !c.IsDead)) loose = null;
+      if (target || loose) break;
     }
     Look(target);
     if (Keyboard.current == null || !Keyboard.current.eKey.wasPressedThisFrame) return;

@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 
 public enum ItemType { Misc, Fish, Weapon, Melee, Explosive, Valuable }
-public enum BossType { None, NotABoss = None, LavaWhale }
+public enum BossType { None, NotABoss = None, LavaWhale, Lobster, SeaUrchin, Anglerfish, Seahorse, Stonefish, Flyingfish, Squid, Voxelfish, Koifish, Footsnail }
 public enum DestroyReason : byte { Despawned = 0, Eaten = 3, WorldReset = 255 }
 public enum AudioDistance { Regular, Medium, Far, Boss, Near, Normal, Close, Short, Long, Item, World, Hundred, Kilometer, Self, Announce }
 
@@ -74,6 +74,7 @@ public class Item : NetworkBehaviour
     protected virtual void Awake()
     {
         Key = ++_nextKey;
+        _nextLevelCheck = Time.time + 2f;   // the first look comes after physics has pushed a new item out of what it started in
         float cook = _cookness.Value;
         _cookness = new SyncVar<float>();
         _cookness.Value = cook;
@@ -86,7 +87,7 @@ public class Item : NetworkBehaviour
         if (h) LastHolder = LastPlayer = h;
         else if (Time.time >= _nextLevelCheck && Rig && !Rig.isKinematic)
         {
-            _nextLevelCheck = Time.time + 2f;
+            _nextLevelCheck = Time.time + 2f;   // the first look comes after physics has pushed a new item out of what it started in
             DazedUtils.TryMoveItemFromUnderLevel(this);
         }
     }

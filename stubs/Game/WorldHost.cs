@@ -62,7 +62,7 @@ public static class WorldHost
         whale.BossTimeInSeconds = 600f;
         byte id = 30;
         foreach (var boss in "lobster seaurchin anglerfish seahorse stonefish flyingfish squid voxelfish koifish footsnail".Split(' '))
-            Beast<Fish>(boss, id++, 0, 500, 2.5f);
+            Beast<Fish>(boss, id++, 0, 500, 2.5f).BossType = System.Enum.Parse<BossType>(boss, true);
     }
 
     [System.Runtime.CompilerServices.ModuleInitializer]

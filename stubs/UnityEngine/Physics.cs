@@ -115,18 +115,35 @@ namespace UnityEngine {
     internal override void Added() => Physics._bodies.Add(this);
     internal override void Removed() => Physics._bodies.Remove(this);
 
-    // One fixed step: gravity into velocity, velocity into the pose; a body moving down stops on the first solid
-    // collider (or the ground plane) under the lowest point of its own colliders, and slides with friction there.
+    // One fixed step: a body whose middle is inside another solid collider (or under the ground plane) is first pushed
+    // out of it the shortest way, as PhysX depenetrates (a concave mesh is only its surface there, so it pushes nothing);
+    // then gravity into velocity, velocity into the pose; a body moving down stops on the first solid collider (or the
+    // ground plane) under the lowest point of its own colliders, and slides with friction there.
     internal void Integrate(float dt, List<Physics.Entry> world) {
       var v = velocity;
-      if (useGravity) v += Physics.gravity * dt;
       var p = transform.position;
+      var own = new HashSet<Collider>(GetComponentsInChildren<Collider>(true).Where(c => c.attachedRigidbody == this));
+      var solid = own.Where(c => c.enabled && !c.isTrigger && c.World().K != 0).Select(c => c.bounds).ToList();
+      if (solid.Count > 0) {
+        var b = solid[0];
+        foreach (var o in solid) b.Encapsulate(o);
+        var mid = b.center;
+        foreach (var e in world)
+          if (!e.c.isTrigger && !e.c._dead && e.c is not MeshCollider { convex: false } && !own.Contains(e.c)
+              && (e.s.K == 4 || mid.x >= e.min.x && mid.x <= e.max.x && mid.y >= e.min.y && mid.y <= e.max.y && mid.z >= e.min.z && mid.z <= e.max.z)
+              && Physics.Exit(e.s, mid, out var dir, out float depth)) {
+            var push = dir * (depth + Vector3.Dot(Physics.Abs(dir), b.extents));
+            mid += push; p += push;
+            v -= dir * Mathf.Min(0f, Vector3.Dot(v, dir));
+          }
+      }
+      if (useGravity) v += Physics.gravity * dt;
       var step = v * dt;
       if (step.y <= 0f) {
-        var own = new HashSet<Collider>(GetComponentsInChildren<Collider>(true).Where(c => c.attachedRigidbody == this));
         float bottom = float.PositiveInfinity;
         foreach (var c in own) if (c.enabled && !c.isTrigger && c.World() is { K: not 0 } s) bottom = Mathf.Min(bottom, Physics.BoundsOf(s).min.y);
         if (bottom == float.PositiveInfinity) bottom = p.y;
+        else bottom += p.y - transform.position.y;
         const float skin = 0.05f;
         if (Physics.Floor(world, own, new Vector3(p.x, bottom + skin, p.z), skin - step.y, out float y)) {
           step.y = y - bottom; v.y = 0f;
@@ -321,6 +338,36 @@ namespace UnityEngine {
         case 3: return Toward(Seg(p, s.A, s.B), s.Rad, p);
         default: return p.y <= GroundHeight ? p : new Vector3(p.x, GroundHeight, p.z);
       }
+    }
+    // For a point inside a solid shape: the way out that is shortest, and how deep the point lies along it.
+    internal static bool Exit(in Shape s, Vector3 p, out Vector3 dir, out float depth) {
+      dir = Vector3.up; depth = 0f;
+      switch (s.K) {
+        case 1: {
+          var l = Quaternion.Inverse(s.R) * (p - s.C);
+          int ax = -1;
+          for (int i = 0; i < 3; i++) {
+            float d = s.H[i] - Mathf.Abs(l[i]);
+            if (d < 0f) return false;
+            if (ax < 0 || d < depth) { ax = i; depth = d; }
+          }
+          var n = Vector3.zero; n[ax] = l[ax] < 0f ? -1f : 1f;
+          dir = s.R * n;
+          return true;
+        }
+        case 2: case 3: {
+          var c = s.K == 2 ? s.C : Seg(p, s.A, s.B);
+          var v = p - c;
+          if (v.sqrMagnitude >= s.Rad * s.Rad) return false;
+          // A point on a capsule's axis leaves it sideways.
+          if (v.sqrMagnitude > 1e-12f) dir = v.normalized;
+          else if (s.K == 3 && (s.B - s.A).sqrMagnitude > 1e-12f) dir = Vector3.Cross(s.B - s.A, Mathf.Abs((s.B - s.A).normalized.x) < 0.9f ? Vector3.right : Vector3.forward).normalized;
+          depth = s.Rad - v.magnitude;
+          return true;
+        }
+        case 4: depth = GroundHeight - p.y; return depth > 0f;
+      }
+      return false;
     }
     static Vector3 Toward(Vector3 c, float r, Vector3 p) { var v = p - c; return v.sqrMagnitude <= r * r ? p : c + v.normalized * r; }
     static Vector3 Seg(Vector3 p, Vector3 a, Vector3 b) {

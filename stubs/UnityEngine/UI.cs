@@ -95,20 +95,47 @@ namespace UnityEngine.UI {
       Object.FindObjectsOfType<TMP_Text>().Where(t => t.isActiveAndEnabled && t.color.a > 0f && Shown(t.transform))
         .Select(t => t.Plain).Where(s => s.Trim().Length > 0).ToList();
 
-    // Clicks the first shown, interactable Button (or Toggle) whose child TMP text equals the label, or else contains it
-    // (case-insensitive): its IPointerClickHandlers get a left click, and so the Button invokes onClick.
-    public static bool Click(string label) {
-      var all = Object.FindObjectsOfType<Selectable>()
-        .Where(b => b is Button or Toggle && b.isActiveAndEnabled && b.IsInteractable() && Shown(b.transform, true)).ToList();
-      var hit = all.FirstOrDefault(b => Labels(b).Any(s => s.Trim().Equals(label.Trim(), StringComparison.OrdinalIgnoreCase)))
-             ?? all.FirstOrDefault(b => Labels(b).Any(s => s.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0));
+    // Clicks what the shown text that equals the label, or else holds it (case-insensitive), lies on: the nearest object
+    // above the text with a pointer-click handler, as the EventSystem sends a click up from what the pointer is over (a
+    // Button or Toggle there must be interactable; a left click makes a Button invoke onClick). A left or right click,
+    // or a double click: two clicks, the second with clickCount 2.
+    public static bool Click(string label, PointerEventData.InputButton button = PointerEventData.InputButton.Left, bool twice = false) {
+      var hit = Under<IPointerClickHandler>(label);
       if (hit == null) return false;
-      var e = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1 };
-      foreach (var h in hit.GetComponents<IPointerClickHandler>()) h.OnPointerClick(e);
+      for (int n = 1; n <= (twice ? 2 : 1); n++) {
+        var e = new PointerEventData(EventSystem.current) { button = button, clickCount = n };
+        foreach (var h in hit.GetComponents<IPointerClickHandler>()) h.OnPointerClick(e);
+      }
       return true;
     }
 
-    static IEnumerable<string> Labels(Selectable b) => b.GetComponentsInChildren<TMP_Text>().Where(t => t.enabled).Select(t => t.Plain);
+    // A left drag from what one label lies on onto what another lies on, as the EventSystem runs it: begin drag and drag
+    // on the nearest drag handler above the first, drop on the nearest drop handler above the second, end drag on the first.
+    public static bool Drag(string label, string onto) {
+      GameObject from = Under<IDragHandler>(label), to = Under<IDropHandler>(onto);
+      if (from == null || to == null) return false;
+      var e = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+      foreach (var h in from.GetComponents<IBeginDragHandler>()) h.OnBeginDrag(e);
+      foreach (var h in from.GetComponents<IDragHandler>()) h.OnDrag(e);
+      foreach (var h in to.GetComponents<IDropHandler>()) h.OnDrop(e);
+      foreach (var h in from.GetComponents<IEndDragHandler>()) h.OnEndDrag(e);
+      return true;
+    }
+
+    // The nearest object (from the text up) with an enabled T handler, for the first shown text that equals the label or
+    // else holds it; a text whose nearest handler is a Button or Toggle that isn't interactable is passed over.
+    static GameObject Under<T>(string label) {
+      var texts = Object.FindObjectsOfType<TMP_Text>().Where(t => t.isActiveAndEnabled && Shown(t.transform, true)).ToList();
+      foreach (var exact in new[] { true, false })
+        foreach (var t in texts)
+          if (exact ? t.Plain.Trim().Equals(label.Trim(), StringComparison.OrdinalIgnoreCase) : t.Plain.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0)
+            for (var up = t.transform; up != null; up = up.parent)
+              if (up.GetComponents<T>().OfType<Behaviour>().Any(b => b.isActiveAndEnabled)) {
+                if (up.GetComponents<Selectable>().All(b => b.IsInteractable())) return up.gameObject;
+                break;
+              }
+      return null;
+    }
 
     static bool Shown(Transform t, bool raycast = false) {
       for (; t != null; t = t.parent) {
