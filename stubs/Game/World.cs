@@ -87,7 +87,7 @@ public class Item : NetworkBehaviour
         if (h) LastHolder = LastPlayer = h;
         else if (Time.time >= _nextLevelCheck && Rig && !Rig.isKinematic)
         {
-            _nextLevelCheck = Time.time + 2f;   // the first look comes after physics has pushed a new item out of what it started in
+            _nextLevelCheck = Time.time + 2f;
             DazedUtils.TryMoveItemFromUnderLevel(this);
         }
     }
