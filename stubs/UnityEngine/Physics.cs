@@ -116,7 +116,8 @@ namespace UnityEngine {
     internal override void Removed() => Physics._bodies.Remove(this);
 
     // One fixed step: a body whose middle is inside another solid collider (or under the ground plane) is first pushed
-    // out of it the shortest way, as PhysX depenetrates (a concave mesh is only its surface there, so it pushes nothing);
+    // out of it the shortest way, as PhysX depenetrates (a concave mesh is only its surface there, so it pushes nothing;
+    // another body counts where it stands now, so two bodies spawned in one spot part instead of moving off together);
     // then gravity into velocity, velocity into the pose; a body moving down stops on the first solid collider (or the
     // ground plane) under the lowest point of its own colliders, and slides with friction there.
     internal void Integrate(float dt, List<Physics.Entry> world) {
@@ -128,8 +129,9 @@ namespace UnityEngine {
         var b = solid[0];
         foreach (var o in solid) b.Encapsulate(o);
         var mid = b.center;
-        foreach (var e in world)
-          if (!e.c.isTrigger && !e.c._dead && e.c is not MeshCollider { convex: false } && !own.Contains(e.c)
+        foreach (var snap in world)
+          if ((snap.rb ? Physics.Now(snap) : snap) is var e
+              && !e.c.isTrigger && !e.c._dead && e.c is not MeshCollider { convex: false } && !own.Contains(e.c)
               && (e.s.K == 4 || mid.x >= e.min.x && mid.x <= e.max.x && mid.y >= e.min.y && mid.y <= e.max.y && mid.z >= e.min.z && mid.z <= e.max.z)
               && Physics.Exit(e.s, mid, out var dir, out float depth)) {
             var push = dir * (depth + Vector3.Dot(Physics.Abs(dir), b.extents));
@@ -393,6 +395,8 @@ namespace UnityEngine {
     }
 
     internal struct Entry { public Collider c; public Shape s; public Vector3 min, max; public Rigidbody rb; public bool stay; }
+    // A collider of a body as it stands now, after the bodies before it in this step have moved.
+    internal static Entry Now(Entry e) { e.s = e.c.World(); var b = BoundsOf(e.s); e.min = b.min; e.max = b.max; return e; }
 
     // A fixed step: bodies move, then every trigger that overlaps (by bounds) another collider, one of the two with a
     // rigidbody, gets OnTriggerStay on both sides.
