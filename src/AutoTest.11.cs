@@ -47,7 +47,7 @@ public partial class AutoTest : MonoBehaviour
 			yield return new WaitForSecondsRealtime(0.3f);
 		}
 
-		void Arm(Rarity rarity) => Equip(Gear.SharkWhistle, feet, rarity);
+		void Arm(Rarity rarity) => Weapons.Instance.DebugGive(me, rarity, feet);
 	}
 
 	/// <summary>

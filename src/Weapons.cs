@@ -226,6 +226,14 @@ public partial class Weapons : MonoBehaviour
         _nextSuck.Remove(who.ObjectId);
     }
 
+    /// <summary>Puts a shark whistle of this rarity, spawned at the spot, in the player's hands, ready to fire.</summary>
+    public void DebugGive(Player who, Rarity r, Vector3 at)
+    {
+        var item = WeaponItems.ServerSpawn(Gear.SharkWhistle, r, at);
+        if (item) item.PickUp(who, true, true);
+        DebugReady(who);
+    }
+
     /// <summary>
     /// Only ordinary weapon items are copyable; game guns and special gear fall through to the
     /// item-shot path instead.
