@@ -18,7 +18,7 @@ namespace BranoVo
             var plugin = FortressPlugin.Instance;
             var loot = Loot.Instance;
 
-            yield return Until(() => island != null, 30, "fortress island");
+            yield return Until(() => (island = FortressIsland.Instance) != null, 30, "fortress island");
 
             if (!PlayerManager.InGodMode)
                 PlayerManager.ToggleGodMode();
@@ -169,9 +169,10 @@ namespace BranoVo
         {
             var island = FortressIsland.Instance;
 
-            yield return Until(() => island != null, 30, "fortress island");
+            yield return Until(() => (island = FortressIsland.Instance) != null, 30, "fortress island");
 
-            PlayerManager.ToggleGodMode();
+            if (!PlayerManager.InGodMode)
+                PlayerManager.ToggleGodMode();
             IgnorePlayers = true;
             Tips.Show.Value = false;
             var me = Player.LocalPlayer;
