@@ -239,6 +239,8 @@ public partial class AutoTest : MonoBehaviour
 				if (autoTest._arg == "hook")
 				{
 					cjo.plugin.DebugStopRound();
+					cjp.Vault.Best = Mathf.Max(cjs, cjp.Vault.Best);
+					cjp.SaveVault();
 					return false;
 				}
 				ckf = GearCatalog.Rarities;
@@ -496,7 +498,10 @@ public partial class AutoTest : MonoBehaviour
 			case 1:
 			{
 				state = -1;
-				PlayerManager.ToggleGodMode();
+				if (!PlayerManager.InGodMode)
+				{
+					PlayerManager.ToggleGodMode();
+				}
 				IgnorePlayers = true;
 				Tips.Show.Value = false;
 				player = Player.LocalPlayer;
