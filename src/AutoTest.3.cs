@@ -39,6 +39,7 @@ namespace BranoVo
             var island = FortressIsland.Instance;
             var plugin = FortressPlugin.Instance;
             yield return Until(() => FortressIsland.Instance, 30f, "fortress island");
+            island = FortressIsland.Instance;
             PlayerManager.ToggleGodMode();
             IgnorePlayers = true;
             Tips.Show.Value = false;
@@ -185,6 +186,7 @@ namespace BranoVo
             var plugin = FortressPlugin.Instance;
             var loot = Loot.Instance;
             yield return Until(() => FortressIsland.Instance, 30f, "fortress island");
+            island = FortressIsland.Instance;
             loot.ServerWipeVaultForTest();
             Tips.Show.Value = false;
             PlayerManager.ToggleGodMode();
