@@ -18,6 +18,7 @@ namespace BranoVo
             FortressPlugin plugin = FortressPlugin.Instance;
             Loot loot = Loot.Instance;
             yield return Until(() => FortressIsland.Instance, 30f, "fortress island");
+            island = FortressIsland.Instance;
             if (!PlayerManager.InGodMode)
             {
                 PlayerManager.ToggleGodMode();
