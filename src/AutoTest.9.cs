@@ -15,6 +15,7 @@ public partial class AutoTest : MonoBehaviour
         FortressPlugin plugin = FortressPlugin.Instance;
         Loot loot = Loot.Instance;
         yield return Until(() => FortressIsland.Instance != null, 30, "fortress island");
+        island = FortressIsland.Instance;
         if (!PlayerManager.InGodMode) PlayerManager.ToggleGodMode();
         IgnorePlayers = true;
         Tips.Show.Value = false;
