@@ -133,6 +133,11 @@ public partial class AutoTest : MonoBehaviour {
             400f, "world + local player");
         // Extra settle time after loading, before the probe reads the world.
         yield return new WaitForSecondsRealtime(6f);
+        if (!Player.LocalPlayer || !Player.LocalPlayer.Transform || !Island.CurIsland) {
+            Note("world or local player not ready, ending test");
+            Finish();
+            yield break;
+        }
         Probe();
         FortressPlugin.Shot("test_spawn");
         yield return new WaitForSecondsRealtime(2f);
