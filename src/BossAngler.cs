@@ -523,7 +523,7 @@ namespace BranoVo
                     return Mathf.Sqrt(tip.y * tip.y + tip.z * tip.z);
                 }
 
-                at = at - _nodes[_jaw].At;
+                if (_jaw >= 0) at = at - _nodes[_jaw].At;
                 float clear = Clear((at + d * length).x, radius);
                 // Directions that already clear are returned unchanged.
                 if (Far(d) >= clear) return d;
