@@ -104,7 +104,7 @@ namespace BranoVo
             if (_steed || _rig || GetComponent<BossEye>()) return;
             int i = 0;
             foreach (HingeJoint joint in GetComponentsInChildren<HingeJoint>())
-                _swing.Add((joint.transform, joint.transform.localRotation, joint.axis, i * 0.8f, Kind == EnemyKind.Urchin ? 0f : 0.5f + 0.25f * i++));
+                _swing.Add((joint.transform, joint.transform.localRotation, joint.axis, i++ * 0.8f, Kind == EnemyKind.Urchin ? 0f : 0.25f + 0.25f * i));
             if (_swing.Count == 0)
             {
                 // no hinge joints: sway the bones named leg* instead, a quarter turn apart
@@ -282,12 +282,13 @@ namespace BranoVo
         {
             if (!_me) return;
             int hp = _me._hp.Value;
+            _hitSum *= Mathf.Exp(-2.8f * dt);
             // The first reading, or any rise or steady value, only updates the baseline and _top;
             // only a drop reacts.
             if (_hp == int.MinValue || hp >= _hp) { _hp = hp; _top = Mathf.Max(_top, hp); return; }
             // Accumulated damage halves in about 0.25 s, so only damage that arrives close
             // together adds up.
-            _hitSum = _hitSum * Mathf.Exp(-2.8f * dt) + (_hp - hp);  // small ticks add up before they decay
+            _hitSum += _hp - hp;  // small ticks add up before they decay
             _hp = hp;
             // Needs 0.15 s since the last reaction and at least 0.5% of top health (minimum 1);
             // with top 2000 that is 10 damage.
