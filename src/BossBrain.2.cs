@@ -155,8 +155,8 @@ namespace BranoVo
 
         IEnumerator Live()
         {
+            if (!_live) _liveAt = Time.time;
             _live = true;
-            _liveAt = Time.time;
             while (true)
             {
                 yield return Act();
@@ -640,7 +640,7 @@ namespace BranoVo
         protected void HitOnce(HashSet<int> done, HashSet<Player> hurt, Func<Vector3, bool> inside,
                                float pieceDmg, float playerDmg, float coreDmg, Vector3 from, float knock = 6f)
         {
-            foreach (var p in Pieces.Where(p => !done.Contains(p.Id) && inside(p.Pos)).ToList())
+            foreach (var p in Pieces.Where(p => pieceDmg > 0f && !done.Contains(p.Id) && inside(p.Pos)).ToList())
             {
                 done.Add(p.Id);
                 BuildSystem.Instance.ServerDamagePiece(p.Id, Scaled(pieceDmg));
@@ -652,7 +652,7 @@ namespace BranoVo
             }
             foreach (var p in Targets.ToList())
             {
-                if (!hurt.Contains(p) && inside(p.Transform.position))
+                if (playerDmg > 0f && !hurt.Contains(p) && inside(p.Transform.position))
                 {
                     hurt.Add(p);
                     var away = (p.Transform.position - from).Flat();
