@@ -233,8 +233,8 @@ public abstract class BossBrain
     /// </summary>
     private IEnumerator Live()
     {
+        if (!_live) _liveAt = Time.time;
         _live = true;
-        _liveAt = Time.time;
         while (true)
         {
             // The new mechanic plays once, followed by a prowl of one Breath, before normal moves
@@ -962,12 +962,12 @@ public abstract class BossBrain
     {
         // Piece ids and the hurt set carry across ticks, so a sweep damages each piece and player
         // once however many frames it covers them.
-        foreach (var p in Pieces.Where(p => !done.Contains(p.Id) && inside(p.Pos)).ToList()) { done.Add(p.Id); BuildSystem.Instance.ServerDamagePiece(p.Id, ScaledPiece(pieceDmg)); }
+        if (pieceDmg > 0) foreach (var p in Pieces.Where(p => !done.Contains(p.Id) && inside(p.Pos)).ToList()) { done.Add(p.Id); BuildSystem.Instance.ServerDamagePiece(p.Id, ScaledPiece(pieceDmg)); }
         // The core is hit once per sweep, marked by the id -1.
         if (coreDmg > 0 && !done.Contains(-1) && inside(Core)) { done.Add(-1); Siege.Instance.DamageCore(Scaled(coreDmg)); }
         foreach (var pl in Targets.ToList())
         {
-            if (hurt.Contains(pl) || !inside(pl.Transform.position)) continue;
+            if (playerDmg <= 0 || hurt.Contains(pl) || !inside(pl.Transform.position)) continue;
             hurt.Add(pl);
             var d = (pl.Transform.position - from).Flat();
             Siege.HurtPlayer(pl, Mathf.Min(80, Scaled(playerDmg)), (d.sqrMagnitude > 0.01f ? d.normalized : Vector3.forward) * knock + Vector3.up * knock * 0.5f);
