@@ -237,7 +237,7 @@ internal class Urchin : BossBrain
 		var rig = T.GetComponent<BossRig>();
 		// The ground offset is 2.68 times the rig top's scale and applies only when both BossRig
 		// and BossUrchin are present.
-		if (rig is null || !T.GetComponent<BossUrchin>()) return base.Stand(p);
+		if (!rig || !T.GetComponent<BossUrchin>()) return base.Stand(p);
 		return new Vector3(p.x, BossBrain.GroundY(p) + 2.68f * rig.Top.lossyScale.x, p.z);
 	}
 
@@ -401,6 +401,7 @@ internal class Urchin : BossBrain
 			Hit(p => inside(p) && (p - Pos).Flat().magnitude >= Radius * 0.8f, 50, 22, 25, Pos, 10f);
 			Send("urchin.bloom", Pos, Pos, 0, Mathf.RoundToInt(r * 100));
 			AutoTest.Count("urchin_bloom");
+			yield return Recoil(squat);
 		}
 	}
 
