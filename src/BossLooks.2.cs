@@ -117,7 +117,8 @@ public static class BossLooks
     {
         Repaint(root, kind, second);
         foreach (var rb in root.GetComponentsInChildren<Rigidbody>()) rb.isKinematic = true;
-        var bn = root.GetComponent<BossBody>() ?? root.gameObject.AddComponent<BossBody>();
+        var bn = root.GetComponent<BossBody>();
+        if (!bn) bn = root.gameObject.AddComponent<BossBody>();
         bn.Kind = kind;
         // hive and glitch glow through their own bodies - a light parked on them made a bright
         //   square of their flat billboards
@@ -140,7 +141,8 @@ public static class BossLooks
 
         // A boss is a pile of parts, each sharing a class model's material - recolouring one would
         //   recolour every other enemy of that class, so each gets its own copy to paint
-        var own = root.GetComponent<Models.OwnMaterials>() ?? root.gameObject.AddComponent<Models.OwnMaterials>();
+        var own = root.GetComponent<Models.OwnMaterials>();
+        if (!own) own = root.gameObject.AddComponent<Models.OwnMaterials>();
         foreach (var r in root.GetComponentsInChildren<Renderer>())
         {
             if (r is ParticleSystemRenderer || r.GetComponentInParent<BossGear>()) continue;
