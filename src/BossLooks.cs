@@ -265,7 +265,7 @@ public static class BossLooks
         foreach (var rb in root.GetComponentsInChildren<Rigidbody>()) rb.isKinematic = true;
         // An existing BossBody is reused, so calling Dress again on the same root adds no second
         // one.
-        var bb = root.GetComponent<BossBody>() ?? root.gameObject.AddComponent<BossBody>();
+        var bb = root.GetComponent<BossBody>(); if (!bb) bb = root.gameObject.AddComponent<BossBody>();
         bb.Kind = kind; bb.Second = second;
         // BossIk is added only once; on a repeat Dress its Kind keeps its first value.
         if (root.GetComponent<BossIk>() == null)
@@ -324,7 +324,7 @@ public static class BossLooks
         // untouched and adds no OwnMaterials.
         var (ramp, keep) = Paint(kind, second);
         if (ramp == null) return;
-        var own = root.GetComponent<Models.OwnMaterials>() ?? root.gameObject.AddComponent<Models.OwnMaterials>();
+        var own = root.GetComponent<Models.OwnMaterials>(); if (!own) own = root.gameObject.AddComponent<Models.OwnMaterials>();
         foreach (var r in root.GetComponentsInChildren<Renderer>())
         {
             if (r is ParticleSystemRenderer || r.GetComponentInParent<BossGear>()) continue;
