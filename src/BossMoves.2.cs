@@ -1085,13 +1085,15 @@ namespace BranoVo
                 BossVfx.Shock(root, 3f, Water, 0.4f);
             }
             Fx.Sound("ItemHitWaterHeavy_V" + UnityEngine.Random.Range(1, 4), shore, 1f, AudioDistance.Boss);
+            bool slammed = false;
             for (float t = 0; t < seconds + 0.6f; t += Time.deltaTime)
             {
                 float rise = Mathf.Clamp01(t / 0.5f);
                 float lash = Mathf.Clamp01((t - seconds) / 0.22f);
                 foreach (var (arm, root) in arms) arm.Pose(root, root + dir * 12f, rise, lash, t);
-                if (lash >= 1f && t - seconds < 0.25f + Time.deltaTime)
+                if (lash >= 1f && !slammed)
                 {
+                    slammed = true;
                     foreach (var (_, root) in arms)
                     {
                         var hit = root + dir * 9f;
@@ -1127,6 +1129,7 @@ namespace BranoVo
         private static IEnumerator Reach(int pieceId, Vector3 at, Vector3 shore, float seconds)
         {
             var arm = new Tentacle(9f);
+            if (Holding.TryGetValue(pieceId, out var prev)) prev.Destroy();
             Holding[pieceId] = arm;
             var fromShore = VecExt.Flat(at - shore).normalized;
             var root = at - fromShore * 2.2f;
