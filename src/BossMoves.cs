@@ -1947,15 +1947,17 @@ internal static class BossMoves
             BossVfx.Shock(root, 3f, Water, 0.4f);
         }
         BossAudio.Sound("ItemHitWaterHeavy_V" + Random.Range(1, 4), shore, 1f, AudioDistance.Far);
+        var slammed = false;
         for (var t = 0f; t < seconds + 0.6f; t += Time.deltaTime)
         {
             var rise = Mathf.Clamp01(t / 0.5f);
             // The strike begins at 'seconds' and is complete 0.22 s later.
             var strike = Mathf.Clamp01((t - seconds) / 0.22f);
             foreach (var (claw, root) in arms) claw.Pose(root, root + dir * 12f, rise, strike, t);
-            // Impacts play only in the short window from the end of the strike to 0.25 s after
-            // 'seconds' (plus one frame), so usually a single frame throws them.
-            if (strike >= 1f && t - seconds < 0.25f + Time.deltaTime)
+            // Impacts play once, on the first frame the strike is complete.
+            if (strike >= 1f && !slammed)
+            {
+                slammed = true;
                 foreach (var (_, root) in arms)
                 {
                     var to = root + dir * 9f;
@@ -1963,6 +1965,7 @@ internal static class BossMoves
                     WeaponFx.Game("WaterExplosionWhite", to, Vector3.up);
                     BossVfx.Impact(to, 2.2f, Crimson, Sand);
                 }
+            }
             yield return null;
         }
         foreach (var (claw, _) in arms) claw.Destroy();
@@ -2003,6 +2006,9 @@ internal static class BossMoves
         // Registered before the loop, so an earlier Reach for the same piece sees its entry
         // replaced and stops.
         var arm = new Tentacle(9f);
+        // An arm still registered here belongs only to the earlier Reach, which stops without
+        // destroying it, so it is destroyed before being replaced.
+        if (Holding.TryGetValue(pieceId, out var old)) old.Destroy();
         Holding[pieceId] = arm;
         var dir = ((Vector3)VecExt.Flat(at - shore)).normalized;
         // The root is 2.2 units back toward the shore from the piece and 0.4 into the ground.
