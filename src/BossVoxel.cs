@@ -479,7 +479,7 @@ public class BossVoxel : MonoBehaviour, BossRig.IMoves
                 // Elapsed fatal time is added, scaled by 1.5, so the orbit speeds up while dying.
                 var q = BossRig.Turn(Vector3.forward, Deg(Orbit[i] * (tick + 1.5f * Mathf.Min(m.Fatal, m.FatalFor)) + Start[i]));
                 // Cancels the tail yaw for chunk 3.
-                if (i == 3) q = BossRig.Turn(Vector3.up, -_yaw[3]) * q;
+                if (i == 3) q = BossRig.Turn(Vector3.up, -_yaw[4]) * q;
                 // Debris appears only in second mode. Otherwise it stays at rest.
                 Rot[node] = m.Second ? q : Quaternion.identity;
                 Off[node] = m.Second ? q * (Away[i] * Grid(bite)) : Vector3.zero;
