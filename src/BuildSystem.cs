@@ -948,10 +948,10 @@ namespace BranoVo {
             List<Vector3> v = new List<Vector3>();
             List<int> t = new List<int>();
             for (int i = 0; i <= steps; i++) {
-                float half = Mathf.PI + sweep * TAU * i / steps;
+                float half = Mathf.PI + sweep * TAU * ((float) i / steps - 0.5f) + ((lit - 1) / 2 - lit / 2) * 0.5f * TAU / Lamps;
                 float s = Mathf.Sin(half), c = Mathf.Cos(half);
-                v.Add(new Vector3(c * 1.04f, 0.075f, s * 1.04f));
-                v.Add(new Vector3(c * 1.14f, 0.075f, s * 1.14f));
+                v.Add(new Vector3(s * 1.04f, 0.075f, c * 1.04f));
+                v.Add(new Vector3(s * 1.14f, 0.075f, c * 1.14f));
             }
             for (int i = 0; i < steps; i++) {
                 int a = i * 2;
