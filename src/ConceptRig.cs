@@ -301,7 +301,13 @@ namespace BranoVo
                 return q.Renderer.bounds;
             }
             var b = Box(n);
-            return new Bounds(Root.TransformPoint(b.center), Root.TransformVector(b.size));
+            var w = new Bounds(Root.TransformPoint(b.center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+            {
+                w.Encapsulate(Root.TransformPoint(b.center + Vector3.Scale(b.extents,
+                    new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1))));
+            }
+            return w;
         }
 
         /// <summary>
