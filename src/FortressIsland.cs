@@ -357,6 +357,7 @@ namespace BranoVo {
       if (host && _root) {
         if (Time.time >= _nextPlacement) {
           _nextPlacement = Time.time + 2f;
+          _sentCenter = Center;
           FishNet.InstanceFinder.ServerManager.Broadcast(new IslandPlacement { Center = Center });        // the recovery beat for whoever joined late
         } else if ((Center - _sentCenter).sqrMagnitude > 0.01f) {
           _sentCenter = Center;
