@@ -90,6 +90,12 @@ namespace BranoVo
             if (!c || !c.IsSpawned) return;
             _corpses[c] = (value, Time.time + CorpseLife);
             _corpseOrder.Enqueue(c);
+            if (_corpseOrder.Count > CorpseCap)
+            {
+                var live = _corpseOrder.Where(o => o && _corpses.ContainsKey(o)).Distinct().ToList();
+                _corpseOrder.Clear();
+                foreach (var o in live) _corpseOrder.Enqueue(o);
+            }
             while (_corpses.Count > CorpseCap && _corpseOrder.Count > 0)
             {
                 var oldest = _corpseOrder.Dequeue();
@@ -154,6 +160,7 @@ namespace BranoVo
         {
             foreach (var c in _corpses.Keys.Where(c => c && c.IsSpawned).ToList()) c.DestroyItem();
             _corpses.Clear();
+            _corpseOrder.Clear();
             _nets.Clear();
             if (!keepSize) _netLevel = 0;
             foreach (var p in PlayerManager.Players) if (p) Send(p.ObjectId);
