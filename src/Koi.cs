@@ -130,7 +130,7 @@ namespace BranoVo
                 Vector3 here = SwimPoint(_a, _t);
                 // The heading comes from a point 0.05 ahead on the same path, so the body faces
                 // along its motion.
-                Vector3 fwd = SwimPoint(_a + 0.05f, _t + 0.05f) - here;
+                Vector3 fwd = SwimPoint(_a + 9f / 23f * 0.05f, _t + 0.05f) - here;
                 // The body rolls ±12° with sin(2t), and it eases from the starting rotation over
                 // the first Over seconds so entry is smooth.
                 Put(here,
