@@ -33,6 +33,10 @@ namespace BranoVo
         /// key, giving -1, -2 and so on.
         /// </summary>
         private int _grip;
+        /// <summary>
+        /// True from the start of a Move until he has risen at the new gap.
+        /// </summary>
+        private bool _moving;
 
         /// <summary>
         /// Point 31 m out from Center along the gap's direction, at the water height there minus
@@ -114,6 +118,7 @@ namespace BranoVo
         // He swims under, surfaces on another gap.
         IEnumerator Move(int gap)
         {
+            _moving = true;
             var from = Pos;
             var down = Pos + Vector3.down * (Height + 2);       // under the map
             Send("kraken.dive", from, from, 0, 0);
@@ -144,17 +149,19 @@ namespace BranoVo
                 Put(Vector3.Lerp(under, to, Mathf.SmoothStep(0, 1, t / 0.9f)));
                 yield return null;
             }
+            _moving = false;
             AutoTest.Count("kraken_moved");
         }
 
         /// <summary>
-        /// If an attack is cut off while he is hidden mid-Move, this unhides him and places him at
+        /// If an attack is cut off while he is mid-Move, this unhides him and places him at
         /// the sea spot of the current _gap.
         /// </summary>
         protected override void Interrupted()
         {
             base.Interrupted();
-            if (!Siege.Instance.IsHidden(Body)) return;
+            if (!_moving && !Siege.Instance.IsHidden(Body)) return;
+            _moving = false;
             Siege.Instance.Hide(Body, false);
             Put(SeaSpot(_gap));
         }
