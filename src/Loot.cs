@@ -471,11 +471,16 @@ namespace BranoVo
                 {
                     File.Copy(FilePath(save), Path.Combine(root, name + "-" + stamp + "-vault.txt"), true);
                 }
-                // Pruning sorts all files sharing the name prefix in descending order and deletes
-                // everything after the first ten. It counts files, not backup runs: one run that
-                // copies a world and a vault adds two files, and Snapshot files share the same
-                // prefix, so they count too.
-                var old = Directory.GetFiles(root, name + "-*");
+                // Pruning sorts this save's files (the name prefix followed by a timestamp) in
+                // descending order and deletes everything after the first ten. It counts files, not
+                // backup runs: one run that copies a world and a vault adds two files, and Snapshot
+                // files share the same prefix, so they count too.
+                var old = Directory.GetFiles(root, name + "-*").Where(f =>
+                {
+                    var rest = Path.GetFileName(f).Substring(name.Length + 1);
+                    return rest.Length > 15 && rest[15] == '-' && DateTime.TryParseExact(rest.Substring(0, 15), "yyyyMMdd-HHmmss",
+                        System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _);
+                }).ToArray();
                 foreach (var f in System.Linq.Enumerable.Skip(System.Linq.Enumerable.OrderByDescending(old, f => f), 10))
                 {
                     File.Delete(f);
@@ -779,7 +784,12 @@ namespace BranoVo
                 {
                     // The spawned weapon is marked so helpers leave it alone for 180 s and players
                     // can pick it up.
-                    Wait(WeaponItems.ServerSpawn(w.Item1, w.Item2, Where(), 0));
+                    var spawned = WeaponItems.ServerSpawn(w.Item1, w.Item2, Where(), 0);
+                    Wait(spawned);
+                    if (!spawned)
+                    {
+                        continue;
+                    }
                     owned.Remove(w);
                     subsequent = true;
                 }
@@ -793,8 +803,13 @@ namespace BranoVo
                 // only when the player carries no weapon at that moment.
                 if (!Vault.Starter.Contains(key) && !WeaponItems.Carries(p))
                 {
+                    var rocket = WeaponItems.ServerSpawn(Gear.Rocket, Rarity.Common, Where(), 0);
+                    if (!rocket)
+                    {
+                        continue;
+                    }
                     Vault.Starter.Add(key);
-                    Wait(WeaponItems.ServerSpawn(Gear.Rocket, Rarity.Common, Where(), 0));
+                    Wait(rocket);
                     subsequent = first = true;
                     AutoTest.Count("starter_weapon", 1);
                 }
@@ -1939,10 +1954,19 @@ namespace BranoVo
         bool ServerBuy(Player who, Gear g)
         {
             var fort = FortressIsland.Instance;
-            // The money is spent as the last condition, so nothing is charged when an earlier
-            // check fails.
-            if (!Buyable(g, Vault) || !fort || !fort.Exists || !Siege.Instance.ServerTrySpend(ShopPrice(g, Vault), true))
+            // The money is spent once the checks pass and a weapon has spawned, so nothing is
+            // charged when a check or the spawn fails.
+            if (!Buyable(g, Vault) || !fort || !fort.Exists)
             {
+                return false;
+            }
+            var item = GearCatalog.IsActive(g) ? null : WeaponItems.ServerSpawn(g, Rarity.Common, AtFeet(who), 0);
+            if ((!GearCatalog.IsActive(g) && !item) || !Siege.Instance.ServerTrySpend(ShopPrice(g, Vault), true))
+            {
+                if (item)
+                {
+                    item.DestroyItem(0, 255);
+                }
                 return false;
             }
             if (GearCatalog.IsActive(g))
@@ -1953,12 +1977,8 @@ namespace BranoVo
             }
             else
             {
-                var item = WeaponItems.ServerSpawn(g, Rarity.Common, AtFeet(who), 0);
-                if (item)
-                {
-                    JustOut(item);
-                    GiveTo(who, item);
-                }
+                JustOut(item);
+                GiveTo(who, item);
             }
             AutoTest.Count("weapon_bought", 1);
             return true;
