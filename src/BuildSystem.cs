@@ -1309,6 +1309,7 @@ namespace BranoVo {
         // Small rank and health tags over damaged or guarded turrets in view, from a
         // pool so tags are reused rather than made per piece.
         void HpTags() {
+            _hpTags.RemoveAll(t => !t.Root);
             Camera cam = GameInfo.CurCamera;
             int used = 0;
             if (cam && Hud.Font && !Hud.ModalOpen && !PieceMenu.IsOpen && Siege.Instance && Siege.Instance.ViewActive) {

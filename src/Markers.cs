@@ -63,7 +63,7 @@ namespace BranoVo
                 }
 
             foreach (KeyValuePair<int, Mark> kv in _marks)
-                if (kv.Value.Seen != frame && kv.Value.Root.gameObject.activeSelf)
+                if (kv.Value.Seen != frame && kv.Value.Root && kv.Value.Root.gameObject.activeSelf)
                     kv.Value.Root.gameObject.SetActive(false);
 
             // Marks of players that have left are destroyed every two seconds.
