@@ -160,13 +160,14 @@ namespace BranoVo
                 go.transform.localScale = fallbackSize;
                 go.GetComponent<Renderer>().sharedMaterial = share ? MakeShared(new Color(0.6f, 0.45f, 0.3f)) : Make(new Color(0.6f, 0.45f, 0.3f));
             }
-            go.AddComponent<OwnMaterials>().Mats.AddRange(go.GetComponent<Renderer>().sharedMaterials);
+            var own = go.AddComponent<OwnMaterials>();
+            if (!share) { own.Mats.AddRange(go.GetComponent<Renderer>().sharedMaterials); }
             go.transform.SetParent(parent, false);
             go.transform.localPosition = model != null ? Vector3.zero : fallbackOffset;
             go.layer = parent.gameObject.layer;
             var gr = go.GetComponent<Renderer>();
             if (!shadows) { gr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; gr.receiveShadows = false; }
-            Color[] b = model != null ? model.Colors.ToArray() : new[] { new Color(0.6f, 0.45f, 0.3f) };
+            Color[] b = model != null ? model.Colors.Select((c, i) => model.Emits[i].maxColorComponent > 0f ? Color.Lerp(c, model.Emits[i], 0.5f) : c).ToArray() : new[] { new Color(0.6f, 0.45f, 0.3f) };
             BaseColors[gr] = b;
             Originals[gr] = b.ToArray();
             return go;
