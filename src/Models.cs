@@ -299,7 +299,7 @@ public static class Models
         var r = go.GetComponent<Renderer>();
         if (!shadows) { r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; r.receiveShadows = false; }
         // Originals gets its own copy so edits to one table leave the other intact.
-        var colors = model != null ? model.Colors.ToArray() : new[] { new Color(0.6f, 0.45f, 0.3f) };
+        var colors = model != null ? model.Colors.Select((c, i) => Glows(c, model.Emits[i]) ? Color.Lerp(c, model.Emits[i], 0.5f) : c).ToArray() : new[] { new Color(0.6f, 0.45f, 0.3f) };
         BaseColors[r] = colors;
         Originals[r] = colors.ToArray();
         return go;
