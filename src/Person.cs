@@ -472,7 +472,7 @@ namespace BranoVo
             // Worked: "Helper5" gives (5 - 1) % 3 + 1 = 2, "Helper2"; a bare "Helper" fails to
             // parse and becomes Helper1. Other ids are used as they are, so "Market" loads
             // "PersonMarketBody".
-            string part = id.StartsWith("Helper") ? "Helper" + (((int.TryParse(id.Substring(6), out n) ? n : 1) - 1) % 3 + 1)
+            string part = id.StartsWith("Helper") ? "Helper" + ((Mathf.Max(1, int.TryParse(id.Substring(6), out n) ? n : 1) - 1) % 3 + 1)
                                                   : id;
             // The pack's figures stand facing -Z (toward the greeting, like the game's
             // customers); pivots stay where their story positions the root: feet.
