@@ -377,7 +377,7 @@ public class Reveal : MonoBehaviour
         bool cam = !Playing && me && !me.Dying.IsDead && !Hud.ModalOpen
             && !AutoTest.SkipBossCamera && Begin(me);
         if (!cam && Playing) yield break;
-        if (!cam) Overlay();
+        if (!cam) { Overlay(); _skip = false; }
 
         AutoTest.Count("boss_intro_" + kind);
         BossCard(kind, wave, tier);
@@ -730,6 +730,7 @@ public class Reveal : MonoBehaviour
     {
         // Visibility going down, slowly, and not coming up for several seconds.
         float d0 = RenderSettings.fogDensity;
+        float clear = _fog;   // the density before a running take thinned it, if one did
         var c0 = RenderSettings.fogColor;
         var to = tier >= 10 ? new Color(0.35f, 0.04f, 0.04f) : new Color(0.16f, 0.18f, 0.24f);
         float dTo = d0 * (tier >= 10 ? 3.2f : 2.2f);
@@ -740,7 +741,7 @@ public class Reveal : MonoBehaviour
             RenderSettings.fogColor = Color.Lerp(c0, to, f);
             yield return null;
         }
-        RenderSettings.fogDensity = d0;
+        RenderSettings.fogDensity = clear >= 0f && _fog < 0f ? clear : d0;
         RenderSettings.fogColor = c0;
     }
 
