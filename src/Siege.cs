@@ -569,7 +569,7 @@ namespace BranoVo
             else
             {
                 float reach = CoreHitRange + 0.4f * (stats.Scale - 1f);
-                if (dist <= reach)
+                if (!decoyed && dist <= reach)
                 {
                     Halt(rig);
                     TryAttack(fish, null, tag, stats);
