@@ -227,7 +227,7 @@ public class Turrets : MonoBehaviour
             // Snipers take the toughest raider in range.
             int bestHp = -1;
             foreach (Creature c in alive)
-                if (Alive(c) && Flat2(c.transform.position - muzzle) < Limit(c) && c._hp.Value > bestHp)
+                if (Alive(c) && Flat2(c.transform.position - muzzle) < Limit(c) && Flat2(c.transform.position - muzzle) >= minDist && c._hp.Value > bestHp)
                 { bestHp = c._hp.Value; target = c; }
         }
         // With no target there is no shot, no cooldown and no Overload pulse.
@@ -280,7 +280,7 @@ public class Turrets : MonoBehaviour
                     float reach = Enemies.Instance.TryGet(c, out EnemyTag tg) && EnemyCatalog.IsBoss(tg.Kind) ? s.Range * 1.6f : s.Range;
                     // The cone value is compared with the flat angle from the axis, so it is a
                     // half-angle in degrees.
-                    if (to.sqrMagnitude > reach * reach || Vector3.Angle(fwd, to) > s.Cone) continue;
+                    if (!Alive(c) || to.sqrMagnitude > reach * reach || Vector3.Angle(fwd, to) > s.Cone) continue;
                     Hit(c, Dmg(s.Damage, c, s));
                     // Dmg may already have set an Incendiary burn; SetBurn keeps whichever burn is
                     // stronger.
@@ -337,7 +337,7 @@ public class Turrets : MonoBehaviour
                     List<Creature> h2 = Living(alive);
                     Creature first = null; float bestDot = -1f;
                     foreach (Creature c in h2)
-                        if (DistToSegment(c.transform.position, muzzle, end) < 1f)
+                        if (Alive(c) && DistToSegment(c.transform.position, muzzle, end) < 1f)
                         {
                             Hit(c, Dmg(s.Damage, c, s));
                             float along = Vector3.Dot((c.transform.position - muzzle).Flat(), aim);
@@ -416,6 +416,7 @@ public class Turrets : MonoBehaviour
         float r = Catalog.NovaRadius(s.Range);
         foreach (Creature c in alive.Where(c => Alive(c) && (c.transform.position - at).Flat().sqrMagnitude <= r * r).ToList())
         {
+            if (!Alive(c)) continue;
             Hit(c, Dmg(Mathf.RoundToInt(s.Damage * 1.6f), c, s));
             Fx.Send(FxKind.Blast, c.transform.position + Vector3.up * 0.3f, c.transform.position, p.Id, 0, 0, "nova");
         }
@@ -498,7 +499,7 @@ public class Turrets : MonoBehaviour
         float r2 = radius * radius;
         List<Creature> close = Living(alive);
         foreach (Creature c in close)
-            if ((c.transform.position - at).sqrMagnitude <= r2)
+            if (Alive(c) && (c.transform.position - at).sqrMagnitude <= r2)
                 Hit(c, Dmg(dmg, c, s));
         Done(close);
     }
@@ -807,7 +808,7 @@ public class Turrets : MonoBehaviour
         Vector3 end = muzzle + dir * s.Range;
         List<Creature> close = Living(alive);
         foreach (Creature c in close)
-            if (c != first && DistToSegment(c.transform.position, muzzle, end) < 1f)
+            if (c != first && Alive(c) && DistToSegment(c.transform.position, muzzle, end) < 1f)
                 Hit(c, Dmg(s.Damage, c, s));
         Done(close);
     }
