@@ -84,7 +84,7 @@ public class VersionCheck : MonoBehaviour
                 if (args.ConnectionState == LocalConnectionState.Starting)
                 {
                     _sentAt = -1f;
-                    _answered = _warnedHost = false;
+                    _answered = _warnedHost = _leaving = false;
                 }
             };
         }
