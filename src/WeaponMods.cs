@@ -144,8 +144,8 @@ namespace BranoVo
 			if (tiers == null || tiers.Length == 0)
 				return 0;
 			var max = tiers.Length - 1;
-			int i = Mathf.Clamp(Mathf.Max(have, lvl), 0, max);
-			return Mathf.RoundToInt(tiers[i].Damage * (1f + BulletStep * Mathf.Max(0, lvl - max)));
+			int i = Mathf.Clamp(have + lvl, 0, max);
+			return Mathf.RoundToInt(tiers[i].Damage * (1f + BulletStep * Mathf.Max(0, have + lvl - max)));
 		}
 
 		/// <summary>This gun's level for its holder, and the defining gear -- else -1.</summary>
