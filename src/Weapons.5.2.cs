@@ -110,7 +110,7 @@ namespace BranoVo
             if (gun.Overheated)
             {
                 if (now < gun.ReadyAt) return;
-                gun.Overheated = false; gun.Heat = 0.3f;
+                gun.Overheated = false; gun.Heat = 0.3f; gun.RampStart = now;
             }
             dt0 = Mathf.Min(dt0, 1f); // failsafe: never more than 1s of heat/ramp in one tick
             gun.Heat += dt0 / LaserHeatSeconds[(int)r];
@@ -190,7 +190,7 @@ namespace BranoVo
         {
             var hit = new HashSet<Creature>();
             bool back = false; float t = 0f;
-            while (t < ClawAim)
+            while (t < BoomerangLeg * 2f)
             {
                 if (!back && t > BoomerangLeg) { back = true; hit.Clear(); } // can be struck again on the way back
                 var pos = BoomerangAt(a, b, t);
