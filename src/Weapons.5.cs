@@ -304,6 +304,7 @@ public partial class Weapons : MonoBehaviour
             if (now < gun.ReadyAt) { return; }
             gun.Overheated = false;
             gun.Heat = 0.3f;
+            gun.RampStart = now;
         }
         // The laser allows up to 1 s per tick, and its heat time comes from rarity alone, with no
         // trait bonus.
