@@ -267,6 +267,7 @@ namespace BranoVo
                 _guns.Clear();
                 _jellies.Clear();
                 _netted.Clear();
+                _wet.Clear();
             }
             _wasActive = active;
             float now = Time.time;
