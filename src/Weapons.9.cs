@@ -205,7 +205,7 @@ public partial class Weapons : MonoBehaviour {
                 if (wake && (swam || bite)) {
                     var back = -tr.forward; var side = tr.right;
                     for (int s = -1; s <= 1; s += 2) // a wake either side of the tail
-                        WeaponFx.Emit(WeaponFx.Foam, np + tr.forward * 0.6f + side * s * 0.3f, 1, default,
+                        WeaponFx.Emit(WeaponFx.Foam, np + back * 0.6f + side * s * 0.3f, 1, default,
                             null, UnityEngine.Random.Range(0.4f, 0.7f), (back * 0.8f + side * s) * 1.6f, 1.1f);
                     if (bite) WeaponFx.Emit(WeaponFx.Drops, np + tr.forward * 1.2f, 6, Vector3.up);       // the bite, at its mouth
                     if (UnityEngine.Random.value < 0.35f) WeaponFx.Emit(WeaponFx.Drops, np + tr.forward * 0.9f, 2, Vector3.up + side * UnityEngine.Random.Range(-1f, 1f));   // dripping off it
