@@ -15,7 +15,7 @@ public partial class AutoTest : MonoBehaviour
     {
         var island = FortressIsland.Instance;
         yield return Until(() => island.Exists, 30f, "fortress island");
-        PlayerManager.ToggleGodMode();
+        if (!PlayerManager.InGodMode) PlayerManager.ToggleGodMode();
         IgnorePlayers = true;
         Tips.Show.Value = false;
         var me = Player.LocalPlayer;

@@ -40,7 +40,7 @@ namespace BranoVo
             var plugin = FortressPlugin.Instance;
             yield return Until(() => FortressIsland.Instance, 30f, "fortress island");
             island = FortressIsland.Instance;
-            PlayerManager.ToggleGodMode();
+            if (!PlayerManager.InGodMode) PlayerManager.ToggleGodMode();
             IgnorePlayers = true;
             Tips.Show.Value = false;
 
@@ -189,7 +189,7 @@ namespace BranoVo
             island = FortressIsland.Instance;
             loot.ServerWipeVaultForTest();
             Tips.Show.Value = false;
-            PlayerManager.ToggleGodMode();
+            if (!PlayerManager.InGodMode) PlayerManager.ToggleGodMode();
             IgnorePlayers = true;
             var me = Player.LocalPlayer;
             var center = island.Center;

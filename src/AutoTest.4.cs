@@ -20,7 +20,7 @@ namespace BranoVo
             var island = FortressIsland.Instance;
             var plugin = FortressPlugin.Instance;
             yield return Until(() => (island = FortressIsland.Instance) != null, 30f, "fortress island");
-            PlayerManager.ToggleGodMode();
+            if (!PlayerManager.InGodMode) PlayerManager.ToggleGodMode();
             IgnorePlayers = true;
             Tips.Show.Value = false;
             Player.LocalPlayer.LocalTeleport(island.Center + FortressIsland.ReadyLocal + Vector3.up * 1.1f, 0f, true);
@@ -67,7 +67,7 @@ namespace BranoVo
         {
             var island = FortressIsland.Instance;
             yield return Until(() => (island = FortressIsland.Instance) != null, 30f, "fortress island");
-            PlayerManager.ToggleGodMode();
+            if (!PlayerManager.InGodMode) PlayerManager.ToggleGodMode();
             IgnorePlayers = true;
             Tips.Show.Value = false;
             var player = Player.LocalPlayer;
@@ -129,7 +129,7 @@ namespace BranoVo
             var con = Construction.Instance;
             var bs = BuildSystem.Instance;
             yield return Until(() => (island = FortressIsland.Instance) != null, 30f, "fortress island");
-            PlayerManager.ToggleGodMode();
+            if (!PlayerManager.InGodMode) PlayerManager.ToggleGodMode();
             IgnorePlayers = true;
             var player = Player.LocalPlayer;
             var centre = island.Center;
