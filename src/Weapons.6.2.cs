@@ -21,7 +21,7 @@ public partial class Weapons : MonoBehaviour
         {
             foreach (var k in _sharks) SendShark(k, false);
             _sharks.Clear(); _clouds.Clear(); _poison.Clear(); _bubbleDamage.Clear();
-            _vortices.Clear(); _guns.Clear(); _jellies.Clear(); _netted.Clear();
+            _vortices.Clear(); _guns.Clear(); _jellies.Clear(); _netted.Clear(); _wet.Clear();
         }
         _wasActive = active;
 
