@@ -124,7 +124,7 @@ public partial class Weapons : MonoBehaviour
             {
                 Vector3 aft = -t.forward, alongside = t.right;
                 for (int side = -1; side <= 1; side += 2)
-                    WeaponFx.Emit(WeaponFx.Foam, pos + t.forward * .6f + alongside * side * .3f, 1,
+                    WeaponFx.Emit(WeaponFx.Foam, pos + aft * .6f + alongside * side * .3f, 1,
                         Vector3.zero, null, UnityEngine.Random.Range(BoomerangSlow, 0.7f),
                         (aft * .8f + alongside * side) * 1.6f, ClawAim);
                 if (UnityEngine.Random.value < 0.35f)
