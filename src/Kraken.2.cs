@@ -12,6 +12,7 @@ namespace BranoVo;
 internal class Kraken : BossBrain
 {
     private int _gap, _moves;
+    private bool _moving;   // from the start of a Move until he has risen at the new gap
 
     private Vector3 SeaSpot(int gap)
     {
@@ -52,6 +53,7 @@ internal class Kraken : BossBrain
     // Sink, move under water, come up at another gap.
     private IEnumerator Move(int gap)
     {
+        _moving = true;
         Vector3 from = Pos, deep = Pos + Vector3.down * (Height + 2f);
         Send("kraken.dive", from, from);
         for (float t = 0f; t < 0.8f && Alive; t += Time.deltaTime)
@@ -73,14 +75,16 @@ internal class Kraken : BossBrain
             Put(Vector3.Lerp(under, up, Mathf.SmoothStep(0f, 1f, t / 0.9f)));
             yield return null;
         }
+        _moving = false;
         AutoTest.Count("kraken_moved");
     }
 
     protected override void Interrupted()
     {
         base.Interrupted();
-        if (Siege.Instance.IsHidden(Body))
+        if (_moving || Siege.Instance.IsHidden(Body))
         {
+            _moving = false;
             Siege.Instance.Hide(Body, false);
             Put(SeaSpot(_gap));
         }
