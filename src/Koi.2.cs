@@ -53,7 +53,7 @@ namespace BranoVo
                 _a += 9f / 23f * Time.deltaTime * SlowFactor;
                 _t += Time.deltaTime;
                 Vector3 p = SwimPoint(_a, _t);
-                Vector3 next = SwimPoint(_a + .05f, _t + .05f) - p;
+                Vector3 next = SwimPoint(_a + 9f / 23f * .05f, _t + .05f) - p;
                 Put(p, Quaternion.LookRotation(next.normalized) * Quaternion.Euler(0, 0, Mathf.Sin(_t * 2f) * 12f) *
                        BossLooks.Turn(Kind));
                 yield return null;
