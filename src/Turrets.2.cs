@@ -223,7 +223,7 @@ public class Turrets : MonoBehaviour
 		if (p.Type==PieceType.Sniper)
 		{
 			int best=-1;
-			for (int ci=0;ci<alive.Count;ci++){var c=alive[ci];if(!Alive(c)||Flat2(c.transform.position-muzzle)>=s.Range*s.Range)continue;if(c._hp.Value>best){best=c._hp.Value;tgt=c;}}
+			for (int ci=0;ci<alive.Count;ci++){var c=alive[ci];if(!Alive(c)||Flat2(c.transform.position-muzzle)>=s.Range*s.Range||Flat2(c.transform.position-muzzle)<minD)continue;if(c._hp.Value>best){best=c._hp.Value;tgt=c;}}
 		}
 		if (!tgt) return;
 		_nextFire[p.Id]=Time.time+s.Interval;
@@ -332,7 +332,7 @@ public class Turrets : MonoBehaviour
 	{
 		float r2=radius*radius; // squared distances: no sqrt per creature
 		foreach (var c in alive.Where(Alive).ToList())
-			if ((c.transform.position-at).sqrMagnitude<=r2)Hit(c,Dmg(dmg,c,s));
+			if (Alive(c)&&(c.transform.position-at).sqrMagnitude<=r2)Hit(c,Dmg(dmg,c,s));
 	}
 	float _nextSpikeTick;
 	Vector3 _from;
