@@ -252,7 +252,7 @@ public class Person : MonoBehaviour
     private void Modelled(string id)
     {
         int n;
-        string part = id.StartsWith("Helper") ? "Helper" + ((int.TryParse(id.Substring(6), out n) ? n : 1) - 1) % 3 + 1 : id;        // "Helper4" -> same model as "Helper1"
+        string part = id.StartsWith("Helper") ? "Helper" + ((Mathf.Max(1, int.TryParse(id.Substring(6), out n) ? n : 1) - 1) % 3 + 1) : id;        // "Helper4" -> same model as "Helper1"
         Transform Part(string name, Vector3 at)
         {
             var t = new GameObject(name).transform;
