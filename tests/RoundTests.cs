@@ -86,6 +86,20 @@ namespace Fortress.Tests
             Assert.Equal(0, Host.Exceptions);
         }
 
+        [Fact]
+        public void StormOfALateBossEntranceGivesBackTheFogItFound()
+        {
+            OnIsland();
+            float fog = RenderSettings.fogDensity = 0.02f;
+            P.StartRound(FortressIsland.Instance.CorePos);
+            P.DebugJumpToWave(60);
+            FightWave();
+            Boot.Until(() => Reveal.Playing, 5f, "the entrance's camera take");
+            Boot.Until(() => !Reveal.Playing, 20f, "the take's end");
+            Boot.Run(3f);
+            Assert.Equal(fog, RenderSettings.fogDensity, 5);
+        }
+
         [Theory]
         [InlineData("core")]
         [InlineData("wipe")]

@@ -94,8 +94,13 @@ namespace Fortress.Tests
             Assert.Contains(File.ReadAllLines(VaultFile), l => l.StartsWith("item " + bottle.ID + " "));
             Press(Key.Escape);
 
+            // Backing up "Other" prunes its own copies, not those of "Other-2", whose name starts the same.
+            var backups = Path.Combine(Paths.BepInExRootPath, "fortress-backups");
+            Directory.CreateDirectory(backups);
+            for (int i = 0; i < 12; i++) File.WriteAllText(Path.Combine(backups, $"Other-2-20260101-0000{i:00}-vault.txt"), "");
             SaveManager.CreateServer("Other", false, false, Difficulty.Normal);
             Boot.Run(0.5f);
+            Assert.Equal(12, Directory.GetFiles(backups, "Other-2-*").Length);
             Assert.Equal(0, L.Vault.CountItem(bottle.ID));
             SaveManager.SelectServer("Test");
             Boot.Run(0.5f);
@@ -115,6 +120,9 @@ namespace Fortress.Tests
             var gun = (Weapon)WeaponItems.ServerSpawn(Gear.Pistol, Rarity.Common, me.Transform.position + Vector3.forward);
             gun.PickUp(me, true, true);
             int damage = gun.GetShotDamage();
+            gun.Attachments.AmmoType = 1;
+            int nextTier = gun.GetShotDamage();
+            gun.Attachments.AmmoType = 0;
             Talk(me, "Smith");
             VaultUI.Instance.DebugTab(3);
             VaultUI.Instance.DebugSelect(Gear.Pistol, Rarity.Common);
@@ -122,6 +130,9 @@ namespace Fortress.Tests
             Boot.Run(0.5f);
             Assert.Equal((1, 12), (L.Vault.ModOf(Loot.KeyOf(me), Gear.Pistol, WeaponMods.Bullets), L.Vault.Scales));
             Assert.True(gun.GetShotDamage() > damage);
+            // The level bought adds to the ammo tier that the gun already has.
+            gun.Attachments.AmmoType = 1;
+            Assert.True(gun.GetShotDamage() > nextTier);
         }
 
         [Fact]

@@ -193,6 +193,20 @@ namespace Fortress.Tests
         }
 
         [Fact]
+        public void AWalkerLuredByADecoyLeavesTheCoreAlone()
+        {
+            Boot.Game(("Island", "Unlock", "Always"), ("Island", "RevealSeen", "true"));
+            Boot.Until(() => FortressIsland.Instance.Exists, 10f, "the island");
+            FortressPlugin.Instance.StartRound(FortressIsland.Instance.CorePos);
+            var lure = FortressIsland.Instance.Center + new Vector3(12f, 1f, 12f);
+            Siege.Instance.ServerDecoy(lure, 30f);
+            int core = Siege.Instance.CoreHp;
+            FortressPlugin.Instance.ServerSpawnMinion(EnemyKind.Runner, lure + new Vector3(5f, 0f, 0f));
+            Boot.Run(8f);
+            Assert.Equal(core, Siege.Instance.CoreHp);
+        }
+
+        [Fact]
         public void TheHeldCopysStarsElseTheVaultsBestStarRaiseTheShot()
         {
             var me = Holding(Gear.Rocket, Rarity.Common, stars: 3);
