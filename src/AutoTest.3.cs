@@ -39,7 +39,8 @@ namespace BranoVo
             var island = FortressIsland.Instance;
             var plugin = FortressPlugin.Instance;
             yield return Until(() => FortressIsland.Instance, 30f, "fortress island");
-            PlayerManager.ToggleGodMode();
+            island = FortressIsland.Instance;
+            if (!PlayerManager.InGodMode) PlayerManager.ToggleGodMode();
             IgnorePlayers = true;
             Tips.Show.Value = false;
 
@@ -185,9 +186,10 @@ namespace BranoVo
             var plugin = FortressPlugin.Instance;
             var loot = Loot.Instance;
             yield return Until(() => FortressIsland.Instance, 30f, "fortress island");
+            island = FortressIsland.Instance;
             loot.ServerWipeVaultForTest();
             Tips.Show.Value = false;
-            PlayerManager.ToggleGodMode();
+            if (!PlayerManager.InGodMode) PlayerManager.ToggleGodMode();
             IgnorePlayers = true;
             var me = Player.LocalPlayer;
             var center = island.Center;
