@@ -16,248 +16,248 @@ using UnityEngine.UI;
 
 /// scripted in-game checks that log notes and take screenshots
 public partial class AutoTest : MonoBehaviour {
-	private sealed partial class kx : IEnumerator<object>, IEnumerator, IDisposable {
+	private sealed partial class VillageScenarioRun : IEnumerator<object>, IEnumerator, IDisposable {
 		bool IEnumerator.MoveNext() {
-			switch (did) {
+			switch (state) {
 				case 0: {
-						did = -1;
-						dig = new ie();
-						FortressIsland island = dig.island = FortressIsland.Instance;
-						die = dif.Until(dig.cgd, 30f, "fortress island");
-						did = 1;
+						state = -1;
+						locals = new VillageLocals();
+						FortressIsland island = locals.island = FortressIsland.Instance;
+						current = self.Until(locals.IslandExists, 30f, "fortress island");
+						state = 1;
 						return true;
 					}
 				case 1: {
-						did = -1;
+						state = -1;
 						PlayerManager.ToggleGodMode();
 						IgnorePlayers = true;
 						Tips.Show.Value = false;
-						Player me = dig.me = Player.LocalPlayer;
-						Loot loot = dig.loot = Loot.Instance;
+						Player me = locals.me = Player.LocalPlayer;
+						Loot loot = locals.loot = Loot.Instance;
 						ClearLooseWeapons();
-						die = new WaitForSecondsRealtime(1f);
-						did = 2;
+						current = new WaitForSecondsRealtime(1f);
+						state = 2;
 						return true;
 					}
 				case 2: {
-						did = -1;
-						dif.Note("keepers: " + string.Join(", ", dig.island.Keepers.Select(dig.cge)));
-						dif.Note($"stations: market {dig.island.MarketPos - dig.island.Center:F1}, smithy {dig.island.SmithyPos - dig.island.Center:F1}, vault {dig.island.VaultPos - dig.island.Center:F1}, crate {dig.island.CounterPos - dig.island.Center:F1}");
-						Vector3 center = dig.island.Center;
-						die = dig.cgf(center + new Vector3(0f, 2.3f, -6.5f), center + new Vector3(0f, 0f, -16f), "village_overview", 12f);
-						did = 3;
+						state = -1;
+						self.Note("keepers: " + string.Join(", ", locals.island.Keepers.Select(locals.DescribeKeeper)));
+						self.Note($"stations: market {locals.island.MarketPos - locals.island.Center:F1}, smithy {locals.island.SmithyPos - locals.island.Center:F1}, vault {locals.island.VaultPos - locals.island.Center:F1}, crate {locals.island.CounterPos - locals.island.Center:F1}");
+						Vector3 center = locals.island.Center;
+						current = locals.Look(center + new Vector3(0f, 2.3f, -6.5f), center + new Vector3(0f, 0f, -16f), "village_overview", 12f);
+						state = 3;
 						return true;
 					}
 				case 3: {
-						did = -1;
-						die = dig.cgf(adj(dig.island.MarketPos, -90f, 5f), dig.island.MarketPos + Vector3.up * 1.2f, "village_market", 8f);
-						did = 4;
+						state = -1;
+						current = locals.Look(adj(locals.island.MarketPos, -90f, 5f), locals.island.MarketPos + Vector3.up * 1.2f, "village_market", 8f);
+						state = 4;
 						return true;
 					}
 				case 4: {
-						did = -1;
-						die = dig.cgf(adj(dig.island.SmithyPos, -90f, 5.5f), dig.island.SmithyPos + Vector3.up * 1.4f, "village_smithy", 8f);
-						did = 5;
+						state = -1;
+						current = locals.Look(adj(locals.island.SmithyPos, -90f, 5.5f), locals.island.SmithyPos + Vector3.up * 1.4f, "village_smithy", 8f);
+						state = 5;
 						return true;
 					}
 				case 5: {
-						did = -1;
-						die = dig.cgf(adj(dig.island.VaultPos, 90f, 5f) + Quaternion.Euler(0f, 90f, 0f) * new Vector3(1.5f, 0f, 0f), dig.island.VaultPos + Vector3.up * 1.2f, "village_vault", 8f);
-						did = 6;
+						state = -1;
+						current = locals.Look(adj(locals.island.VaultPos, 90f, 5f) + Quaternion.Euler(0f, 90f, 0f) * new Vector3(1.5f, 0f, 0f), locals.island.VaultPos + Vector3.up * 1.2f, "village_vault", 8f);
+						state = 6;
 						return true;
 					}
 				case 6: {
-						did = -1;
-						dih = dig.island.Keepers.FirstOrDefault(k => k.Role == "Lighthouse");
-						if (dih) {
-							die = dig.cgf(dih.transform.position + new Vector3(1.2f, 0.3f, -3.2f), dih.transform.position + Vector3.up * 1.2f, "village_lighthouse_keeper", 5f);
-							did = 7;
+						state = -1;
+						lighthouseKeeper = locals.island.Keepers.FirstOrDefault(k => k.Role == "Lighthouse");
+						if (lighthouseKeeper) {
+							current = locals.Look(lighthouseKeeper.transform.position + new Vector3(1.2f, 0.3f, -3.2f), lighthouseKeeper.transform.position + Vector3.up * 1.2f, "village_lighthouse_keeper", 5f);
+							state = 7;
 							return true;
 						}
 
 						return LookAtSmith();
 					}
 				case 7: {
-						did = -1;
+						state = -1;
 						return LookAtSmith();
 					}
 				case 8: {
-						did = -1;
-						object? value = AccessTools.Field(dig.me.Holding.GetType(), "_interactable")?.GetValue(dig.me.Holding);
-						dif.Note("looking at the smith: hovering " + ((value != null) ? value.GetType().Name : "nothing"));
-						dii.Said();
-						die = new WaitForSecondsRealtime(1f);
-						did = 9;
+						state = -1;
+						object? value = AccessTools.Field(locals.me.Holding.GetType(), "_interactable")?.GetValue(locals.me.Holding);
+						self.Note("looking at the smith: hovering " + ((value != null) ? value.GetType().Name : "nothing"));
+						smithKeeper.Said();
+						current = new WaitForSecondsRealtime(1f);
+						state = 9;
 						return true;
 					}
 				case 9: {
-						did = -1;
-						dif.Note($"smith desk open {VaultUI.IsOpen} ({VaultUI.Instance.CurrentDesk})");
+						state = -1;
+						self.Note($"smith desk open {VaultUI.IsOpen} ({VaultUI.Instance.CurrentDesk})");
 						FortressPlugin.Shot("village_smith_ui_empty");
-						die = new WaitForSecondsRealtime(0.6f);
-						did = 10;
+						current = new WaitForSecondsRealtime(0.6f);
+						state = 10;
 						return true;
 					}
 				case 10: {
-						did = -1;
+						state = -1;
 						return FillRack();
 					}
 				case 11: {
-						did = -1;
-						din++;
+						state = -1;
+						spawned++;
 						return SpawnLaser();
 					}
 				case 12: {
-						did = -1;
-						dif.Note($"rack: common lasers {dig.before} -> {dig.loot.Vault.Count(Gear.Laser, Rarity.Common)} (expect +3)");
-						dig.loot.ServerRequest(dig.me, new VaultRequest {
+						state = -1;
+						self.Note($"rack: common lasers {locals.before} -> {locals.loot.Vault.Count(Gear.Laser, Rarity.Common)} (expect +3)");
+						locals.loot.ServerRequest(locals.me, new VaultRequest {
 							Action = VaultAction.Merge,
 							Gear = Gear.Laser,
 							Rarity = Rarity.Common
 						});
-						dif.Note($"forged: rare lasers {dij} -> {dig.loot.Vault.Count(Gear.Laser, Rarity.Rare)} (expect +1), common {dig.loot.Vault.Count(Gear.Laser, Rarity.Common)}");
+						self.Note($"forged: rare lasers {rareBefore} -> {locals.loot.Vault.Count(Gear.Laser, Rarity.Rare)} (expect +1), common {locals.loot.Vault.Count(Gear.Laser, Rarity.Common)}");
 						VaultUI.Instance.DebugSelect(Gear.Laser, Rarity.Rare);
-						die = new WaitForSecondsRealtime(1f);
-						did = 13;
+						current = new WaitForSecondsRealtime(1f);
+						state = 13;
 						return true;
 					}
 				case 13: {
-						did = -1;
+						state = -1;
 						FortressPlugin.Shot("village_smith_ui");
-						die = new WaitForSecondsRealtime(0.6f);
-						did = 14;
+						current = new WaitForSecondsRealtime(0.6f);
+						state = 14;
 						return true;
 					}
 				case 14: {
-						did = -1;
-						dig.loot.ServerRequest(dig.me, new VaultRequest {
+						state = -1;
+						locals.loot.ServerRequest(locals.me, new VaultRequest {
 							Action = VaultAction.Take,
 							Gear = Gear.Laser,
 							Rarity = Rarity.Rare
 						});
-						die = new WaitForSecondsRealtime(1.5f);
-						did = 15;
+						current = new WaitForSecondsRealtime(1.5f);
+						state = 15;
 						return true;
 					}
 				case 15: {
-						did = -1;
+						state = -1;
 						List<Item> list = FindObjectsOfType<Item>().Where((Item x) => x && x.IsSpawned && WeaponItems.Is(x, out var gear, out var rarity) && gear == Gear.Laser && rarity == Rarity.Rare).ToList();
-						dif.Note($"taken: rare lasers on the rack {dig.loot.Vault.Count(Gear.Laser, Rarity.Rare)}, in the world {list.Count} at {string.Join(" ", list.Select(dig.cgh))}");
+						self.Note($"taken: rare lasers on the rack {locals.loot.Vault.Count(Gear.Laser, Rarity.Rare)}, in the world {list.Count} at {string.Join(" ", list.Select(locals.WhereIs))}");
 						VaultUI.Instance.Close();
 						if (list.Count > 0) {
-							list[0].PickUp(dig.me, dropCurrent: true, syncCurrent: true);
-							die = new WaitForSecondsRealtime(1f);
-							did = 16;
+							list[0].PickUp(locals.me, dropCurrent: true, syncCurrent: true);
+							current = new WaitForSecondsRealtime(1f);
+							state = 16;
 							return true;
 						}
 
 						return ShowRack();
 					}
 				case 16: {
-						did = -1;
-						dif.Note("holding " + (dig.me.Holding.HeldItem ? dig.me.Holding.HeldItem.GetName() : "nothing"));
-						dig.loot.ServerRequest(dig.me, new VaultRequest {
+						state = -1;
+						self.Note("holding " + (locals.me.Holding.HeldItem ? locals.me.Holding.HeldItem.GetName() : "nothing"));
+						locals.loot.ServerRequest(locals.me, new VaultRequest {
 							Action = VaultAction.Deposit,
 							Gear = Gear.Laser,
 							Rarity = Rarity.Rare
 						});
-						die = new WaitForSecondsRealtime(1f);
-						did = 17;
+						current = new WaitForSecondsRealtime(1f);
+						state = 17;
 						return true;
 					}
 				case 17: {
-						did = -1;
-						dif.Note($"racked from the hand: rare lasers on the rack {dig.loot.Vault.Count(Gear.Laser, Rarity.Rare)}, holding {(dig.me.Holding.HeldItem ? dig.me.Holding.HeldItem.GetName() : "nothing")}");
+						state = -1;
+						self.Note($"racked from the hand: rare lasers on the rack {locals.loot.Vault.Count(Gear.Laser, Rarity.Rare)}, holding {(locals.me.Holding.HeldItem ? locals.me.Holding.HeldItem.GetName() : "nothing")}");
 						return ShowRack();
 					}
 				case 18: {
-						did = -1;
-						dil = dig.island.Keepers.FirstOrDefault(k => k.Role == "Market");
-						if (!dil) {
+						state = -1;
+						marketKeeper = locals.island.Keepers.FirstOrDefault(k => k.Role == "Market");
+						if (!marketKeeper) {
 							return VisitLighthouse();
 						}
 
-						die = dig.cgf(adj(dil.transform.position, -90f, 2.2f), dil.transform.position + Vector3.up * 1.3f, "village_market_hover", 6f);
-						did = 19;
+						current = locals.Look(adj(marketKeeper.transform.position, -90f, 2.2f), marketKeeper.transform.position + Vector3.up * 1.3f, "village_market_hover", 6f);
+						state = 19;
 						return true;
 					}
 				case 19: {
-						did = -1;
-						dil.Said();
-						die = new WaitForSecondsRealtime(1f);
-						did = 20;
+						state = -1;
+						marketKeeper.Said();
+						current = new WaitForSecondsRealtime(1f);
+						state = 20;
 						return true;
 					}
 				case 20: {
-						did = -1;
-						dif.Note($"stall open {StallMenu.IsOpen}");
+						state = -1;
+						self.Note($"stall open {StallMenu.IsOpen}");
 						FortressPlugin.Shot("village_stall");
-						die = new WaitForSecondsRealtime(0.6f);
-						did = 21;
+						current = new WaitForSecondsRealtime(0.6f);
+						state = 21;
 						return true;
 					}
 				case 21: {
-						did = -1;
+						state = -1;
 						StallMenu.Instance.Close();
 						return VisitLighthouse();
 					}
 				case 22: {
-						did = -1;
-						dif.Note($"help open {Tips.Instance.HelpOpen}");
+						state = -1;
+						self.Note($"help open {Tips.Instance.HelpOpen}");
 						FortressPlugin.Shot("village_help");
-						die = new WaitForSecondsRealtime(0.6f);
-						did = 23;
+						current = new WaitForSecondsRealtime(0.6f);
+						state = 23;
 						return true;
 					}
 				case 23: {
-						did = -1;
+						state = -1;
 						Tips.Instance.ToggleHelp();
 						return DiveBelow();
 					}
 				case 24: {
-						did = -1;
-						dif.Note($"under the island: now at {dig.me.Transform.position - dig.island.Center:F1}, rescued {adk("rescued_from_below")}");
+						state = -1;
+						self.Note($"under the island: now at {locals.me.Transform.position - locals.island.Center:F1}, rescued {adk("rescued_from_below")}");
 						PlayerManager.ToggleGodMode();
-						dig.me.Vitals.TakeDamage(9999, dig.me.Transform.position, Vector3.zero, headshot: true);
-						die = dif.Until(dig.cgi, 5f, "death");
-						did = 25;
+						locals.me.Vitals.TakeDamage(9999, locals.me.Transform.position, Vector3.zero, headshot: true);
+						current = self.Until(locals.Died, 5f, "death");
+						state = 25;
 						return true;
 					}
 				case 25: {
-						did = -1;
-						die = new WaitForSecondsRealtime(2f);
-						did = 26;
+						state = -1;
+						current = new WaitForSecondsRealtime(2f);
+						state = 26;
 						return true;
 					}
 				case 26: {
-						did = -1;
-						HarmonyLib.AccessTools.Method(typeof(PlayerDying), "LocalRespawn").Invoke(dig.me.Dying, null);
-						die = dif.Until(dig.cgj, 15f, "respawn");
-						did = 27;
+						state = -1;
+						HarmonyLib.AccessTools.Method(typeof(PlayerDying), "LocalRespawn").Invoke(locals.me.Dying, null);
+						current = self.Until(locals.Respawned, 15f, "respawn");
+						state = 27;
 						return true;
 					}
 				case 27: {
-						did = -1;
-						die = new WaitForSecondsRealtime(3f);
-						did = 28;
+						state = -1;
+						current = new WaitForSecondsRealtime(3f);
+						state = 28;
 						return true;
 					}
 				case 28: {
-						did = -1;
-						dig.back = dig.me.Transform.position;
+						state = -1;
+						locals.back = locals.me.Transform.position;
 						RaycastHit hitInfo;
-						bool flag = Physics.Raycast(dig.back + Vector3.up * 0.3f, Vector3.down, out hitInfo, 3f, GameInfo.LevelLayer);
-						dif.Note($"respawned {Vector3.Distance(dig.back, dig.island.RespawnPos):F1} m from the spot, at y {dig.back.y - dig.island.Center.y:F1}, ground {(flag ? (hitInfo.point.y - dig.island.Center.y).ToString("F1") : "none")} below, rescued {adk("rescued_from_below")}");
-						IEnumerable<string> values = from c in dig.me.GetComponentsInChildren<CapsuleCollider>()
-						                             select dig.cgk(c);
-						dif.Note("player body: " + string.Join("; ", values));
+						bool flag = Physics.Raycast(locals.back + Vector3.up * 0.3f, Vector3.down, out hitInfo, 3f, GameInfo.LevelLayer);
+						self.Note($"respawned {Vector3.Distance(locals.back, locals.island.RespawnPos):F1} m from the spot, at y {locals.back.y - locals.island.Center.y:F1}, ground {(flag ? (hitInfo.point.y - locals.island.Center.y).ToString("F1") : "none")} below, rescued {adk("rescued_from_below")}");
+						IEnumerable<string> values = from c in locals.me.GetComponentsInChildren<CapsuleCollider>()
+						                             select locals.DescribeCapsule(c);
+						self.Note("player body: " + string.Join("; ", values));
 						FortressPlugin.Shot("village_respawn");
-						die = new WaitForSecondsRealtime(0.6f);
-						did = 29;
+						current = new WaitForSecondsRealtime(0.6f);
+						state = 29;
 						return true;
 					}
 				case 29:
-					did = -1;
+					state = -1;
 					return false;
 				default:
 					return false;
@@ -265,11 +265,11 @@ public partial class AutoTest : MonoBehaviour {
 		}
 
 		private bool LookAtSmith() {
-			dii = dig.island.Keepers.FirstOrDefault(k => k.Role == "Smith");
-			if (dii) {
-				Vector3 vector = adj(dii.transform.position, -90f, 2.2f);
-				die = dig.cgf(vector, dii.transform.position + Vector3.up * 1.3f, "village_smith_hover", 6f);
-				did = 8;
+			smithKeeper = locals.island.Keepers.FirstOrDefault(k => k.Role == "Smith");
+			if (smithKeeper) {
+				Vector3 vector = adj(smithKeeper.transform.position, -90f, 2.2f);
+				current = locals.Look(vector, smithKeeper.transform.position + Vector3.up * 1.3f, "village_smith_hover", 6f);
+				state = 8;
 				return true;
 			}
 
@@ -277,38 +277,38 @@ public partial class AutoTest : MonoBehaviour {
 		}
 
 		private bool FillRack() {
-			dig.before = dig.loot.Vault.Count(Gear.Laser, Rarity.Common);
-			dij = dig.loot.Vault.Count(Gear.Laser, Rarity.Rare);
-			dik = dig.island.SmithyPos + Quaternion.Euler(0f, -90f, 0f) * new Vector3(-0.2f, 1.6f, 0.45f);
-			din = 0;
+			locals.before = locals.loot.Vault.Count(Gear.Laser, Rarity.Common);
+			rareBefore = locals.loot.Vault.Count(Gear.Laser, Rarity.Rare);
+			rackSpot = locals.island.SmithyPos + Quaternion.Euler(0f, -90f, 0f) * new Vector3(-0.2f, 1.6f, 0.45f);
+			spawned = 0;
 			return SpawnLaser();
 		}
 
 		private bool SpawnLaser() {
-			if (din < 3) {
-				WeaponItems.ServerSpawn(Gear.Laser, Rarity.Common, dik + Vector3.up * 0.3f * din);
-				die = new WaitForSecondsRealtime(0.3f);
-				did = 11;
+			if (spawned < 3) {
+				WeaponItems.ServerSpawn(Gear.Laser, Rarity.Common, rackSpot + Vector3.up * 0.3f * spawned);
+				current = new WaitForSecondsRealtime(0.3f);
+				state = 11;
 				return true;
 			}
 
-			die = dif.Until(dig.cgg, 6f, "lasers on the rack");
-			did = 12;
+			current = self.Until(locals.LasersOnRack, 6f, "lasers on the rack");
+			state = 12;
 			return true;
 		}
 
 		private bool ShowRack() {
-			Vector3 vector2 = dig.island.SmithyPos + Quaternion.Euler(0f, -90f, 0f) * new Vector3(-1.2f, 1.22f, 0.9f);
-			die = dig.cgf(vector2, dig.island.SmithyPos + Quaternion.Euler(0f, -90f, 0f) * new Vector3(-0.75f, 1.6f, -1.3f), "village_rack", -5f);
-			did = 18;
+			Vector3 vector2 = locals.island.SmithyPos + Quaternion.Euler(0f, -90f, 0f) * new Vector3(-1.2f, 1.22f, 0.9f);
+			current = locals.Look(vector2, locals.island.SmithyPos + Quaternion.Euler(0f, -90f, 0f) * new Vector3(-0.75f, 1.6f, -1.3f), "village_rack", -5f);
+			state = 18;
 			return true;
 		}
 
 		private bool VisitLighthouse() {
-			if (dih) {
-				dih.Said();
-				die = new WaitForSecondsRealtime(0.8f);
-				did = 22;
+			if (lighthouseKeeper) {
+				lighthouseKeeper.Said();
+				current = new WaitForSecondsRealtime(0.8f);
+				state = 22;
 				return true;
 			}
 
@@ -316,16 +316,16 @@ public partial class AutoTest : MonoBehaviour {
 		}
 
 		private bool DiveBelow() {
-			dig.me.LocalTeleport(dig.island.Center + new Vector3(3f, -1f, 9f), 0f, snap: true);
-			die = new WaitForSecondsRealtime(2f);
-			did = 24;
+			locals.me.LocalTeleport(locals.island.Center + new Vector3(3f, -1f, 9f), 0f, snap: true);
+			current = new WaitForSecondsRealtime(2f);
+			state = 24;
 			return true;
 		}
 
 		object IEnumerator<object>.Current {
 			[DebuggerHidden]
 			get {
-				return die;
+				return current;
 			}
 		}
 
@@ -337,14 +337,14 @@ public partial class AutoTest : MonoBehaviour {
 		object? IEnumerator.Current {
 			[DebuggerHidden]
 			get {
-				return die;
+				return current;
 			}
 		}
 	}
 	private sealed partial class ky : IEnumerator<object>, IEnumerator, IDisposable {
-		private int dio;
-		private object? dip;
-		public AutoTest diq;
+		private int state;
+		private object? current;
+		public AutoTest self;
 		private gh dis;
 		private gi dit;
 		private Loot diu;
@@ -360,7 +360,7 @@ public partial class AutoTest : MonoBehaviour {
 		private List<Item> dje;
 		private List<Creature> djf;
 		private int djg;
-		private IEnumerator<Gear> djh;
+		private IEnumerator<Gear> gearEnumerator;
 		private Gear dji;
 		private List<Creature> djj;
 		private Item djk;
@@ -372,13 +372,13 @@ public partial class AutoTest : MonoBehaviour {
 		private Gear[] djq;
 
 		[DebuggerHidden]
-		public ky(int dio) {
-			this.dio = dio;
+		public ky(int state) {
+			this.state = state;
 		}
 
 		[DebuggerHidden]
 		void IDisposable.Dispose() {
-			switch (dio) {
+			switch (state) {
 				case -3:
 				case 4:
 				case 5:
@@ -388,7 +388,7 @@ public partial class AutoTest : MonoBehaviour {
 				case 9: {
 						try {
 						} finally {
-							djr();
+							DisposeGearEnumerator();
 						}
 
 						break;
@@ -406,26 +406,26 @@ public partial class AutoTest : MonoBehaviour {
 			djd = null;
 			dje = null;
 			djf = null;
-			djh = null;
+			gearEnumerator = null;
 			djj = null;
 			djk = null;
 			djo = null;
 			djp = null;
 			djq = null;
-			dio = -2;
+			state = -2;
 		}
 
-		private void djr() {
-			dio = -1;
-			if (djh != null) {
-				djh.Dispose();
+		private void DisposeGearEnumerator() {
+			state = -1;
+			if (gearEnumerator != null) {
+				gearEnumerator.Dispose();
 			}
 		}
 
 		object IEnumerator<object>.Current {
 			[DebuggerHidden]
 			get {
-				return dip;
+				return current;
 			}
 		}
 
@@ -437,7 +437,7 @@ public partial class AutoTest : MonoBehaviour {
 		object? IEnumerator.Current {
 			[DebuggerHidden]
 			get {
-				return dip;
+				return current;
 			}
 		}
 	}
