@@ -11,14 +11,14 @@ namespace BranoVo;
 
 public partial class AutoTest : MonoBehaviour
 {
-	private sealed partial class ir : IEnumerator<object>, IEnumerator, IDisposable
+	private sealed partial class Batch8ScenarioRun : IEnumerator<object>, IEnumerator, IDisposable
 	{
 		object IEnumerator<object>.Current
 		{
 			[DebuggerHidden]
 			get
 			{
-				return cjm;
+				return current;
 			}
 		}
 
@@ -27,7 +27,7 @@ public partial class AutoTest : MonoBehaviour
 			[DebuggerHidden]
 			get
 			{
-				return cjm;
+				return current;
 			}
 		}
 
@@ -39,380 +39,380 @@ public partial class AutoTest : MonoBehaviour
 
 		bool IEnumerator.MoveNext()
 		{
-			int num = cjl;
-			AutoTest autoTest = cjn;
+			int num = state;
+			AutoTest autoTest = self;
 			switch (num)
 			{
 			default:
 				return false;
 			case 0:
-				cjl = -1;
-				cjo = new ho();
-				cjo.island = FortressIsland.Instance;
-				cjo.plugin = FortressPlugin.Instance;
-				cjp = Loot.Instance;
-				cjm = autoTest.Until(cjo.ceg, 30f, "fortress island");
-				cjl = 1;
+				state = -1;
+				locals = new Batch8Locals();
+				locals.island = FortressIsland.Instance;
+				locals.plugin = FortressPlugin.Instance;
+				loot = Loot.Instance;
+				current = autoTest.Until(locals.IslandExists, 30f, "fortress island");
+				state = 1;
 				return true;
 			case 1:
-				cjl = -1;
+				state = -1;
 				if (PlayerManager.InGodMode)
 				{
 					PlayerManager.ToggleGodMode();
 				}
 				IgnorePlayers = true;
 				Tips.Show.Value = false;
-				cjm = autoTest.Revive();
-				cjl = 2;
+				current = autoTest.Revive();
+				state = 2;
 				return true;
 			case 2:
 			{
-				cjl = -1;
-				cjq = Player.LocalPlayer;
-				cjr = cjo.island.Center;
+				state = -1;
+				player = Player.LocalPlayer;
+				center = locals.island.Center;
 				float num2 = 1.1f;
-				cjs = cjp.Vault.Best;
-				cjp.Vault.Best = 0;
-				cjp.SaveVault();
-				cjq.LocalTeleport(cjr + FortressIsland.ReadyLocal + Vector3.up * num2);
-				cjo.plugin.TestKey(Key.F9);
-				cjm = autoTest.Until(cjo.ceh, 15f, "round start");
-				cjl = 3;
+				savedBest = loot.Vault.Best;
+				loot.Vault.Best = 0;
+				loot.SaveVault();
+				player.LocalTeleport(center + FortressIsland.ReadyLocal + Vector3.up * num2);
+				locals.plugin.TestKey(Key.F9);
+				current = autoTest.Until(locals.RoundStarted, 15f, "round start");
+				state = 3;
 				return true;
 			}
 			case 3:
 			{
-				cjl = -1;
+				state = -1;
 				Siege.Instance.ServerAddCoins(Siege.Money(1000000));
 				if (autoTest._arg == "hook")
 				{
 					return StartHookTest();
 				}
-				cjo.plugin.SkipBuildTime();
-				cjm = autoTest.Until(cjo.cei, 15f, "wave 1");
-				cjl = 4;
+				locals.plugin.SkipBuildTime();
+				current = autoTest.Until(locals.AtWave1, 15f, "wave 1");
+				state = 4;
 				return true;
 			}
 			case 4:
-				cjl = -1;
-				cjm = new WaitForSecondsRealtime(8f);
-				cjl = 5;
+				state = -1;
+				current = new WaitForSecondsRealtime(8f);
+				state = 5;
 				return true;
 			case 5:
-				cjl = -1;
-				cke = 0;
+				state = -1;
+				index = 0;
 				return KillUntilBuildTime(20, 6, 7);
 			case 6:
-				cjl = -1;
-				cke++;
+				state = -1;
+				index++;
 				return KillUntilBuildTime(20, 6, 7);
 			case 7:
-				cjl = -1;
-				autoTest.Note(string.Format("record mid-round: cleared {0}, the save's best {1} (expect {2}), the client's {3}", cjo.plugin.Cleared, cjp.Vault.Best, cjo.plugin.Cleared, cjp.ClientVault.Best));
-				cjo.plugin.SkipBuildTime();
-				cjm = autoTest.Until(cjo.cej, 15f, "wave 2");
-				cjl = 8;
+				state = -1;
+				autoTest.Note(string.Format("record mid-round: cleared {0}, the save's best {1} (expect {2}), the client's {3}", locals.plugin.Cleared, loot.Vault.Best, locals.plugin.Cleared, loot.ClientVault.Best));
+				locals.plugin.SkipBuildTime();
+				current = autoTest.Until(locals.AtWave2, 15f, "wave 2");
+				state = 8;
 				return true;
 			case 8:
-				cjl = -1;
-				cjm = autoTest.Until(cjo.cek, 20f, "wave 2 landed");
-				cjl = 9;
+				state = -1;
+				current = autoTest.Until(locals.Wave2Landed, 20f, "wave 2 landed");
+				state = 9;
 				return true;
 			case 9:
-				cjl = -1;
-				cjt = FortressPlugin.Alive.Count((Creature c) => c && c._hp.Value > 0);
-				cju = Siege.Instance.ServerCoins;
-				cjo.plugin.DebugCallNext();
-				cjm = new WaitForSecondsRealtime(9f);
-				cjl = 10;
+				state = -1;
+				fishBefore = FortressPlugin.Alive.Count((Creature c) => c && c._hp.Value > 0);
+				coinsBefore = Siege.Instance.ServerCoins;
+				locals.plugin.DebugCallNext();
+				current = new WaitForSecondsRealtime(9f);
+				state = 10;
 				return true;
 			case 10:
-				cjl = -1;
-				autoTest.Note(string.Format("called early: wave {0} (expect 3), fish {1} -> {2}, calls {3}; can call a boss wave: {4}", cjo.plugin.Wave, cjt, FortressPlugin.Alive.Count((Creature c) => c && c._hp.Value > 0), AutoTest.acy("wave_called_early"), (cjo.plugin.Wave + 1) % 10 == 0 && cjo.plugin.CanCallNext));
-				cke = 0;
+				state = -1;
+				autoTest.Note(string.Format("called early: wave {0} (expect 3), fish {1} -> {2}, calls {3}; can call a boss wave: {4}", locals.plugin.Wave, fishBefore, FortressPlugin.Alive.Count((Creature c) => c && c._hp.Value > 0), AutoTest.acy("wave_called_early"), (locals.plugin.Wave + 1) % 10 == 0 && locals.plugin.CanCallNext));
+				index = 0;
 				return KillUntilBuildTime(25, 11, 12);
 			case 11:
-				cjl = -1;
-				cke++;
+				state = -1;
+				index++;
 				return KillUntilBuildTime(25, 11, 12);
 			case 12:
 			{
-				cjl = -1;
-				int num4 = Siege.Instance.ServerCoins - cju;
-				autoTest.Note(string.Format("both cleared: cleared {0}, money +{1} (both bonuses {2} and the kills)", cjo.plugin.Cleared, num4, FortressPlugin.WaveBonus(2) + FortressPlugin.WaveBonus(3)));
+				state = -1;
+				int num4 = Siege.Instance.ServerCoins - coinsBefore;
+				autoTest.Note(string.Format("both cleared: cleared {0}, money +{1} (both bonuses {2} and the kills)", locals.plugin.Cleared, num4, FortressPlugin.WaveBonus(2) + FortressPlugin.WaveBonus(3)));
 				return StartHookTest();
 			}
 			case 13:
 			{
-				cjl = -1;
+				state = -1;
 				float f = FortressIsland.GapAngles[0] * ((float)Math.PI / 180f);
-				cjv = new Vector3(Mathf.Cos(f), 0f, Mathf.Sin(f));
-				cjw = AutoTest.acz(cjr + cjv * 6f);
-				cjx = cjw + Vector3.up * 1.6f;
-				cjy = AutoTest.acz(cjr + cjv * 11f);
-				cjz = AutoTest.acz(cjr + cjv * 18f);
-				cjq.LocalTeleport(cjw + Vector3.up * 0.2f, AutoTest.YawTo(cjx, cjy));
-				foreach (Item item in cjq.Inventory._items.Values.Append(cjq.Holding.HeldItem).Where((Item i) => i).Distinct()
+				outward = new Vector3(Mathf.Cos(f), 0f, Mathf.Sin(f));
+				standAt = AutoTest.acz(center + outward * 6f);
+				eye = standAt + Vector3.up * 1.6f;
+				trophySpot = AutoTest.acz(center + outward * 11f);
+				tankSpot = AutoTest.acz(center + outward * 18f);
+				player.LocalTeleport(standAt + Vector3.up * 0.2f, AutoTest.YawTo(eye, trophySpot));
+				foreach (Item item in player.Inventory._items.Values.Append(player.Holding.HeldItem).Where((Item i) => i).Distinct()
 					.ToList())
 				{
-					cjq.Inventory.RemoveItem(item);
+					player.Inventory.RemoveItem(item);
 					item.DestroyItem();
 				}
-				cka = WeaponItems.ServerSpawn(Gear.Hook, Rarity.Common, cjx + cjv * 0.6f);
-				cjm = new WaitForSecondsRealtime(0.4f);
-				cjl = 14;
+				hook = WeaponItems.ServerSpawn(Gear.Hook, Rarity.Common, eye + outward * 0.6f);
+				current = new WaitForSecondsRealtime(0.4f);
+				state = 14;
 				return true;
 			}
 			case 14:
-				cjl = -1;
-				if (cka)
+				state = -1;
+				if (hook)
 				{
-					Server.Instance.RpcLogic___SetItemHolder___3876263354(cka, cjq);
+					Server.Instance.RpcLogic___SetItemHolder___3876263354(hook, player);
 				}
-				ckb = BossTrophies.ServerSpawn(EnemyKind.Warden, cjy + Vector3.up * 0.6f);
-				cjm = new WaitForSecondsRealtime(2f);
-				cjl = 15;
+				trophy = BossTrophies.ServerSpawn(EnemyKind.Warden, trophySpot + Vector3.up * 0.6f);
+				current = new WaitForSecondsRealtime(2f);
+				state = 15;
 				return true;
 			case 15:
-				cjl = -1;
-				ckc = cjo.plugin.ServerSpawnMinion(EnemyKind.Tank, cjz + Vector3.up * 1.5f);
-				if (ckc)
+				state = -1;
+				tank = locals.plugin.ServerSpawnMinion(EnemyKind.Tank, tankSpot + Vector3.up * 1.5f);
+				if (tank)
 				{
-					Siege.Instance.Slow(ckc, 1f, 60f);
+					Siege.Instance.Slow(tank, 1f, 60f);
 				}
-				cjm = new WaitForSecondsRealtime(1f);
-				cjl = 16;
+				current = new WaitForSecondsRealtime(1f);
+				state = 16;
 				return true;
 			case 16:
 			{
-				cjl = -1;
-				Vector3 dir = ((!ckb) ? cjv : (((Component)ckb).transform.position + Vector3.up * 0.2f - cjx).normalized);
-				autoTest.Note("hook sweep toward the trophy: " + Weapons.Instance.DebugHookScan(cjx, dir, cjq));
-				Weapons.Instance.ServerFire(cjq, new WeaponFire
+				state = -1;
+				Vector3 dir = ((!trophy) ? outward : (((Component)trophy).transform.position + Vector3.up * 0.2f - eye).normalized);
+				autoTest.Note("hook sweep toward the trophy: " + Weapons.Instance.DebugHookScan(eye, dir, player));
+				Weapons.Instance.ServerFire(player, new WeaponFire
 				{
 					Phase = 0,
-					Origin = cjx,
+					Origin = eye,
 					Dir = dir
 				});
-				cjm = new WaitForSecondsRealtime(1f);
-				cjl = 17;
+				current = new WaitForSecondsRealtime(1f);
+				state = 17;
 				return true;
 			}
 			case 17:
-				cjl = -1;
-				autoTest.Note(string.Format("hooked: '{0}' worth {1}, on the line {2}, {3:0.0} m from my eyes, hooked {4}", ckb ? ckb.GetName() : "nothing", ckb ? ckb.TotalWorth : 0, Weapons.OnLine(ckb), ckb ? (((Component)ckb).transform.position - cjx).magnitude : (-1f), AutoTest.acy("hooked_item")));
+				state = -1;
+				autoTest.Note(string.Format("hooked: '{0}' worth {1}, on the line {2}, {3:0.0} m from my eyes, hooked {4}", trophy ? trophy.GetName() : "nothing", trophy ? trophy.TotalWorth : 0, Weapons.OnLine(trophy), trophy ? (((Component)trophy).transform.position - eye).magnitude : (-1f), AutoTest.acy("hooked_item")));
 				FortressPlugin.Shot("hook_holding");
-				cjm = new WaitForSecondsRealtime(2.5f);
-				cjl = 18;
+				current = new WaitForSecondsRealtime(2.5f);
+				state = 18;
 				return true;
 			case 18:
 			{
-				cjl = -1;
-				ckd = ((!ckc) ? 0 : ckc._hp.Value);
-				Vector3 dir2 = ((!ckc) ? cjv : (((Component)ckc).transform.position + Vector3.up * 0.5f - cjx).normalized);
-				Weapons.Instance.ServerFire(cjq, new WeaponFire
+				state = -1;
+				tankHpBefore = ((!tank) ? 0 : tank._hp.Value);
+				Vector3 dir2 = ((!tank) ? outward : (((Component)tank).transform.position + Vector3.up * 0.5f - eye).normalized);
+				Weapons.Instance.ServerFire(player, new WeaponFire
 				{
 					Phase = 0,
-					Origin = cjx,
+					Origin = eye,
 					Dir = dir2
 				});
 				FortressPlugin.Shot("hook_fling", 0.25f);
-				cjm = new WaitForSecondsRealtime(2f);
-				cjl = 19;
+				current = new WaitForSecondsRealtime(2f);
+				state = 19;
 				return true;
 			}
 			case 19:
-				cjl = -1;
+				state = -1;
 				autoTest.Note(string.Format("flung: hits {0}, tank health {1} -> {2} (the hook alone does {3:0}, x{4:0.0} for its worth), the trophy now {5:0.0} m from the tank", new object[6]
 				{
 					AutoTest.acy("hook_fling_hit"),
-					ckd,
-					ckc ? ckc._hp.Value : 0,
+					tankHpBefore,
+					tank ? tank._hp.Value : 0,
 					GearCatalog.Value(Gear.Hook, Rarity.Common),
-					Weapons.FlingMult(ckb ? ckb.TotalWorth : 0),
-					ckb ? (((Component)ckb).transform.position - cjz).magnitude : (-1f)
+					Weapons.FlingMult(trophy ? trophy.TotalWorth : 0),
+					trophy ? (((Component)trophy).transform.position - tankSpot).magnitude : (-1f)
 				}));
-				if (ckc)
+				if (tank)
 				{
-					ckc.ServerChangeHp(999999);
+					tank.ServerChangeHp(999999);
 				}
 				if (autoTest._arg == "hook")
 				{
-					cjo.plugin.DebugStopRound();
-					cjp.Vault.Best = Mathf.Max(cjs, cjp.Vault.Best);
-					cjp.SaveVault();
+					locals.plugin.DebugStopRound();
+					loot.Vault.Best = Mathf.Max(savedBest, loot.Vault.Best);
+					loot.SaveVault();
 					return false;
 				}
-				ckf = GearCatalog.Rarities;
-				cke = 0;
+				rarities = GearCatalog.Rarities;
+				index = 0;
 				return NextRarity();
 			case 20:
-				cjl = -1;
-				foreach (Item item2 in cjq.Inventory._items.Values.Append(cjq.Holding.HeldItem).Where((Item i) => i).Distinct()
+				state = -1;
+				foreach (Item item2 in player.Inventory._items.Values.Append(player.Holding.HeldItem).Where((Item i) => i).Distinct()
 					.ToList())
 				{
-					cjq.Inventory.RemoveItem(item2);
+					player.Inventory.RemoveItem(item2);
 					item2.DestroyItem();
 				}
-				ckh = WeaponItems.ServerSpawn(Gear.Laser, ckg, cjx + cjv * 0.6f);
-				cjm = new WaitForSecondsRealtime(0.4f);
-				cjl = 21;
+				laser = WeaponItems.ServerSpawn(Gear.Laser, rarity, eye + outward * 0.6f);
+				current = new WaitForSecondsRealtime(0.4f);
+				state = 21;
 				return true;
 			case 21:
 			{
-				cjl = -1;
-				if (ckh)
+				state = -1;
+				if (laser)
 				{
-					Server.Instance.RpcLogic___SetItemHolder___3876263354(ckh, cjq);
+					Server.Instance.RpcLogic___SetItemHolder___3876263354(laser, player);
 				}
-				cki = cjo.plugin.ServerSpawnMinion(EnemyKind.Tank, cjz + Vector3.up * 1.5f);
-				if (cki)
+				laserTank = locals.plugin.ServerSpawnMinion(EnemyKind.Tank, tankSpot + Vector3.up * 1.5f);
+				if (laserTank)
 				{
-					Siege.Instance.Slow(cki, 1f, 60f);
+					Siege.Instance.Slow(laserTank, 1f, 60f);
 				}
-				cjq.LocalTeleport(cjw + Vector3.up * 0.2f, AutoTest.YawTo(cjx, cjz) + 25f);
-				cjm = new WaitForSecondsRealtime(1.2f);
-				cjl = 22;
+				player.LocalTeleport(standAt + Vector3.up * 0.2f, AutoTest.YawTo(eye, tankSpot) + 25f);
+				current = new WaitForSecondsRealtime(1.2f);
+				state = 22;
 				return true;
 			}
 			case 22:
 			{
-				cjl = -1;
-				ckj = ((!cki) ? cjv : (((Component)cki).transform.position + Vector3.up * 0.5f - cjx).normalized);
-				Weapons.Instance.ServerFire(cjq, new WeaponFire
+				state = -1;
+				laserDir = ((!laserTank) ? outward : (((Component)laserTank).transform.position + Vector3.up * 0.5f - eye).normalized);
+				Weapons.Instance.ServerFire(player, new WeaponFire
 				{
 					Phase = 0,
-					Origin = cjx,
-					Dir = ckj
+					Origin = eye,
+					Dir = laserDir
 				});
-				ckk = 0f;
+				heldFor = 0f;
 				return HoldLaser();
 			}
 			case 23:
-				cjl = -1;
-				ckk += 0.1f;
+				state = -1;
+				heldFor += 0.1f;
 				return HoldLaser();
 			case 24:
-				cjl = -1;
-				Weapons.Instance.ServerFire(cjq, new WeaponFire
+				state = -1;
+				Weapons.Instance.ServerFire(player, new WeaponFire
 				{
 					Phase = 2,
-					Origin = cjx,
-					Dir = ckj
+					Origin = eye,
+					Dir = laserDir
 				});
-				if (cki)
+				if (laserTank)
 				{
-					cki.ServerChangeHp(999999);
+					laserTank.ServerChangeHp(999999);
 				}
-				ckh = null;
-				cki = null;
-				cke++;
+				laser = null;
+				laserTank = null;
+				index++;
 				return NextRarity();
 			case 25:
-				cjl = -1;
+				state = -1;
 				StallMenu.Instance.Open();
-				cjm = new WaitForSecondsRealtime(1f);
-				cjl = 26;
+				current = new WaitForSecondsRealtime(1f);
+				state = 26;
 				return true;
 			case 26:
-				cjl = -1;
+				state = -1;
 				FortressPlugin.Shot("stall_helpers");
-				cjm = new WaitForSecondsRealtime(0.5f);
-				cjl = 27;
+				current = new WaitForSecondsRealtime(0.5f);
+				state = 27;
 				return true;
 			case 27:
-				cjl = -1;
+				state = -1;
 				StallMenu.Instance.Close();
 				autoTest.Note(string.Format("helpers out: {0} (expect 7)", Helpers.Instance.DebugCount));
-				cjo.plugin.DebugStopRound();
-				cjm = new WaitForSecondsRealtime(2f);
-				cjl = 28;
+				locals.plugin.DebugStopRound();
+				current = new WaitForSecondsRealtime(2f);
+				state = 28;
 				return true;
 			case 28:
-				cjl = -1;
-				autoTest.Note(string.Format("after the round: best {0} (was {1} before the test), errors {2}", cjp.Vault.Best, cjs, AutoTest.acy("errors")));
-				cjp.Vault.Best = Mathf.Max(cjs, cjp.Vault.Best);
-				cjp.SaveVault();
+				state = -1;
+				autoTest.Note(string.Format("after the round: best {0} (was {1} before the test), errors {2}", loot.Vault.Best, savedBest, AutoTest.acy("errors")));
+				loot.Vault.Best = Mathf.Max(savedBest, loot.Vault.Best);
+				loot.SaveVault();
 				return false;
 			}
 		}
 
 		private bool KillUntilBuildTime(int tries, int again, int done)
 		{
-			if (cke < tries && !cjo.plugin.InBuildTime)
+			if (index < tries && !locals.plugin.InBuildTime)
 			{
-				cjo.plugin.DebugKillAll();
-				cjm = new WaitForSecondsRealtime(1f);
-				cjl = again;
+				locals.plugin.DebugKillAll();
+				current = new WaitForSecondsRealtime(1f);
+				state = again;
 				return true;
 			}
-			cjm = new WaitForSecondsRealtime(1f);
-			cjl = done;
+			current = new WaitForSecondsRealtime(1f);
+			state = done;
 			return true;
 		}
 
 		private bool StartHookTest()
 		{
-			cjo.plugin.DebugKillAll();
-			cjm = new WaitForSecondsRealtime(1f);
-			cjl = 13;
+			locals.plugin.DebugKillAll();
+			current = new WaitForSecondsRealtime(1f);
+			state = 13;
 			return true;
 		}
 
 		private bool NextRarity()
 		{
-			if (cke < ckf.Length)
+			if (index < rarities.Length)
 			{
-				ckg = ckf[cke];
-				cjo.plugin.DebugKillAll();
-				cjm = new WaitForSecondsRealtime(0.5f);
-				cjl = 20;
+				rarity = rarities[index];
+				locals.plugin.DebugKillAll();
+				current = new WaitForSecondsRealtime(0.5f);
+				state = 20;
 				return true;
 			}
-			ckf = null;
-			cjp.Vault.Helpers = 7;
-			cjp.Vault.HelperSpeed = 12;
-			cjp.Vault.HelperLoad = 40;
-			cjp.SaveVault();
-			cjm = new WaitForSecondsRealtime(2f);
-			cjl = 25;
+			rarities = null;
+			loot.Vault.Helpers = 7;
+			loot.Vault.HelperSpeed = 12;
+			loot.Vault.HelperLoad = 40;
+			loot.SaveVault();
+			current = new WaitForSecondsRealtime(2f);
+			state = 25;
 			return true;
 		}
 
 		private bool HoldLaser()
 		{
-			if (ckk < 2.4f)
+			if (heldFor < 2.4f)
 			{
-				Weapons.Instance.ServerFire(cjq, new WeaponFire
+				Weapons.Instance.ServerFire(player, new WeaponFire
 				{
 					Phase = 1,
-					Origin = cjx,
-					Dir = ckj
+					Origin = eye,
+					Dir = laserDir
 				});
-				if (ckk < 0.15f)
+				if (heldFor < 0.15f)
 				{
-					FortressPlugin.Shot("laser_" + ckg.ToString() + "_first");
+					FortressPlugin.Shot("laser_" + rarity.ToString() + "_first");
 				}
-				cjm = new WaitForSecondsRealtime(0.1f);
-				cjl = 23;
+				current = new WaitForSecondsRealtime(0.1f);
+				state = 23;
 				return true;
 			}
-			FortressPlugin.Shot("laser_" + ckg.ToString() + "_held");
-			cjm = new WaitForSecondsRealtime(0.2f);
-			cjl = 24;
+			FortressPlugin.Shot("laser_" + rarity.ToString() + "_held");
+			current = new WaitForSecondsRealtime(0.2f);
+			state = 24;
 			return true;
 		}
 	}
 
-	private sealed class iu : IEnumerator<object>, IEnumerator, IDisposable
+	private sealed class BodiesScenarioRun : IEnumerator<object>, IEnumerator, IDisposable
 	{
 		private int state;
 
 		private object current;
 
-		public AutoTest ckn;
+		public AutoTest self;
 
-		private gy scope;
+		private BodiesLocals scope;
 
 		private Player player;
 
@@ -461,7 +461,7 @@ public partial class AutoTest : MonoBehaviour
 		}
 
 		[DebuggerHidden]
-		public iu(int state)
+		public BodiesScenarioRun(int state)
 		{
 			this.state = state;
 		}
@@ -483,16 +483,16 @@ public partial class AutoTest : MonoBehaviour
 		bool IEnumerator.MoveNext()
 		{
 			int num = state;
-			AutoTest autoTest = ckn;
+			AutoTest autoTest = self;
 			switch (num)
 			{
 			default:
 				return false;
 			case 0:
 				state = -1;
-				scope = new gy();
+				scope = new BodiesLocals();
 				scope.island = FortressIsland.Instance;
-				current = autoTest.Until(scope.ccr, 30f, "fortress island");
+				current = autoTest.Until(scope.IslandExists, 30f, "fortress island");
 				state = 1;
 				return true;
 			case 1:
@@ -634,11 +634,11 @@ public partial class AutoTest : MonoBehaviour
 
 	private sealed partial class iv : IEnumerator<object>, IEnumerator, IDisposable
 	{
-		private int cld;
+		private int _state;
 
-		private object cle;
+		private object current;
 
-		public AutoTest clf;
+		public AutoTest self;
 
 		private gv clg;
 
@@ -650,7 +650,7 @@ public partial class AutoTest : MonoBehaviour
 
 		private Vector3 clk;
 
-		private IEnumerator<EnemyKind> cll;
+		private IEnumerator<EnemyKind> kindEnumerator;
 
 		private BossBrain clm;
 
@@ -679,7 +679,7 @@ public partial class AutoTest : MonoBehaviour
 			[DebuggerHidden]
 			get
 			{
-				return cle;
+				return current;
 			}
 		}
 
@@ -688,20 +688,20 @@ public partial class AutoTest : MonoBehaviour
 			[DebuggerHidden]
 			get
 			{
-				return cle;
+				return current;
 			}
 		}
 
 		[DebuggerHidden]
 		public iv(int state)
 		{
-			cld = state;
+			_state = state;
 		}
 
 		[DebuggerHidden]
 		void IDisposable.Dispose()
 		{
-			int num = cld;
+			int num = _state;
 			if (num == -3 || (uint)(num - 5) <= 78u)
 			{
 				try
@@ -709,25 +709,25 @@ public partial class AutoTest : MonoBehaviour
 				}
 				finally
 				{
-					clx();
+					DisposeKindEnumerator();
 				}
 			}
 			clg = null;
 			clh = null;
 			clj = null;
-			cll = null;
+			kindEnumerator = null;
 			clm = null;
 			clq = null;
 			clv = null;
-			cld = -2;
+			_state = -2;
 		}
 
-		private void clx()
+		private void DisposeKindEnumerator()
 		{
-			cld = -1;
-			if (cll != null)
+			_state = -1;
+			if (kindEnumerator != null)
 			{
-				cll.Dispose();
+				kindEnumerator.Dispose();
 			}
 		}
 
@@ -740,11 +740,11 @@ public partial class AutoTest : MonoBehaviour
 
 	private sealed partial class ix : IEnumerator<object>, IEnumerator, IDisposable
 	{
-		private int cmk;
+		private int _state;
 
 		private object cml;
 
-		public AutoTest cmm;
+		public AutoTest self;
 
 		private gm cmn;
 
@@ -763,7 +763,7 @@ public partial class AutoTest : MonoBehaviour
 		[DebuggerHidden]
 		public ix(int state)
 		{
-			cmk = state;
+			_state = state;
 		}
 
 		[DebuggerHidden]
@@ -772,7 +772,7 @@ public partial class AutoTest : MonoBehaviour
 			cmn = null;
 			cmo = null;
 			cmp = null;
-			cmk = -2;
+			_state = -2;
 		}
 	}
 }
