@@ -11,13 +11,13 @@ namespace BranoVo
     {
         private IEnumerator AbsorberProbe()
         {
-            hj ctx = new hj
+            AbsorberLocals ctx = new AbsorberLocals
             {
                 island = FortressIsland.Instance,
                 plugin = FortressPlugin.Instance,
                 loot = Loot.Instance
             };
-            yield return Until(ctx.cdj, 30f, "fortress island");
+            yield return Until(ctx.IslandExists, 30f, "fortress island");
 
             if (!PlayerManager.InGodMode)
             {
@@ -39,7 +39,7 @@ namespace BranoVo
             ctx.loot.SaveVault();
             player.LocalTeleport(center + FortressIsland.ReadyLocal + Vector3.up * standHeight, 0f);
             ctx.plugin.TestKey(Key.F9);
-            yield return Until(ctx.cdk, 15f, "round start");
+            yield return Until(ctx.RoundStarted, 15f, "round start");
 
             ctx.plugin.DebugExtendBuild(3000f);
             Siege.Instance.ServerAddCoins(Siege.Money(20000));
@@ -76,7 +76,7 @@ namespace BranoVo
 
             vault.Best = Mathf.Max(best, 10);
             ctx.loot.SaveVault();
-            yield return Until(ctx.cdl, 5f, "unlocked");
+            yield return Until(ctx.IsUnlocked, 5f, "unlocked");
 
             VaultUI.Instance.DebugSelect(Gear.Absorber, Rarity.Common);
             yield return new WaitForSecondsRealtime(1f);
@@ -121,7 +121,7 @@ namespace BranoVo
             Vector3 trophyAt = trophy ? trophy.transform.position : spot;
             for (int n = 0; n < 8; n++)
             {
-                Weapons.Instance.ServerFire(player, ctx.cdm(trophyAt, (byte)(n != 0 ? 1 : 0)));
+                Weapons.Instance.ServerFire(player, ctx.FireAt(trophyAt, (byte)(n != 0 ? 1 : 0)));
                 if (n == 2)
                 {
                     FortressPlugin.Shot("absorber_sucking");
@@ -130,8 +130,8 @@ namespace BranoVo
                 yield return new WaitForSecondsRealtime(0.1f);
             }
 
-            Weapons.Instance.ServerFire(player, ctx.cdm(trophyAt, 2));
-            yield return Until(ctx.cdn, 5f, "absorbed");
+            Weapons.Instance.ServerFire(player, ctx.FireAt(trophyAt, 2));
+            yield return Until(ctx.IsAbsorbed, 5f, "absorbed");
 
             StoredItem held = ctx.loot.ClientVault.AbsorbedOf(ctx.key);
             Note($"sucked in: id {held?.Id ?? 0} (the warden's trophy is {BossTrophies.IdOf(EnemyKind.Warden)}), worth {held?.Worth ?? 0}, the trophy gone {!trophy}, absorbed {acp("absorbed")}");
@@ -158,8 +158,8 @@ namespace BranoVo
                     Worth = BossTrophies.Worth(boss)
                 };
                 ctx.loot.SaveVault();
-                Creature first = ctx.cdo(ctx.mid);
-                Creature second = ctx.cdo(acq(ctx.mid + side * 2.2f));
+                Creature first = ctx.SpawnTarget(ctx.mid);
+                Creature second = ctx.SpawnTarget(acq(ctx.mid + side * 2.2f));
                 player.LocalTeleport(standAt + Vector3.up * 0.2f, YawTo(ctx.eye, ctx.mid));
                 yield return new WaitForSecondsRealtime(1.3f);
 
@@ -167,7 +167,7 @@ namespace BranoVo
                 int firstHp = first ? first._hp.Value : 0;
                 int secondHp = second ? second._hp.Value : 0;
                 int moves = acp("absorber_move_" + boss.ToString());
-                Weapons.Instance.ServerFire(player, ctx.cdm((first ? first.transform.position : ctx.mid) + Vector3.up * 0.5f, 0));
+                Weapons.Instance.ServerFire(player, ctx.FireAt((first ? first.transform.position : ctx.mid) + Vector3.up * 0.5f, 0));
                 FortressPlugin.Shot("absorber_" + boss.ToString(), (boss == EnemyKind.Koi) ? 0.6f : ((boss == EnemyKind.Voxel) ? 0.4f : 0.25f));
                 yield return new WaitForSecondsRealtime(boss == EnemyKind.Kraken ? 3.2f : 2f);
 
@@ -193,23 +193,23 @@ namespace BranoVo
 
             int spat = acp("absorber_spat");
             Vector3 laserAt = laser ? laser.transform.position : spot;
-            Weapons.Instance.ServerFire(player, ctx.cdm(laserAt, 3));
-            Weapons.Instance.ServerFire(player, ctx.cdm(laserAt, 5));
+            Weapons.Instance.ServerFire(player, ctx.FireAt(laserAt, 3));
+            Weapons.Instance.ServerFire(player, ctx.FireAt(laserAt, 5));
             yield return new WaitForSecondsRealtime(1.5f);
 
             held = ctx.loot.ClientVault.AbsorbedOf(ctx.key);
             BossTrophyItem urchin = UnityEngine.Object.FindObjectsOfType<BossTrophyItem>().FirstOrDefault((BossTrophyItem t) => t.Boss == EnemyKind.Urchin && t.GetComponent<Item>().IsSpawned);
             Note($"swap: now holds id {held?.Id ?? 0} (a rare laser is {WeaponItems.IdOf(Gear.Laser, Rarity.Rare)}), spat {acp("absorber_spat") - spat} (expect 1), the urchin's trophy back in the world {(bool)urchin}");
-            ctx.tank = ctx.cdo(ctx.mid);
+            ctx.tank = ctx.SpawnTarget(ctx.mid);
             yield return new WaitForSecondsRealtime(1.3f);
 
             int tankHp = ctx.tank ? ctx.tank._hp.Value : 0;
             int copies = acp("absorber_copy_Laser");
-            Vector3 tankAt = ctx.cdp();
-            Weapons.Instance.ServerFire(player, ctx.cdm(tankAt, 0));
+            Vector3 tankAt = ctx.TankPos();
+            Weapons.Instance.ServerFire(player, ctx.FireAt(tankAt, 0));
             for (int n = 0; n < 15; n++)
             {
-                Weapons.Instance.ServerFire(player, ctx.cdm(ctx.cdp(), 1));
+                Weapons.Instance.ServerFire(player, ctx.FireAt(ctx.TankPos(), 1));
                 if (n == 8)
                 {
                     FortressPlugin.Shot("absorber_copy_laser");
@@ -218,15 +218,15 @@ namespace BranoVo
                 yield return new WaitForSecondsRealtime(0.1f);
             }
 
-            Weapons.Instance.ServerFire(player, ctx.cdm(ctx.cdp(), 2));
-            Note($"copied laser: started {acp("absorber_copy_Laser") - copies}, tank health {tankHp} -> {(ctx.tank ? ctx.tank._hp.Value : 0)}, it drifted {(ctx.cdp() - tankAt).magnitude:0.0} m");
+            Weapons.Instance.ServerFire(player, ctx.FireAt(ctx.TankPos(), 2));
+            Note($"copied laser: started {acp("absorber_copy_Laser") - copies}, tank health {tankHp} -> {(ctx.tank ? ctx.tank._hp.Value : 0)}, it drifted {(ctx.TankPos() - tankAt).magnitude:0.0} m");
             Item pistol = ItemManager.Instance.SpawnNewItem(GameInfo.GetSpawnable("pistol"), spot + Vector3.up * 0.4f, Quaternion.identity);
             yield return new WaitForSecondsRealtime(2f);
 
             Weapons.Instance.DebugReady(player);
             Vector3 pistolAt = pistol ? pistol.transform.position : spot;
-            Weapons.Instance.ServerFire(player, ctx.cdm(pistolAt, 3));
-            Weapons.Instance.ServerFire(player, ctx.cdm(pistolAt, 5));
+            Weapons.Instance.ServerFire(player, ctx.FireAt(pistolAt, 3));
+            Weapons.Instance.ServerFire(player, ctx.FireAt(pistolAt, 5));
             yield return new WaitForSecondsRealtime(1.2f);
 
             held = ctx.loot.ClientVault.AbsorbedOf(ctx.key);
@@ -236,14 +236,14 @@ namespace BranoVo
                 ctx.tank.ServerChangeHp(999999);
             }
 
-            ctx.tank = ctx.cdo(ctx.mid);
+            ctx.tank = ctx.SpawnTarget(ctx.mid);
             yield return new WaitForSecondsRealtime(1.3f);
 
             tankHp = ctx.tank ? ctx.tank._hp.Value : 0;
             for (int n = 0; n < 3; n++)
             {
-                Weapons.Instance.ServerFire(player, ctx.cdm(ctx.cdp(), 0));
-                Weapons.Instance.ServerFire(player, ctx.cdm(ctx.cdp(), 2));
+                Weapons.Instance.ServerFire(player, ctx.FireAt(ctx.TankPos(), 0));
+                Weapons.Instance.ServerFire(player, ctx.FireAt(ctx.TankPos(), 2));
                 if (n == 1)
                 {
                     FortressPlugin.Shot("absorber_item_shot", 0.05f);
@@ -255,27 +255,27 @@ namespace BranoVo
             Note($"item shots: holds id {held?.Id ?? 0} worth {held?.Worth ?? 0}, shots {acp("absorber_shot") - shots} (expect 3), tank health {tankHp} -> {(ctx.tank ? ctx.tank._hp.Value : 0)}");
             if (!((bool)ctx.tank && ctx.tank._hp.Value > 0))
             {
-                ctx.tank = ctx.cdo(ctx.mid);
+                ctx.tank = ctx.SpawnTarget(ctx.mid);
                 yield return new WaitForSecondsRealtime(1.3f);
             }
 
             tankHp = ctx.tank ? ctx.tank._hp.Value : 0;
             int hits = acp("hook_fling_hit");
             ctx.pistols0 = UnityEngine.Object.FindObjectsOfType<Item>().Where((Item x) => (bool)x && x.ID == 66).ToList();
-            Weapons.Instance.ServerFire(player, ctx.cdm(ctx.cdp(), 6));
+            Weapons.Instance.ServerFire(player, ctx.FireAt(ctx.TankPos(), 6));
             List<string> trail = new List<string>();
             for (int n = 0; n < 15; n++)
             {
                 yield return new WaitForSecondsRealtime(0.1f);
 
-                Item s = UnityEngine.Object.FindObjectsOfType<Item>().FirstOrDefault(ctx.cdq);
+                Item s = UnityEngine.Object.FindObjectsOfType<Item>().FirstOrDefault(ctx.IsSpatPistol);
                 if ((bool)s && (bool)ctx.tank)
                 {
                     trail.Add(string.Format("{0:0.0}/{1:0.0}{2}", (s.transform.position - ctx.eye).magnitude, (s.transform.position - (ctx.tank.transform.position + Vector3.up * 0.5f)).magnitude, s.Rig ? (s.Rig.isKinematic ? "k" : "") : "?"));
                 }
             }
 
-            Note($"spat pistol: metres from me / from the tank every 0.1 s: {string.Join(" ", trail)}; the tank {(ctx.tank ? (ctx.cdp() - ctx.eye).magnitude : (-1f)):0.0} m away");
+            Note($"spat pistol: metres from me / from the tank every 0.1 s: {string.Join(" ", trail)}; the tank {(ctx.tank ? (ctx.TankPos() - ctx.eye).magnitude : (-1f)):0.0} m away");
             Note($"spat out: holds {((ctx.loot.ClientVault.AbsorbedOf(ctx.key) != null) ? "something" : "nothing")} (expect nothing), hits {acp("hook_fling_hit") - hits}, tank health {tankHp} -> {((bool)ctx.tank ? ctx.tank._hp.Value : 0)}");
             FortressPlugin.Shot("absorber_empty");
             vault.Best = best;
