@@ -11,10 +11,10 @@ namespace BranoVo
         // slowed runners and over the water, so each one can be captured.
         IEnumerator FxView()
         {
-            var scene = new gj();
+            var scene = new FxViewLocals();
             scene.island = FortressIsland.Instance;
             scene.plugin = FortressPlugin.Instance;
-            yield return Until(scene.cbb, 30f, "fortress island");
+            yield return Until(scene.IslandExists, 30f, "fortress island");
             PlayerManager.ToggleGodMode();
             IgnorePlayers = true;
             Tips.Show.Value = false;
@@ -25,8 +25,8 @@ namespace BranoVo
             Vector3 side = Vector3.Cross(Vector3.up, outward);
             ClearLooseWeapons();
             me.LocalTeleport(center + FortressIsland.ReadyLocal + Vector3.up * 0.5f, 0f, true);
-            yield return Until(scene.cbc, 15f, "round start");
-            yield return Until(scene.cbd, 5f, "build time");
+            yield return Until(scene.RoundStarted, 15f, "round start");
+            yield return Until(scene.InBuildTime, 5f, "build time");
             scene.plugin.DebugExtendBuild(900f);
             yield return new WaitForSecondsRealtime(3f);
 
@@ -63,29 +63,29 @@ namespace BranoVo
             Vector3 aim = target ? target.transform.position + Vector3.up * 0.5f : left + Vector3.up;
             for (int i = 0; i < 14; i++)
             {
-                scene.cbe(FxKind.Beam, origin, aim, 0, 150);
+                scene.PlayFx(FxKind.Beam, origin, aim, 0, 150);
                 if (i == 8) FortressPlugin.Shot("fx_laser", 0f);
                 yield return new WaitForSecondsRealtime(0.08f);
             }
             yield return new WaitForSecondsRealtime(0.6f);
 
-            scene.cbe(FxKind.Gas, origin, left, 0, 6000);
+            scene.PlayFx(FxKind.Gas, origin, left, 0, 6000);
             yield return acc("gas", new float[] { 0.3f, 0.75f, 1.6f, 3.5f });
             yield return new WaitForSecondsRealtime(3f);
-            scene.cbe(FxKind.Boomerang, origin, left + Vector3.up, 0, 0);
+            scene.PlayFx(FxKind.Boomerang, origin, left + Vector3.up, 0, 0);
             yield return acc("boomerang", new float[] { 0.2f, 0.45f, 0.8f });
-            scene.cbe(FxKind.BubbleTrap, origin, aim, target ? target.ObjectId : 0, 3000);
+            scene.PlayFx(FxKind.BubbleTrap, origin, aim, target ? target.ObjectId : 0, 3000);
             yield return acc("bubble", new float[] { 0.15f, 0.6f, 1.5f, 3.2f });
-            scene.cbe(FxKind.HookPull, origin, aim, target ? target.ObjectId : 0, 0);
+            scene.PlayFx(FxKind.HookPull, origin, aim, target ? target.ObjectId : 0, 0);
             yield return acc("hook", new float[] { 0.08f, 0.2f, 0.5f });
-            scene.cbe(FxKind.Hook, origin, mid + side * 2f + Vector3.up * 0.3f, 0, 0);
+            scene.PlayFx(FxKind.Hook, origin, mid + side * 2f + Vector3.up * 0.3f, 0, 0);
             yield return acc("hookmiss", new float[] { 0.1f, 0.25f, 0.4f });
-            scene.cbe(FxKind.Whirl, origin, mid, 0, 5000);
+            scene.PlayFx(FxKind.Whirl, origin, mid, 0, 5000);
             yield return acc("whirl", new float[] { 0.3f, 0.7f, 1.4f, 3f });
             yield return new WaitForSecondsRealtime(2f);
-            scene.cbe(FxKind.Sonic, origin, origin + side * 8f, 0, 0);
+            scene.PlayFx(FxKind.Sonic, origin, origin + side * 8f, 0, 0);
             yield return acc("conch", new float[] { 0.1f, 0.25f, 0.45f });
-            scene.cbe(FxKind.WeaponHit, aim, aim, 0, 25);
+            scene.PlayFx(FxKind.WeaponHit, aim, aim, 0, 25);
             yield return acc("hit", new float[] { 0.05f, 0.2f });
 
             Vector3 shore = acb(center + outward * 19f) + Vector3.up * 0.2f;
@@ -99,13 +99,13 @@ namespace BranoVo
             for (int i = 0; i < 16; i++)
             {
                 Vector3 at = water - side * 6f + side * (i * 0.8f);
-                scene.cbe(FxKind.Shark, at, at + side, 77, 1);
+                scene.PlayFx(FxKind.Shark, at, at + side, 77, 1);
                 if (i == 0 || i == 8) FortressPlugin.Shot(string.Format("fx_shark_{0}", i), 0f);
                 yield return new WaitForSecondsRealtime(0.15f);
             }
-            scene.cbe(FxKind.Shark, water, water, 77, 0);
+            scene.PlayFx(FxKind.Shark, water, water, 77, 0);
             yield return acc("sharkdive", new float[] { 0.1f, 0.4f });
-            scene.cbe(FxKind.Bubble, mid + Vector3.up, mid + Vector3.up, 0, 0);
+            scene.PlayFx(FxKind.Bubble, mid + Vector3.up, mid + Vector3.up, 0, 0);
             yield return acc("bubblepop", new float[] { 0.1f, 0.3f });
         }
 
@@ -113,11 +113,11 @@ namespace BranoVo
         // a chest and the first drop of the next wave.
         IEnumerator VaultGearTest()
         {
-            var scene = new ge();
+            var scene = new VaultGearLocals();
             scene.island = FortressIsland.Instance;
             scene.plugin = FortressPlugin.Instance;
             scene.loot = Loot.Instance;
-            yield return Until(scene.bzy, 30f, "fortress island");
+            yield return Until(scene.IslandExists, 30f, "fortress island");
             scene.loot.ServerWipeVaultForTest();
             Tips.Show.Value = false;
             PlayerManager.ToggleGodMode();
@@ -130,16 +130,16 @@ namespace BranoVo
             scene.loot.ServerGive(Gear.Gunpowder, Rarity.Common, 1);
             scene.loot.ServerGive(Gear.Scope, Rarity.Epic, 1);
             scene.loot.ServerGive(Gear.Rebar, Rarity.Legendary, 1);
-            scene.bzz(VaultAction.Salvage, Gear.SharkArmor, Rarity.Legendary);
+            scene.Act(VaultAction.Salvage, Gear.SharkArmor, Rarity.Legendary);
             for (int i = 0; i < 5; i++)
-                scene.bzz(VaultAction.Salvage, Gear.BigNet, Rarity.Common);
+                scene.Act(VaultAction.Salvage, Gear.BigNet, Rarity.Common);
             Note(string.Format("salvage: scales {0} (expect 25), big nets left {1}", vault.Scales, vault.Count(Gear.BigNet, Rarity.Common)));
-            scene.bzz(VaultAction.Ascend, Gear.Gunpowder, Rarity.Common);
+            scene.Act(VaultAction.Ascend, Gear.Gunpowder, Rarity.Common);
             Note(string.Format("rank up: gunpowder common {0} rare {1}, scales {2} (expect 21)", vault.Count(Gear.Gunpowder, Rarity.Common), vault.Count(Gear.Gunpowder, Rarity.Rare), vault.Scales));
-            scene.bzz(VaultAction.Ascend, Gear.Scope, Rarity.Epic);
+            scene.Act(VaultAction.Ascend, Gear.Scope, Rarity.Epic);
             Note(string.Format("epic -> legendary by scales refused: scope epic {0} legendary {1}", vault.Count(Gear.Scope, Rarity.Epic), vault.Count(Gear.Scope, Rarity.Legendary)));
             float before = vault.ValueOf(Gear.Rebar, Rarity.Legendary);
-            scene.bzz(VaultAction.Enhance, Gear.Rebar, Rarity.Legendary);
+            scene.Act(VaultAction.Enhance, Gear.Rebar, Rarity.Legendary);
             Note(string.Format("enhance: rebar +{0}, value {1:F2} -> {2:F2}, scales {3} (expect 6)", vault.EnhanceOf(Gear.Rebar), before, vault.ValueOf(Gear.Rebar, Rarity.Legendary), vault.Scales));
 
             Vector3 door = scene.island.VaultDoor;
@@ -156,8 +156,8 @@ namespace BranoVo
                 scene.loot.DebugEquip(scene.me, gear, Rarity.Legendary);
             scene.loot.DebugEquip(scene.me, Gear.SharkArmor, Rarity.Epic);
             scene.me.LocalTeleport(center + FortressIsland.ReadyLocal + Vector3.up * 0.5f, 0f, true);
-            yield return Until(scene.caa, 15f, "round start");
-            yield return Until(scene.cab, 5f, "build time");
+            yield return Until(scene.RoundStarted, 15f, "round start");
+            yield return Until(scene.InBuildTime, 5f, "build time");
             scene.plugin.DebugExtendBuild(300f);
             Siege.Instance.ServerAddCoins(Siege.Money(2000));
             SpendLikeAPlayer(center);
@@ -193,7 +193,7 @@ namespace BranoVo
             int dropped = abt("loot_dropped");
             scene.loot.ServerNewRound();
             scene.plugin.DebugJumpToWave(2);
-            yield return Until(scene.cac, 5f, "wave 2");
+            yield return Until(scene.AtWave2, 5f, "wave 2");
             scene.plugin.DebugKillAll();
             yield return new WaitForSecondsRealtime(0.5f);
             Creature runner = scene.plugin.ServerSpawnMinion(EnemyKind.Runner, center + outward * 10f + Vector3.up * 3f);
@@ -208,19 +208,19 @@ namespace BranoVo
         // capacity, burning, tesla shots and a chest's game item.
         IEnumerator LoadoutTest()
         {
-            var scene = new il();
+            var scene = new LoadoutLocals();
             scene.island = FortressIsland.Instance;
             scene.plugin = FortressPlugin.Instance;
             scene.loot = Loot.Instance;
-            yield return Until(scene.chi, 30f, "fortress island");
+            yield return Until(scene.IslandExists, 30f, "fortress island");
             scene.loot.ServerWipeVaultForTest();
             IgnorePlayers = true;
             scene.me = Player.LocalPlayer;
             Vector3 center = scene.island.Center;
-            scene.chj(new Gear[] { Gear.Gunpowder, Gear.Rebar, Gear.CoreShield, Gear.WarChest, Gear.SharkArmor, Gear.ToolBelt });
+            scene.Equip(new Gear[] { Gear.Gunpowder, Gear.Rebar, Gear.CoreShield, Gear.WarChest, Gear.SharkArmor, Gear.ToolBelt });
             Note("loadout 1: fortress [" + string.Join(",", scene.loot.Vault.Fortress) + "], mine [" + string.Join(",", scene.loot.Vault.Slots(Loot.KeyOf(scene.me))) + "]");
             scene.me.LocalTeleport(center + FortressIsland.ReadyLocal + Vector3.up * 0.5f, 0f, true);
-            yield return Until(scene.chk, 15f, "round 1 start");
+            yield return Until(scene.Round1Started, 15f, "round 1 start");
 
             Note(string.Format("core {0}/{1} (expect 2000), coins {2} (expect 425)", Siege.Instance.CoreHp, Siege.Instance.CoreMax, Siege.Instance.ServerCoins));
             int coins = Siege.Instance.ServerCoins;
@@ -245,11 +245,11 @@ namespace BranoVo
                 var slot = scene.loot.Vault.Slots(Loot.KeyOf(scene.me))[0];
                 scene.loot.ServerRequest(scene.me, new VaultRequest { Action = VaultAction.UnequipPersonal, Gear = slot.Item1, Rarity = slot.Item2 });
             }
-            scene.chj(new Gear[] { Gear.Incendiary, Gear.FrostCore, Gear.TeslaCoil, Gear.Scope, Gear.BigNet, Gear.FishGloves });
+            scene.Equip(new Gear[] { Gear.Incendiary, Gear.FrostCore, Gear.TeslaCoil, Gear.Scope, Gear.BigNet, Gear.FishGloves });
             Note("loadout 2: fortress [" + string.Join(",", scene.loot.Vault.Fortress) + "], mine [" + string.Join(",", scene.loot.Vault.Slots(Loot.KeyOf(scene.me))) + "]");
             PlayerManager.ToggleGodMode();
             scene.me.LocalTeleport(center + FortressIsland.ReadyLocal + Vector3.up * 0.5f, 0f, true);
-            yield return Until(scene.chl, 15f, "round 2 start");
+            yield return Until(scene.Round2Started, 15f, "round 2 start");
 
             Note(string.Format("net capacity {0} (expect 20)", FortressNet.Instance.ServerCapOf(scene.me.ObjectId)));
             Siege.Instance.ServerAddCoins(Siege.Money(600));
