@@ -176,7 +176,7 @@ namespace BranoVo
             }
             int seconds = Mathf.RoundToInt(Time.time - _liveAt);
             long total = ByPlayers + ByTurrets;
-            int towers = total > 0 ? (int)(ByPlayers * 100 / total) : 0;
+            int players = total > 0 ? (int)(ByPlayers * 100 / total) : 0;
 
             int cost = down ? 100
                 : MaxHp > 0 && Body ? Mathf.Clamp(Mathf.RoundToInt(100f * (MaxHp - Body._hp.Value) / MaxHp), 0, 100)
@@ -187,7 +187,7 @@ namespace BranoVo
                 $"{(down ? "down" : "rammed the lighthouse")} after {seconds} s, " +
                 $"{cost}% taken (players {ByPlayers}, turrets {ByTurrets}).");
 
-            Fx.BossFight(Kind, down, seconds, towers, cost);
+            Fx.BossFight(Kind, down, seconds, players, cost);
         }
 
         /// <summary>Undoes what an interrupted attack left behind.</summary>

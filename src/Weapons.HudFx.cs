@@ -105,9 +105,9 @@ namespace BranoVo
                 float cd = GearCatalog.Cooldown(g, r);
                 if (cd > 0.01f && vault != null)
                 {
-                    // This simplifies to TimeMult / cd: with a cooldown of 0.5 s and a time
-                    // multiplier of 1.2, the rate is 1.2 / 0.5 = 2.4 shots per second.
-                    float per = 1f / (cd / (1f / WeaponMods.TimeMult(vault.ModOf(Loot.MyKey, g, 1))));
+                    // A shot waits cd × TimeMult: with a cooldown of 0.5 s and a time multiplier of
+                    // 0.6, the rate is 1 / 0.3 = 3.33 shots per second.
+                    float per = 1f / (cd * WeaponMods.TimeMult(vault.ModOf(Loot.MyKey, g, 1)));
                     label += "\n<size=78%><color=#9aa4b0>" + L10n.T("weaponRate", per.ToString("0.##")) + "</color></size>";
                 }
             }

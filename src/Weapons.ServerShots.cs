@@ -441,8 +441,8 @@ public partial class Weapons : MonoBehaviour
         HashSet<Creature> hit = new HashSet<Creature>();
         bool back = false;
         float t = 0f;
-        // The flight lasts ClawAim seconds, and t counts real seconds added after each frame.
-        while (t < ClawAim)
+        // The flight lasts two legs, out and back, and t counts real seconds added after each frame.
+        while (t < BoomerangLeg * 2f)
         {
             // After 0.55 s the boomerang turns back, and clearing the set lets it hit each
             // creature once more on the way home.
