@@ -83,6 +83,9 @@ public static class Models
     /// <summary>The game glows a colour when its emissive component is large enough.</summary>
     public static bool Glows(Color color, Color emit) => emit.maxColorComponent > 0.25f * color.maxColorComponent;
 
+    /// <summary>The shade Make paints: a glowing colour halfway to its emission, any other as it is.</summary>
+    static Color Shade(Color color, Color emit) => Glows(color, emit) ? Color.Lerp(color, emit, 0.5f) : color;
+
     /// <summary>A material that lets the game's white→model tint work: the shader multiplies
     /// the texture by a colour property, and the model's own colour goes on the texture.</summary>
     public static Material Make(Color color, Color emit = default)
@@ -299,7 +302,7 @@ public static class Models
         var r = go.GetComponent<Renderer>();
         if (!shadows) { r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; r.receiveShadows = false; }
         // Originals gets its own copy so edits to one table leave the other intact.
-        var colors = model != null ? model.Colors.Select((c, i) => Glows(c, model.Emits[i]) ? Color.Lerp(c, model.Emits[i], 0.5f) : c).ToArray() : new[] { new Color(0.6f, 0.45f, 0.3f) };
+        var colors = model != null ? model.Colors.Select((c, i) => Shade(c, model.Emits[i])).ToArray() : new[] { new Color(0.6f, 0.45f, 0.3f) };
         BaseColors[r] = colors;
         Originals[r] = colors.ToArray();
         return go;
@@ -558,7 +561,7 @@ public static class Models
         if (!shadows) { r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; r.receiveShadows = false; }
         // Glowing colours are stored already blended halfway to their emit, as Make paints them,
         // so Tint at t=1 restores that shade.
-        var baseColors = part.Colors.Select((c, i) => Glows(c, part.Emits[i]) ? Color.Lerp(c, part.Emits[i], 0.5f) : c).ToArray();
+        var baseColors = part.Colors.Select((c, i) => Shade(c, part.Emits[i])).ToArray();
         BaseColors[r] = baseColors;
         Originals[r] = baseColors.ToArray();
         return go;
