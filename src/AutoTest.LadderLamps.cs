@@ -63,7 +63,7 @@ namespace BranoVo
         {
             var island = FortressIsland.Instance;
             var plugin = FortressPlugin.Instance;
-            yield return Until(() => FortressIsland.Instance != null, 30f, "fortress island");
+            yield return Until(() => (island = FortressIsland.Instance) != null, 30f, "fortress island");
             if (!PlayerManager.InGodMode) PlayerManager.ToggleGodMode();
             IgnorePlayers = true;
             Tips.Show.Value = false;
